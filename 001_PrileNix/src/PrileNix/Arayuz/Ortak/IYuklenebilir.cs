@@ -1,0 +1,6 @@
+namespace PrileNix.Arayuz.Ortak;
+
+public interface IYuklenebilir
+{
+    Task YukleAsync();
+}

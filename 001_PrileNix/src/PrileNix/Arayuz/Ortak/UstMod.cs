@@ -1,0 +1,3 @@
+namespace PrileNix.Arayuz.Ortak;
+
+public enum UstMod { Gizli, Ana, Satis }

@@ -1,0 +1,3 @@
+using System.Windows.Controls;
+namespace PrileNix.Arayuz.Gorunumler;
+public partial class OnlineSiparislerGorunumu : UserControl { public OnlineSiparislerGorunumu() { InitializeComponent(); } }

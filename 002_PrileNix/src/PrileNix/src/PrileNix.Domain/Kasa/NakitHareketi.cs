@@ -1,0 +1,8 @@
+namespace PrileNix.Domain.Kasa;
+
+public enum NakitHareketTuru
+{
+    Giris,
+    Cikis,
+    AraKasa
+}

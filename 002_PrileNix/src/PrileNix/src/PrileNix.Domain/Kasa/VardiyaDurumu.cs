@@ -1,0 +1,7 @@
+namespace PrileNix.Domain.Kasa;
+
+public enum VardiyaDurumu
+{
+    Acik,
+    Kapali
+}

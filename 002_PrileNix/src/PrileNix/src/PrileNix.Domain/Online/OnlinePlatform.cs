@@ -1,0 +1,8 @@
+namespace PrileNix.Domain.Online;
+
+public enum OnlinePlatform
+{
+    TrendyolYemek,
+    MigrosYemek,
+    Yemeksepeti,
+}

@@ -1,0 +1,6 @@
+namespace PrileNix.Domain.Ortak;
+
+public interface IDomainEvent
+{
+    DateTimeOffset OccurredAt { get; }
+}

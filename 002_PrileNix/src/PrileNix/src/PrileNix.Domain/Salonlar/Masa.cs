@@ -1,0 +1,3 @@
+namespace PrileNix.Domain.Salonlar;
+
+public enum MasaDurumu { Bos, Dolu, HesapIstendi }

@@ -1,0 +1,8 @@
+namespace PrileNix.Domain.Senkron;
+
+public enum SenkronDurumu
+{
+    Bekliyor,
+    Gonderildi,
+    Hata
+}
