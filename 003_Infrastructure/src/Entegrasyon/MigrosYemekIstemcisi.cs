@@ -288,9 +288,9 @@ public sealed class MigrosYemekIstemcisi : IOnlinePlatformIstemcisi
         "Hazirlaniyor" => OnlineDurum.Hazirlaniyor,
         "Hazir" => OnlineDurum.Hazir,
         "YolaCikti" => OnlineDurum.YolaCikti,
-        "Teslim" => OnlineDurum.TeslimEdildi,
+        "Teslim" => OnlineDurum.Teslim,
         "Iptal" => OnlineDurum.Iptal,
-        _ => OnlineDurum.Bekliyor,
+        _ => OnlineDurum.Yeni,
     };
 
     /// <summary>

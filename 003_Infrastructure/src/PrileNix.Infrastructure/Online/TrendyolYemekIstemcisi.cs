@@ -184,13 +184,13 @@ public sealed class TrendyolYemekIstemcisi : IOnlinePlatformIstemcisi
 
     private static OnlineDurum DurumCevir(string? d) => (d ?? "").ToLowerInvariant() switch
     {
-        "created" => OnlineDurum.Created,          // Onay Bekliyor
-        "picking" => OnlineDurum.Picking,          // Hazırlanıyor
-        "invoiced" => OnlineDurum.Invoiced,        // Hazırlandı / Hazır
-        "shipped" => OnlineDurum.Shipped,          // Yemek Kuryesi aldı
-        "delivered" => OnlineDurum.Delivered,      // Teslim edildi
-        "cancelled" or "unsupplied" => OnlineDurum.Cancelled,
-        _ => OnlineDurum.Created,
+        "created" => OnlineDurum.Yeni,          // Onay Bekliyor
+        "picking" => OnlineDurum.Hazirlaniyor,          // Hazırlanıyor
+        "invoiced" => OnlineDurum.Hazir,        // Hazırlandı / Hazır
+        "shipped" => OnlineDurum.YolaCikti,          // Yemek Kuryesi aldı
+        "delivered" => OnlineDurum.Teslim,      // Teslim edildi
+        "cancelled" or "unsupplied" => OnlineDurum.Iptal,
+        _ => OnlineDurum.Yeni,
     };
 
     /// <summary>

@@ -6,5 +6,5 @@ public static class OdemeTipiExtensions
     /// POS terminalinden geçmiş ödeme tipi; terminalden de iade gerekir.
     /// </summary>
     public static bool PosIadesiGerekir(this OdemeTipi tip) =>
-        tip is OdemeTipi.Kart or OdemeTipi.KrediKarti;
+        tip is OdemeTipi.KrediKarti;
 }

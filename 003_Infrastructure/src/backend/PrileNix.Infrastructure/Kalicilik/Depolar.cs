@@ -121,7 +121,7 @@ public sealed class EfOnlineSiparisDeposu : IOnlineSiparisDeposu
     public async Task<IReadOnlyList<OnlineSiparis>> AktifVeGunlukAsync(Guid subeId, string gun,
                                                                        CancellationToken ct = default)
         => await _db.OnlineSiparisler.Where(s => s.SubeId == subeId
-            && (s.Durum != OnlineDurum.TeslimEdildi && s.Durum != OnlineDurum.Reddedildi || s.Gun == gun)).ToListAsync(ct);
+            && (s.Durum != OnlineDurum.Teslim && s.Durum != OnlineDurum.Iptal || s.Gun == gun)).ToListAsync(ct);
 
     public Task<int> YeniSayisiAsync(Guid subeId, CancellationToken ct = default)
         => _db.OnlineSiparisler.CountAsync(

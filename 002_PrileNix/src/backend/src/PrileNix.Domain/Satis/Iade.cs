@@ -38,7 +38,7 @@ public sealed class IadeOdemeSatiri : Entity
         Tip     = tip;
         AltTip  = altTip;
         Tutar   = tutar;
-        Kanal   = tip.PosIadesiGerekir() ? IadeKanali.PosIade : IadeKanali.Elle;
+        Kanal   = tip.PosIadesiGerekir() ? IadeKanali.Pos : IadeKanali.Elle;
     }
 }
 
@@ -82,7 +82,7 @@ public sealed class Iade : AggregateRoot
         {
             if (_odemeSatirlari.All(s => s.Tamamlandi))
                 return IadeDurumu.Tamamlandi;
-            if (_odemeSatirlari.Any(s => s.Kanal == IadeKanali.PosIade && !s.Tamamlandi))
+            if (_odemeSatirlari.Any(s => s.Kanal == IadeKanali.Pos && !s.Tamamlandi))
                 return IadeDurumu.PosBekliyor;
             return IadeDurumu.ElleBekliyor;
         }
@@ -151,7 +151,7 @@ public sealed class Iade : AggregateRoot
     public void PosOnayiAlindi(Guid satirId, string referans)
     {
         var satir = SatirBul(satirId);
-        if (satir.Kanal != IadeKanali.PosIade)
+        if (satir.Kanal != IadeKanali.Pos)
             throw new DomainException("Bu satır POS ile iade edilmez.");
         satir.Tamamlandi = true;
         satir.Referans   = referans;

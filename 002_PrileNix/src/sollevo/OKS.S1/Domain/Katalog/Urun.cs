@@ -17,7 +17,7 @@ public sealed class Urun : AggregateRoot
     public Guid SubeId { get; private set; }
     public string Ad { get; private set; } = null!;
     public Guid KategoriId { get; private set; }
-    public Para Fiyat { get; private set; } = null!;
+    public Para Fiyat { get; private set; }
     public string? FotografYolu { get; private set; }
 
     /// <summary>
