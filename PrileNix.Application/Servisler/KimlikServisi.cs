@@ -1,0 +1,45 @@
+using PrileNix.Application.Depolar;
+using PrileNix.Application.Ortak;
+using PrileNix.Domain.Kimlik;
+
+namespace PrileNix.Application.Servisler;
+
+public sealed class KimlikServisi
+{
+    private const string GirisHatasi = "Kullanıcı adı ya da PIN yanlış.";
+
+    private readonly IKullaniciDeposu _kullanicilar;
+    private readonly IParolaHasher _hasher;
+    private readonly IZamanSaglayici _zaman;
+    private readonly IIsBirimi _isBirimi;
+
+    public KimlikServisi(IKullaniciDeposu kullanicilar, IParolaHasher hasher, IZamanSaglayici zaman, IIsBirimi isBirimi)
+    {
+        _kullanicilar = kullanicilar;
+        _hasher = hasher;
+        _zaman = zaman;
+        _isBirimi = isBirimi;
+    }
+
+    public sealed record GirisSonucu(Kullanici Kullanici, bool PinDegismeli);
+
+    public async Task<GirisSonucu> GirisYapAsync(Guid subeId, string kullaniciAdi, string pin)
+    {
+        // Kullanıcı adları küçük harfle saklanır.
+        var kullanici = await _kullanicilar.KullaniciAdiylaGetirAsync(subeId, kullaniciAdi.Trim().ToLowerInvariant())
+            ?? throw new UygulamaHatasi(GirisHatasi);
+        var dogru = kullanici.PinIleGirisYap(pin, _hasher, _zaman.Simdi);
+        // Yanlış denemeler de kaydedilir ki kilit sayacı ilerlesin.
+        await _isBirimi.KaydetAsync();
+        if (!dogru) throw new UygulamaHatasi(GirisHatasi);
+        return new GirisSonucu(kullanici, kullanici.PinDegismeli);
+    }
+
+    public async Task PinDegistirAsync(Guid kullaniciId, string eskiPin, string yeniPin)
+    {
+        var kullanici = await _kullanicilar.GetirAsync(kullaniciId)
+            ?? throw new UygulamaHatasi("Kullanıcı bulunamadı.");
+        kullanici.PinDegistir(eskiPin, yeniPin, _hasher);
+        await _isBirimi.KaydetAsync();
+    }
+}
