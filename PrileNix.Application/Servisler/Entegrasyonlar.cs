@@ -69,7 +69,10 @@ public interface IOnlinePlatformIstemcisi
     Task UrunDurumuAyarlaAsync(PlatformAyari ayar, string urunKimligi, bool acik, CancellationToken ct = default);
 }
 
-/// <summary>Bir platformun bağlantı ve çalışma ayarları (Migros'ta ApiSecret aracı anahtarıdır).</summary>
+/// <summary>
+/// Bir platformun bağlantı ve çalışma ayarları. Migros'ta ApiSecret aracı anahtarı, RelayAdresi aracının
+/// adresidir; Trendyol'da RelayAdresi doluysa API adresinin yerine geçer (boşsa Trendyol'un kendi adresi).
+/// </summary>
 public sealed record PlatformAyari(
     bool Aktif, string SaticiId, string ApiKey, string ApiSecret, bool TestOrtami, string MagazaId,
     string IslemYapanEposta, int VarsayilanHazirlikDk, bool SesliUyari, bool OtomatikYazdir, bool OtomatikKabul,

@@ -42,6 +42,10 @@ public sealed class OnlineSiparis : AggregateRoot
     public DateTimeOffset? TeslimZamani { get; private set; }
     /// <summary>Yerel gün (UTC değil).</summary>
     public string Gun { get; private set; } = null!;
+    /// <summary>Fişi yazdırıldı (ya da denendi); bir daha yazdırılmaz.</summary>
+    public bool Yazdirildi { get; private set; }
+    /// <summary>Platformdan gelen iptali kasada görüldü.</summary>
+    public bool IptalGoruldu { get; private set; }
 
     public IReadOnlyList<OnlineKalem> Kalemler => _kalemler;
     public bool Bitti => Durum is OnlineDurum.Teslim or OnlineDurum.Iptal;
@@ -117,6 +121,10 @@ public sealed class OnlineSiparis : AggregateRoot
             KabulZamani = guncelleme;
         }
     }
+
+    public void YazdirildiIsaretle() => Yazdirildi = true;
+
+    public void IptalGorulduIsaretle() => IptalGoruldu = true;
 
     /// <summary>Mutfak/şube tarafında hâlâ bir aksiyon bekleyen sipariş</summary>
     public bool EylemBekliyor => Durum == OnlineDurum.Yeni;

@@ -34,6 +34,9 @@ public static class SemaGuncelleyici
         await KolonYoksaEkleAsync(db, typeof(Domain.Online.OnlineSiparis), "KuryeAdi", "TEXT NULL");
         await KolonYoksaEkleAsync(db, typeof(Domain.Online.OnlineSiparis), "YolaCikisZamani", "TEXT NULL");
         await KolonYoksaEkleAsync(db, typeof(Domain.Online.OnlineSiparis), "TeslimZamani", "TEXT NULL");
+        // Eski veritabanındaki siparişler yazdırılmış ve iptalleri görülmüş sayılır.
+        await KolonYoksaEkleAsync(db, typeof(Domain.Online.OnlineSiparis), "Yazdirildi", "INTEGER NOT NULL DEFAULT 1");
+        await KolonYoksaEkleAsync(db, typeof(Domain.Online.OnlineSiparis), "IptalGoruldu", "INTEGER NOT NULL DEFAULT 1");
 
         if (await db.Ayarlar.FindAsync(VaryantIsareti) is not null)
             return;

@@ -18,7 +18,9 @@ public sealed class TrendyolYemekIstemcisi : IOnlinePlatformIstemcisi
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
     public OnlinePlatform Platform => OnlinePlatform.TrendyolYemek;
 
+    // RelayAdresi doluysa istekler oraya gider (bu makinedeki deneme sunucusu); boşsa Trendyol'un adresleri.
     private static string Taban(PlatformAyari a) =>
+        !string.IsNullOrWhiteSpace(a.RelayAdresi) ? a.RelayAdresi.Trim().TrimEnd('/') + "/" :
         a.TestOrtami ? "https://stageapi.tgoapis.com/integrator/" : "https://api.tgoapis.com/integrator/";
 
     private static string SiparisYolu(PlatformAyari a) =>

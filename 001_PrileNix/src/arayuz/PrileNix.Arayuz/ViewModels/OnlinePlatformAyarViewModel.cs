@@ -54,7 +54,7 @@ public sealed partial class OnlinePlatformAyarViewModel : EkranModeli, IYukleneb
 
     public OnlinePlatformAyarViewModel(IIslemci islemci) => _islemci = islemci;
 
-    private const OnlinePlatform Platform = OnlinePlatform.GetirYemek;
+    private const OnlinePlatform Platform = OnlinePlatform.TrendyolYemek;
 
     // ——— Migros (ayrı relay bacağı) ———
 
@@ -88,7 +88,7 @@ public sealed partial class OnlinePlatformAyarViewModel : EkranModeli, IYukleneb
     /// <summary>Ekranda düzenlenmeyen alanlar okuyup yazarken yitmesin diye saklanır.</summary>
     private PlatformAyari _migrosMevcut = new PlatformAyari(false, "", "", "", false, "", "", 20, true, true, true, "");
 
-    private const OnlinePlatform MigrosPlatform = OnlinePlatform.Migros;
+    private const OnlinePlatform MigrosPlatform = OnlinePlatform.MigrosYemek;
 
     public Task YukleAsync() => GuvenliCalistirAsync(async () =>
     {

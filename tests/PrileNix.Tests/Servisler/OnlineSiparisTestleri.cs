@@ -1,0 +1,215 @@
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+using PrileNix.Application.Depolar;
+using PrileNix.Application.Ortak;
+using PrileNix.Application.Servisler;
+using PrileNix.Domain.Online;
+using PrileNix.Domain.Ortak;
+using PrileNix.Infrastructure;
+using PrileNix.Stubs;
+
+namespace PrileNix.Tests.Servisler;
+
+public sealed class OnlineSiparisTestleri
+{
+    private const OnlinePlatform Trendyol = OnlinePlatform.TrendyolYemek, Migros = OnlinePlatform.MigrosYemek;
+
+    private sealed record Kurulum(Ortam Ortam, IPlatformSunucusu Sunucu, PlatformAyari Ayar) : IAsyncDisposable
+    {
+        public async ValueTask DisposeAsync()
+        {
+            Ortam.Dispose();
+            await Sunucu.DisposeAsync();
+        }
+    }
+
+    // Kasa ve platformun yerine geçen sunucu; platform ayarı sunucuyu gösterir, varsayılan hazırlık 25 dk.
+    private static async Task<Kurulum> KurAsync(OnlinePlatform platform, bool aktif = true, bool otomatikKabul = true)
+    {
+        var ortam = await Ortam.SubeliKurAsync();
+        IPlatformSunucusu sunucu = platform == Trendyol
+            ? await TrendyolYemekSunucusu.BaslatAsync("4711", "anahtar", "sir")
+            : await MigrosRelaySunucusu.BaslatAsync("anahtar", "sir");
+        var ayar = new PlatformAyari(aktif, "4711", "anahtar", "sir", false, "", "kasa@ornek.com", 25, true, true, otomatikKabul, sunucu.Adres);
+        await ortam.Yurut<OnlineAyarServisi>(s => s.KaydetAsync(platform, ayar));
+        return new Kurulum(ortam, sunucu, ayar);
+    }
+
+    private static Task<OnlineOzet> SenkronAsync(Ortam o)
+        => o.Calistir<OnlineSiparisServisi, OnlineOzet>(s => s.SenkronizeVeOzetAsync(o.SubeId));
+
+    private static Task<int> YeniSayisiAsync(Ortam o) => o.Calistir<OnlineSiparisServisi, int>(s => s.YeniSayisiAsync(o.SubeId));
+
+    private static Task<int> IptalSayisiAsync(Ortam o)
+        => o.Calistir<OnlineSiparisServisi, int>(s => s.GorulmemisIptalSayisiAsync(o.SubeId));
+
+    private static Task<IReadOnlyList<YazdirilacakOnlineSiparis>> YazdirilacaklarAsync(Ortam o)
+        => o.Calistir<OnlineSiparisServisi, IReadOnlyList<YazdirilacakOnlineSiparis>>(s => s.YazdirilacaklarAsync(o.SubeId));
+
+    private static Task KabulEtAsync(Ortam o, Guid id, int dakika) => o.Yurut<OnlineSiparisServisi>(s => s.KabulEtAsync(id, dakika));
+
+    private static Task<OnlineSiparis?> SiparisAsync(Ortam o, OnlinePlatform platform, string disKimlik)
+        => o.Oku(s => s.GetRequiredService<IOnlineSiparisDeposu>().DisKimlikleGetirAsync(platform, disKimlik));
+
+    [Theory]
+    [InlineData(Trendyol, "Satıcı ID, API Key veya API Secret hatalı (401)")]
+    [InlineData(Migros, "Migros Yemek: Aracı anahtarı ya da Migros API anahtarı geçersiz.")]
+    public async Task Platform_ayarlari_kaydedilir_ve_baglanti_sinanir(OnlinePlatform platform, string yanlisBilgiMesaji)
+    {
+        await using var k = await KurAsync(platform);
+
+        var okunan = await k.Ortam.Calistir<OnlineAyarServisi, PlatformAyari>(s => s.OkuAsync(platform));
+        Assert.Equal(k.Ayar, okunan);
+        Assert.StartsWith("Bağlantı başarılı. Restoran",
+            await k.Ortam.Calistir<OnlineAyarServisi, string>(s => s.TestEtAsync(platform, okunan)));
+        var hata = await Assert.ThrowsAsync<UygulamaHatasi>(() =>
+            k.Ortam.Calistir<OnlineAyarServisi, string>(s => s.TestEtAsync(platform, okunan with { ApiSecret = "yanlis" })));
+        Assert.StartsWith(yanlisBilgiMesaji, hata.Message);
+    }
+
+    [Theory]
+    [InlineData(Trendyol, "Picking")]
+    [InlineData(Migros, "Hazirlaniyor")]
+    public async Task Yeni_siparis_senkronda_gelir_ve_otomatik_kabul_edilir(OnlinePlatform platform, string kabulDurumu)
+    {
+        await using var k = await KurAsync(platform);
+        var disKimlik = k.Sunucu.SiparisEkle("A1", 150m, kendiKurye: true);
+
+        Assert.Equal(new OnlineOzet(true, true, null), await SenkronAsync(k.Ortam));
+        Assert.Equal(1, await YeniSayisiAsync(k.Ortam));
+        var (id, dakika) = Assert.Single(await k.Ortam.Calistir<OnlineSiparisServisi, IReadOnlyList<OtomatikKabulAdayi>>(
+            s => s.OtomatikKabulAdaylariAsync(k.Ortam.SubeId)));
+        Assert.Equal(25, dakika);
+        await KabulEtAsync(k.Ortam, id, dakika);
+
+        Assert.Equal(kabulDurumu, k.Sunucu.Durum(disKimlik));
+        if (k.Sunucu is TrendyolYemekSunucusu trendyol) Assert.Equal(25, trendyol.HazirlamaDk(disKimlik));
+        Assert.Equal(0, await YeniSayisiAsync(k.Ortam));
+        var siparis = await SiparisAsync(k.Ortam, platform, disKimlik);
+        Assert.Equal((OnlineDurum.Hazirlaniyor, 25, Para.TL(150m), true, false),
+            (siparis!.Durum, siparis.HazirlamaDakika, siparis.Toplam, siparis.KendiKurye, siparis.GelAl));
+    }
+
+    [Theory, InlineData(Trendyol), InlineData(Migros)]
+    public async Task Yazdirilacak_siparis_bir_kez_listelenir(OnlinePlatform platform)
+    {
+        await using var k = await KurAsync(platform, otomatikKabul: false);
+        k.Sunucu.SiparisEkle("B7", 80m);
+        await SenkronAsync(k.Ortam);
+
+        var liste = await YazdirilacaklarAsync(k.Ortam);
+        Assert.Equal("B7", Assert.Single(liste).Kod);
+        await k.Ortam.Yurut<OnlineSiparisServisi>(s => s.YazdirildiIsaretleAsync(liste.Select(l => l.Id).ToList()));
+        await SenkronAsync(k.Ortam);
+        Assert.Empty(await YazdirilacaklarAsync(k.Ortam));
+    }
+
+    [Theory, InlineData(Trendyol), InlineData(Migros)]
+    public async Task Platformda_iptal_edilen_siparis_gorulene_kadar_sayilir(OnlinePlatform platform)
+    {
+        await using var k = await KurAsync(platform, otomatikKabul: false);
+        var disKimlik = k.Sunucu.SiparisEkle("C3", 60m);
+        await SenkronAsync(k.Ortam);
+        Assert.Equal(0, await IptalSayisiAsync(k.Ortam));
+
+        k.Sunucu.MusteriIptalEtti(disKimlik);
+        await SenkronAsync(k.Ortam);
+        Assert.Equal((1, 0), (await IptalSayisiAsync(k.Ortam), await YeniSayisiAsync(k.Ortam)));
+        Assert.Empty(await YazdirilacaklarAsync(k.Ortam));
+        await k.Ortam.Yurut<OnlineSiparisServisi>(s => s.IptalleriGorulduIsaretleAsync(k.Ortam.SubeId));
+        Assert.Equal(0, await IptalSayisiAsync(k.Ortam));
+    }
+
+    [Fact]
+    public async Task Kapali_platform_senkronda_pasif_gorunur_ve_sorulmaz()
+    {
+        await using var k = await KurAsync(Migros, aktif: false);
+        k.Sunucu.SiparisEkle("D1", 40m);
+
+        Assert.Equal(new OnlineOzet(false, false, null), await SenkronAsync(k.Ortam));
+        Assert.Equal(0, await YeniSayisiAsync(k.Ortam));
+    }
+
+    [Fact]
+    public async Task Baglanti_hatasi_ozete_yazilir_ve_oteki_platform_senkron_olur()
+    {
+        await using var k = await KurAsync(Trendyol, otomatikKabul: false);
+        await using var migros = await MigrosRelaySunucusu.BaslatAsync("anahtar", "sir");
+        await k.Ortam.Yurut<OnlineAyarServisi>(s => s.KaydetAsync(Migros, k.Ayar with { RelayAdresi = migros.Adres }));
+        await k.Ortam.Yurut<OnlineAyarServisi>(s => s.KaydetAsync(Trendyol, k.Ayar with { ApiSecret = "yanlis" }));
+        k.Sunucu.SiparisEkle("T1", 10m);
+        migros.SiparisEkle("M1", 20m);
+
+        Assert.StartsWith("Trendyol Yemek: Satıcı ID, API Key veya API Secret hatalı", (await SenkronAsync(k.Ortam)).Hata);
+        Assert.Equal(1, await YeniSayisiAsync(k.Ortam));
+
+        await k.Ortam.Yurut<OnlineAyarServisi>(s => s.KaydetAsync(Trendyol, k.Ayar));
+        Assert.Null((await SenkronAsync(k.Ortam)).Hata);
+        Assert.Equal(2, await YeniSayisiAsync(k.Ortam));
+    }
+
+    [Fact]
+    public async Task Elli_pakedi_asan_liste_sayfa_sayfa_gelir()
+    {
+        await using var k = await KurAsync(Trendyol, otomatikKabul: false);
+        for (var i = 0; i < 51; i++) k.Sunucu.SiparisEkle("P" + i, 10m);
+
+        await SenkronAsync(k.Ortam);
+        Assert.Equal(51, await YeniSayisiAsync(k.Ortam));
+    }
+
+    [Fact]
+    public async Task Gecersiz_sure_ya_da_platform_reddi_siparisi_kabul_ettirmez()
+    {
+        await using var k = await KurAsync(Trendyol, otomatikKabul: false);
+        await Assert.ThrowsAsync<UygulamaHatasi>(() =>
+            k.Ortam.Yurut<OnlineAyarServisi>(s => s.KaydetAsync(Trendyol, k.Ayar with { VarsayilanHazirlikDk = 0 })));
+        var disKimlik = k.Sunucu.SiparisEkle("E5", 90m);
+        await SenkronAsync(k.Ortam);
+        var id = (await SiparisAsync(k.Ortam, Trendyol, disKimlik))!.Id;
+
+        await Assert.ThrowsAsync<DomainException>(() => KabulEtAsync(k.Ortam, id, 0));
+        Assert.Equal("Created", k.Sunucu.Durum(disKimlik));
+
+        k.Sunucu.MusteriIptalEtti(disKimlik);
+        var hata = await Assert.ThrowsAsync<UygulamaHatasi>(() => KabulEtAsync(k.Ortam, id, 20));
+        Assert.Contains("409", hata.Message);
+        Assert.Equal(1, await YeniSayisiAsync(k.Ortam));
+        await SenkronAsync(k.Ortam);
+        Assert.Equal((1, 0), (await IptalSayisiAsync(k.Ortam), await YeniSayisiAsync(k.Ortam)));
+    }
+
+    [Fact]
+    public async Task Eski_veritabanindaki_siparisler_yazdirilmis_ve_gorulmus_sayilir()
+    {
+        await using var k = await KurAsync(Migros, otomatikKabul: false);
+        k.Sunucu.SiparisEkle("F1", 30m);
+        k.Sunucu.MusteriIptalEtti(k.Sunucu.SiparisEkle("F2", 30m));
+        await SenkronAsync(k.Ortam);
+        await using (var baglanti = new SqliteConnection($"Data Source={k.Ortam.DbYolu}"))
+        {
+            await baglanti.OpenAsync();
+            var komut = baglanti.CreateCommand();
+            komut.CommandText = "ALTER TABLE OnlineSiparisler DROP COLUMN Yazdirildi; ALTER TABLE OnlineSiparisler DROP COLUMN IptalGoruldu;";
+            await komut.ExecuteNonQueryAsync();
+        }
+
+        await k.Ortam.Hizmetler.VeritabaniniHazirlaAsync();
+        Assert.Empty(await YazdirilacaklarAsync(k.Ortam));
+        Assert.Equal(0, await IptalSayisiAsync(k.Ortam));
+    }
+
+    [Theory, InlineData(Trendyol), InlineData(Migros)]
+    public async Task Magaza_ve_urun_satis_durumu_platformda_degisir(OnlinePlatform platform)
+    {
+        await using var k = await KurAsync(platform);
+        var istemci = k.Ortam.Hizmetler.GetServices<IOnlinePlatformIstemcisi>().Single(i => i.Platform == platform);
+
+        Assert.Equal(1, await istemci.MagazaDurumuAyarlaAsync(k.Ayar, false));
+        Assert.False(k.Sunucu.MagazaAcik);
+        var urun = (await istemci.MenuGetirAsync(k.Ayar)).SelectMany(c => c.Urunler).First();
+        Assert.True(urun.Acik);
+        await istemci.UrunDurumuAyarlaAsync(k.Ayar, urun.Kimlik, false);
+        Assert.False((await istemci.MenuGetirAsync(k.Ayar)).SelectMany(c => c.Urunler).Single(u => u.Kimlik == urun.Kimlik).Acik);
+    }
+}
