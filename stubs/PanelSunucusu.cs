@@ -1,0 +1,44 @@
+// Boss paneli sunucusunun yerine geçen küçük sunucu (127.0.0.1). Lisansı kapatılmış bir işletmeye
+// gerçek sunucunun verdiği yanıtı verir: aktivasyon dahil her isteği 403 ile reddeder.
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
+
+namespace PrileNix.Stubs;
+
+public sealed class PanelSunucusu : IAsyncDisposable
+{
+    private readonly WebApplication _uygulama;
+
+    /// <summary>Sunucunun dinlediği adres, ör. http://127.0.0.1:5123.</summary>
+    public string Adres { get; }
+
+    private PanelSunucusu(WebApplication uygulama)
+    {
+        _uygulama = uygulama;
+        Adres = uygulama.Urls.First();
+    }
+
+    /// <summary>Sunucuyu başlatır; port 0 boş bir port seçer.</summary>
+    public static async Task<PanelSunucusu> BaslatAsync(int port = 0)
+    {
+        var kurucu = WebApplication.CreateSlimBuilder();
+        kurucu.Logging.ClearProviders();
+        kurucu.WebHost.UseUrls($"http://127.0.0.1:{port}");
+        var uygulama = kurucu.Build();
+        uygulama.Run(baglam =>
+        {
+            baglam.Response.StatusCode = StatusCodes.Status403Forbidden;
+            return Task.CompletedTask;
+        });
+        await uygulama.StartAsync();
+        return new PanelSunucusu(uygulama);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await _uygulama.StopAsync();
+        await _uygulama.DisposeAsync();
+    }
+}
