@@ -5,6 +5,9 @@ namespace PrileNix.Domain.Ortak;
 /// </summary>
 public abstract class Entity
 {
-    /// <summary>Varlığın tekil kimliği (GUID).</summary>
-    public Guid Id { get; protected set; } = Guid.NewGuid();
+    /// <summary>
+    /// Varlığın tekil kimliği (GUID). Zamana göre sıralıdır: kimliğe göre okunan alt kayıtlar
+    /// (sepet satırları, boylar) eklendikleri sırayla gelir.
+    /// </summary>
+    public Guid Id { get; protected set; } = Guid.CreateVersion7();
 }

@@ -127,8 +127,8 @@ public sealed partial class SatisViewModel(IIslemci islemci, Oturum oturum, Ekra
     {
         await GuvenliCalistirAsync(async () =>
         {
-            var kategoriler = await _islemci.Calistir(s => s.KategorilerAsync(_oturum.SubeId));
-            var urunler = await _islemci.Calistir(s => s.SatistakiUrunlerAsync(_oturum.SubeId));
+            var kategoriler = await _islemci.Calistir((KatalogServisi s) => s.KategorilerAsync(_oturum.SubeId));
+            var urunler = await _islemci.Calistir((KatalogServisi s) => s.SatistakiUrunlerAsync(_oturum.SubeId));
             _tumUrunler = [.. urunler];
 
             Kategoriler.Clear();
@@ -138,19 +138,19 @@ public sealed partial class SatisViewModel(IIslemci islemci, Oturum oturum, Ekra
             SeciliKategori = Kategoriler.First();
 
             // Ödeme yöntemlerini ayarlardaki kartlara göre hazırlarız.
-            var odeme = await _islemci.Calistir(s => s.SatisSecenekleriAsync(_oturum.SubeId));
+            var odeme = await _islemci.Calistir((SatisServisi s) => s.SatisSecenekleriAsync(_oturum.SubeId));
             KartGorunur = odeme.KartVar;
             YemekKartlari.Clear();
             foreach (var y in odeme.YemekKartlari) YemekKartlari.Add(y);
             YemekGorunur = YemekKartlari.Count > 0;
 
-            BulutAcik = await _islemci.Calistir(s => s.AktifMiAsync());
+            BulutAcik = await _islemci.Calistir((SadakatBulutServisi s) => s.AktifMiAsync());
 
             if (_oturum.AktifSiparisId is { } acik)
             {
-                Sepet = await _islemci.Calistir(sv => sv.SepetAsync(acik));
+                Sepet = await _islemci.Calistir((SatisServisi sv) => sv.SepetAsync(acik));
                 if (Sepet.MusteriId is { } mid)
-                    Musteri = await _islemci.Calistir(sv => sv.KartAsync(_oturum.SubeId, mid));
+                    Musteri = await _islemci.Calistir((SadakatServisi sv) => sv.KartAsync(_oturum.SubeId, mid));
             }
         });
     }
@@ -268,7 +268,7 @@ public sealed partial class SatisViewModel(IIslemci islemci, Oturum oturum, Ekra
     private Task KartiAcAsync(UrunOzeti urun) => GuvenliCalistirAsync(async () =>
     {
         // Ekstraları kataloğdan bir kez okuyup ürüne tanımlı olanlara süzeriz.
-        var ekstralar = await _islemci.Calistir(s => s.EkstralarAsync());
+        var ekstralar = await _islemci.Calistir((KatalogServisi s) => s.EkstralarAsync());
         if (urun.Ekstralar is not null)
             ekstralar = [.. ekstralar.Where(e => urun.Ekstralar.Contains(e.Id))];
 
@@ -287,7 +287,7 @@ public sealed partial class SatisViewModel(IIslemci islemci, Oturum oturum, Ekra
         var ekstralar = kart.EkstraIdleri;
         var urun = kart.Urun;
         UrunSecimi? secim = null;
-        await GuvenliCalistirAsync(async () => secim = await _islemci.Calistir(s => s.SecimOlusturAsync(
+        await GuvenliCalistirAsync(async () => secim = await _islemci.Calistir((KatalogServisi s) => s.SecimOlusturAsync(
             boy, secenek, degisimler, ekstralar)));
         if (secim is null) return;
 
@@ -316,7 +316,7 @@ public sealed partial class SatisViewModel(IIslemci islemci, Oturum oturum, Ekra
             var kasiyerId = _oturum.Kullanici!.Id;
             // Açık sipariş varsa masa bağlamı zaten ona ait; masa yalnız yeni siparişte verilir.
             var masaId = siparisId is null ? _oturum.AktifMasaId : (Guid?)null;
-            var sepet = await _islemci.Calistir(s => s.SepeteEkleAsync(
+            var sepet = await _islemci.Calistir((SatisServisi s) => s.SepeteEkleAsync(
                 _oturum.SubeId, kasiyerId, siparisId, urun.Id, secim, 1, masaId));
             Sepet = sepet;
             await BekleyenMusteriyiBagla();
@@ -329,7 +329,7 @@ public sealed partial class SatisViewModel(IIslemci islemci, Oturum oturum, Ekra
         if (Musteri is null || Sepet.MusteriVar || Sepet.SiparisId == Guid.Empty) return;
         var siparisId = Sepet.SiparisId;
         var musteriId = Musteri.Id;
-        Sepet = await _islemci.Calistir(s => s.SepeteMusteriAtaAsync(siparisId, musteriId));
+        Sepet = await _islemci.Calistir((SatisServisi s) => s.SepeteMusteriAtaAsync(siparisId, musteriId));
     }
 
     // --- Müşteri ---
@@ -344,14 +344,14 @@ public sealed partial class SatisViewModel(IIslemci islemci, Oturum oturum, Ekra
         var subeId = _oturum.SubeId;
         var ad = Musteri.AdSoyad;
         var onayBekliyor = Musteri.OnayBekliyor;
-        var adres = await _islemci.Calistir(s => s.QrAdresiAsync(musteriId, subeId));
+        var adres = await _islemci.Calistir((SadakatBulutServisi s) => s.QrAdresiAsync(musteriId, subeId));
         MusteriQr = new MusteriQrViewModel(
             ad, adres, () => MusteriQr = null,
             onayBekliyor,
-            () => _islemci.Calistir(s => s.OnayliMiAsync(musteriId)),
+            () => _islemci.Calistir((SadakatBulutServisi s) => s.OnayliMiAsync(musteriId)),
             async () =>
             {
-                var guncel = await _islemci.Calistir(s => s.KartAsync(subeId, musteriId));
+                var guncel = await _islemci.Calistir((SadakatServisi s) => s.KartAsync(subeId, musteriId));
                 if (Musteri?.Id == musteriId)
                     Musteri = guncel;
             });
@@ -386,7 +386,7 @@ public sealed partial class SatisViewModel(IIslemci islemci, Oturum oturum, Ekra
         if (Sepet.SiparisId != Guid.Empty && Sepet.MusteriVar)
         {
             var id = Sepet.SiparisId;
-            Sepet = await _islemci.Calistir(s => s.SepettenMusteriKaldirAsync(id));
+            Sepet = await _islemci.Calistir((SatisServisi s) => s.SepettenMusteriKaldirAsync(id));
         }
         Musteri = null;
     });
@@ -404,7 +404,7 @@ public sealed partial class SatisViewModel(IIslemci islemci, Oturum oturum, Ekra
 
         await BekleyenMusteriyiBagla();
         var siparisId = Sepet.SiparisId;
-        var adaylar = await _islemci.Calistir(s => s.OdulAdaylariAsync(siparisId));
+        var adaylar = await _islemci.Calistir((SadakatServisi s) => s.OdulAdaylariAsync(siparisId));
         OdulPaneli = new OdulViewModel(_islemci, siparisId, kart, adaylar,
             sepet => { Sepet = sepet; return Task.CompletedTask; },
             () => { OdulPaneli = null; OnPropertyChanged(nameof(SadakatPaneliAcik)); });
@@ -419,7 +419,7 @@ public sealed partial class SatisViewModel(IIslemci islemci, Oturum oturum, Ekra
     {
         if (SatisTamamlandi || OdemeAcik) return; // ödeme ekranı açıkken satır silinirse alınacak tutar ve para üstü yanlış kalır
         await GuvenliCalistirAsync(async () =>
-            Sepet = await _islemci.Calistir(s => s.KalemSilSepetAsync(Sepet.SiparisId, kalem.Id)));
+            Sepet = await _islemci.Calistir((SatisServisi s) => s.KalemSilSepetAsync(Sepet.SiparisId, kalem.Id)));
     }
 
     /// <summary>Satırı ikram olarak işaretler.</summary>
@@ -428,7 +428,7 @@ public sealed partial class SatisViewModel(IIslemci islemci, Oturum oturum, Ekra
     {
         if (SatisTamamlandi || OdemeAcik) return;
         await GuvenliCalistirAsync(async () =>
-            Sepet = await _islemci.Calistir(s => s.KalemIkramSepetAsync(Sepet.SiparisId, kalem.Id, "İkram")));
+            Sepet = await _islemci.Calistir((SatisServisi s) => s.KalemIkramSepetAsync(Sepet.SiparisId, kalem.Id, "İkram")));
     }
 
     // --- Sepeti temizle: siparişi iptal edip taze sepete döneriz ---
@@ -441,7 +441,7 @@ public sealed partial class SatisViewModel(IIslemci islemci, Oturum oturum, Ekra
         var id = Sepet.SiparisId;
         await GuvenliCalistirAsync(async () =>
         {
-            await _islemci.Yurut(s => s.SiparisIptalAsync(id, "Sepet temizlendi"));
+            await _islemci.Yurut((SatisServisi s) => s.SiparisIptalAsync(id, "Sepet temizlendi"));
             Sepet = BosSepet;
             Musteri = null;
             IndirimYuzdesi = "";
@@ -513,7 +513,7 @@ public sealed partial class SatisViewModel(IIslemci islemci, Oturum oturum, Ekra
             if (!TutarOku(IndirimYuzdesi, out var yuzde) || yuzde <= 0m || yuzde > 100m)
                 throw new UygulamaHatasi("İndirim yüzdesini 1 ile 100 arasında yazın.");
             var kullaniciId = _oturum.Kullanici!.Id;
-            Sepet = await _islemci.Calistir(s => s.SepetIndirimiSepetAsync(
+            Sepet = await _islemci.Calistir((SatisServisi s) => s.SepetIndirimiSepetAsync(
                 Sepet.SiparisId, yuzde, "Kasiyer indirimi", kullaniciId));
             // Alınacak tutarı yeni sepete göre baştan öneririz.
             AlinacakTutar = Sepet.Kalan.Tutar.ToString("N2");
@@ -527,7 +527,7 @@ public sealed partial class SatisViewModel(IIslemci islemci, Oturum oturum, Ekra
         if (SatisTamamlandi || Sepet.Bos) return;
         await GuvenliCalistirAsync(async () =>
         {
-            Sepet = await _islemci.Calistir(s => s.IndirimleriKaldirAsync(Sepet.SiparisId));
+            Sepet = await _islemci.Calistir((SatisServisi s) => s.IndirimleriKaldirAsync(Sepet.SiparisId));
             IndirimYuzdesi = "";
             AlinacakTutar = Sepet.Kalan.Tutar.ToString("N2");
         });
@@ -570,7 +570,7 @@ public sealed partial class SatisViewModel(IIslemci islemci, Oturum oturum, Ekra
             var posGitti = false;
             try
             {
-                posGitti = await _islemci.Calistir(s => s.SatisGonderAsync(subeId, id, tip, odenecek));
+                posGitti = await _islemci.Calistir((PosServisi s) => s.SatisGonderAsync(subeId, id, tip, odenecek));
             }
             catch
             {
@@ -580,7 +580,7 @@ public sealed partial class SatisViewModel(IIslemci islemci, Oturum oturum, Ekra
 
             try
             {
-                var sepet = await _islemci.Calistir(s => s.OdemeEkleSepetAsync(id, tip, altTip, odenecek));
+                var sepet = await _islemci.Calistir((SatisServisi s) => s.OdemeEkleSepetAsync(id, tip, altTip, odenecek));
                 Sepet = sepet;
             }
             catch (Exception) when (posGitti)
@@ -620,7 +620,7 @@ public sealed partial class SatisViewModel(IIslemci islemci, Oturum oturum, Ekra
         try
         {
             var subeId = _oturum.SubeId;
-            var ayarlar = await _islemci.Calistir(s => s.AyarlariOkuAsync(subeId));
+            var ayarlar = await _islemci.Calistir((FisServisi s) => s.AyarlariOkuAsync(subeId));
             if (!ayarlar.Aktif || string.IsNullOrWhiteSpace(ayarlar.YaziciAdi)) { FisMesaji = FisAyarsizMesaji; return; }
             if (ayarlar.OtomatikYazdir) await FisBasAsync(false);
         }
@@ -638,7 +638,7 @@ public sealed partial class SatisViewModel(IIslemci islemci, Oturum oturum, Ekra
         try
         {
             FisMesaji = "Fiş yazdırılıyor…";
-            var yazdirildi = await _islemci.Calistir(s =>
+            var yazdirildi = await _islemci.Calistir((FisServisi s) =>
                 s.SatisFisiYazdirAsync(subeId, sepet, kasiyer, musteri, paraUstu, zorla));
             FisMesaji = yazdirildi ? "Fiş yazıcıya gönderildi." : FisAyarsizMesaji;
         }
