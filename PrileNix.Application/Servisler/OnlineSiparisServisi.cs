@@ -58,7 +58,7 @@ public sealed class OnlineSiparisServisi
             }
             catch (UygulamaHatasi e)
             {
-                var ad = istemci.Platform == OnlinePlatform.TrendyolYemek ? "Trendyol Yemek" : "Migros Yemek";
+                var ad = OnlineAyarServisi.PlatformAdi(istemci.Platform);
                 hatalar.Add(e.Message.StartsWith(ad) ? e.Message : $"{ad}: {e.Message}");
             }
         }
