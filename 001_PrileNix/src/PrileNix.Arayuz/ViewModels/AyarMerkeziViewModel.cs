@@ -31,8 +31,8 @@ public sealed partial class AyarMerkeziViewModel : EkranModeli, IYuklenebilir, I
         _oturum = oturum;
 
         var k = oturum.Kullanici;
-        bool ayar = k?.YetkiliMi(EkranYetkisi.Ayar) ?? false;
-        bool kullanici = k?.YetkiliMi(EkranYetkisi.Kullanici) ?? false;
+        bool ayar = k?.YetkiliMi(EkranYetkisi.AyarYonet) ?? false;
+        bool kullanici = k?.YetkiliMi(EkranYetkisi.KullaniciYonet) ?? false;
         bool patron = k?.Patron ?? false;
 
         // Gruplu liste: her sekme kendi grup başlığını taşır.

@@ -73,7 +73,7 @@ public sealed partial class UrunYonetimViewModel : EkranModeli, IYuklenebilir, I
 
         Varyantlar.Clear();
         foreach (var (b, s) in sıra) Varyantlar.Add(new VaryantModeli(b, s));
-        foreach (var (b, s) in eski) Varyantlar.Add(new VaryantModeli(b, s, Eski: true));
+        foreach (var (b, s) in eski) Varyantlar.Add(new VaryantModeli(b, s, eski: true));
 
         SeciliVaryant = (onceki is null ? null : Varyantlar.FirstOrDefault(v => v.Ayni(onceki.Boy, onceki.Secenek)))
             ?? Varyantlar.Skip(1).FirstOrDefault(v => !v.Eski) ?? Varyantlar.FirstOrDefault();

@@ -286,7 +286,7 @@ public sealed partial class EkranYoneticisi : ObservableObject
 
     private static string RolAdi(RolTuru rol) => rol switch
     {
-        RolTuru.Mudur => "Müdür",
+        RolTuru.Yonetici => "Müdür",
         RolTuru.Kasiyer => "Kasiyer",
         _ => "Garson",
     };
@@ -494,7 +494,7 @@ public sealed partial class EkranYoneticisi : ObservableObject
         }
         var masaCalisanEkran = ekran is SatisViewModel or MasalarViewModel;
         var kurulumEkran = ekran is KurulumViewModel or GirisViewModel or KilitViewModel;
-        Ust = kurulumEkran ? UstMod.Yok : _oturum.YoneticiMi && !masaCalisanEkran ? UstMod.Ana : UstMod.Satis;
+        Ust = kurulumEkran ? UstMod.Gizli : _oturum.YoneticiMi && !masaCalisanEkran ? UstMod.Ana : UstMod.Satis;
         AktifSekme = ekran is SatisViewModel ? (_oturum.AktifMasaId is null ? "Self" : "Masa")
             : ekran is MasalarViewModel ? "Masa"
             : "";
@@ -611,7 +611,7 @@ public sealed partial class EkranYoneticisi : ObservableObject
         return true;
     }
 
-    public bool UstGorunur => Ust != UstMod.Yok;
+    public bool UstGorunur => Ust != UstMod.Gizli;
     public bool UstAna => Ust == UstMod.Ana;
     public bool UstSatis => Ust == UstMod.Satis;
 
@@ -625,22 +625,22 @@ public sealed partial class EkranYoneticisi : ObservableObject
     public bool VardiyaAcikMi => _oturum.VardiyaAcik;
     public bool YoneticiMi => _oturum.YoneticiMi;
     public bool ZaiyatAcikMi => ZaiyatGiris is not null;
-    public bool ZaiyatYetkili => Yetki(Domain.Kimlik.EkranYetkisi.Zaiyatlar);
+    public bool ZaiyatYetkili => Yetki(Domain.Kimlik.EkranYetkisi.ZaiyatGir);
 
     public bool Yetki(Domain.Kimlik.EkranYetkisi y) => _oturum.Kullanici?.YetkiliMi(y) == true;
     public bool PatronMu => _oturum.Kullanici?.Patron == true;
-    public bool RaporYetkisi => Yetki(Domain.Kimlik.EkranYetkisi.Raporlar);
+    public bool RaporYetkisi => Yetki(Domain.Kimlik.EkranYetkisi.RaporGor);
     public bool StokEkraniYetkisi =>
-        Yetki(Domain.Kimlik.EkranYetkisi.Stok) || Yetki(Domain.Kimlik.EkranYetkisi.HammadeYonet)
-        || Yetki(Domain.Kimlik.EkranYetkisi.ZimmetYap);
-    public bool StokYonetYetkisi => Yetki(Domain.Kimlik.EkranYetkisi.HammadeYonet);
-    public bool UrunYetkisi => Yetki(Domain.Kimlik.EkranYetkisi.Urunler);
-    public bool OnlineYetkisi => Yetki(Domain.Kimlik.EkranYetkisi.Online);
+        Yetki(Domain.Kimlik.EkranYetkisi.AnlikStokGor) || Yetki(Domain.Kimlik.EkranYetkisi.StokYonet)
+        || Yetki(Domain.Kimlik.EkranYetkisi.StokSayim);
+    public bool StokYonetYetkisi => Yetki(Domain.Kimlik.EkranYetkisi.StokYonet);
+    public bool UrunYetkisi => Yetki(Domain.Kimlik.EkranYetkisi.UrunYonet);
+    public bool OnlineYetkisi => Yetki(Domain.Kimlik.EkranYetkisi.OnlineSiparis);
     public bool OnlineGorunur => OnlineAcik && OnlineYetkisi;
-    public bool MusteriYetkisi => Yetki(Domain.Kimlik.EkranYetkisi.Musteriler);
+    public bool MusteriYetkisi => Yetki(Domain.Kimlik.EkranYetkisi.MusteriYonet);
     public bool AyarEkraniYetkisi =>
-        PatronMu || Yetki(Domain.Kimlik.EkranYetkisi.Ayarlar) || Yetki(Domain.Kimlik.EkranYetkisi.Kullanicilar);
-    public bool KasaIslemYetkisi => Yetki(Domain.Kimlik.EkranYetkisi.HizliKasa);
+        PatronMu || Yetki(Domain.Kimlik.EkranYetkisi.AyarYonet) || Yetki(Domain.Kimlik.EkranYetkisi.KullaniciYonet);
+    public bool KasaIslemYetkisi => Yetki(Domain.Kimlik.EkranYetkisi.KasaIslemleri);
     public bool GunSonuYetkisi => Yetki(Domain.Kimlik.EkranYetkisi.GunSonu);
 
     // Oturum değiştiğinde tüm Yetki bağlamalarının tazelenmesi için —

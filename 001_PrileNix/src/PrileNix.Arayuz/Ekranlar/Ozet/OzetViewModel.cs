@@ -56,8 +56,8 @@ public sealed partial class OzetViewModel : EkranModeli, IYuklenebilir, IYonetim
     private static readonly CultureInfo Tr = CultureInfo.GetCultureInfo("tr-TR");
     private static readonly string[] Renkler = ["#22C55E", "#0EA5E9", "#F59E0B", "#A855F7", "#EC4899", "#94A3B8"];
 
-    /// <summary>Kâr metrikleri yalnız rapor yetkisi olan kullanıcılara görünür.</summary>
-    public bool KarGorunur => _oturum.Kullanici?.YetkiliMi(PrileNix.Domain.Kimlik.EkranYetkisi.Raporlar) ?? false;
+    /// <summary>Kâr ve maliyet metrikleri yalnız kâr/maliyet yetkisi olan kullanıcılara görünür.</summary>
+    public bool KarGorunur => _oturum.Kullanici?.YetkiliMi(PrileNix.Domain.Kimlik.EkranYetkisi.KarMaliyetGor) ?? false;
 
     public OzetViewModel(IIslemci islemci, Oturum oturum, EkranYoneticisi ekran)
     { _islemci = islemci; _oturum = oturum; _ekran = ekran; }

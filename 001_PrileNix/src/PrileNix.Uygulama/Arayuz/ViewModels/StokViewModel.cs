@@ -31,10 +31,10 @@ public sealed partial class StokViewModel(IIslemci islemci, Oturum oturum, Ekran
     private List<StokOzeti> _tumu = [];
 
     public string YonetimAnahtari => "Stok";
-    public bool MevcutGorunur => _oturum.Kullanici?.YetkiliMi(EkranYetkisi.StokMalzemeleriniGor) ?? false;
-    public bool AlisGorunur => _oturum.Kullanici?.YetkiliMi(EkranYetkisi.StokAlislariniGor) ?? false;
-    public bool SayimYetkisi => _oturum.Kullanici?.YetkiliMi(EkranYetkisi.StokSayimiYapabilsin) ?? false;
-    public bool YonetYetkisi => _oturum.Kullanici?.YetkiliMi(EkranYetkisi.StokKalemiEkleyebilsin) ?? false;
+    public bool MevcutGorunur => _oturum.Kullanici?.YetkiliMi(EkranYetkisi.AnlikStokGor) ?? false;
+    public bool AlisGorunur => _oturum.Kullanici?.YetkiliMi(EkranYetkisi.KarMaliyetGor) ?? false;
+    public bool SayimYetkisi => _oturum.Kullanici?.YetkiliMi(EkranYetkisi.StokSayim) ?? false;
+    public bool YonetYetkisi => _oturum.Kullanici?.YetkiliMi(EkranYetkisi.StokYonet) ?? false;
 
     // Yetki yoksa sütun hiç yer kaplamaz; aksi halde sabit genişlikte kalır.
     public System.Windows.GridLength MevcutGenislik => MevcutGorunur ? new(130) : new(0);

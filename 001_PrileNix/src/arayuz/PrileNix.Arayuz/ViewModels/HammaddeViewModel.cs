@@ -28,12 +28,12 @@ public sealed partial class HammaddeViewModel : EkranModeli, IYuklenebilir, IYon
     public string YonetimAnahtari => "Hammaddeler";
 
     public ObservableCollection<HammaddeSatiri> Satirlar { get; } = new();
-    public ObservableCollection<KategoriSecenek> FiltreKategorileri { get; } = new();
-    public ObservableCollection<KategoriSecenek> FormKategorileri { get; } = new();
+    public ObservableCollection<KategoriSecimi> FiltreKategorileri { get; } = new();
+    public ObservableCollection<KategoriSecimi> FormKategorileri { get; } = new();
     public Birim[] Birimler { get; } = Enum.GetValues<Birim>();
 
     [ObservableProperty] private string _arama = "";
-    [ObservableProperty] private KategoriSecenek? _filtreKategori;
+    [ObservableProperty] private KategoriSecimi? _filtreKategori;
     [ObservableProperty] private bool _pasifleriGoster;
     [ObservableProperty] private string _kayitMetni = "";
 
@@ -41,7 +41,7 @@ public sealed partial class HammaddeViewModel : EkranModeli, IYuklenebilir, IYon
     [ObservableProperty, NotifyPropertyChangedFor(nameof(YeniDegil))] private bool _yeniKayit;
     [ObservableProperty] private string _formBasligi = "";
     [ObservableProperty] private string _formAd = "";
-    [ObservableProperty] private KategoriSecenek? _formKategori;
+    [ObservableProperty] private KategoriSecimi? _formKategori;
     [ObservableProperty] private Birim _formBirim;
     [ObservableProperty] private string _formAlis = "0";
     [ObservableProperty] private string _formKritik = "0";
@@ -61,13 +61,13 @@ public sealed partial class HammaddeViewModel : EkranModeli, IYuklenebilir, IYon
         var eskiFiltre = FiltreKategori?.Id;
         FiltreKategorileri.Clear();
         FormKategorileri.Clear();
-        FiltreKategorileri.Add(new KategoriSecenek(null, "Hepsi"));
-        FormKategorileri.Add(new KategoriSecenek(null, "Kategorisiz"));
+        FiltreKategorileri.Add(new KategoriSecimi(null, "Hepsi"));
+        FormKategorileri.Add(new KategoriSecimi(null, "Kategorisiz"));
         foreach (var k in kategoriler)
         {
             var etiket = k.Aktif ? k.Ad : $"{k.Ad} (pasif)";
-            FiltreKategorileri.Add(new KategoriSecenek(k.Id, etiket));
-            FormKategorileri.Add(new KategoriSecenek(k.Id, etiket));
+            FiltreKategorileri.Add(new KategoriSecimi(k.Id, etiket));
+            FormKategorileri.Add(new KategoriSecimi(k.Id, etiket));
         }
 
         FiltreKategori = FiltreKategorileri.FirstOrDefault(k => k.Id == eskiFiltre) ?? FiltreKategorileri[0];

@@ -110,6 +110,7 @@ public sealed partial class SatisViewModel(IIslemci islemci, Oturum oturum, Ekra
     [ObservableProperty] private string _odemeBilgi = "";
     [ObservableProperty] private string _tamamlamaMesaji = "";
 
+    public bool MasaModu => _oturum.AktifMasaId is not null;
     /// <summary>Masadan geldiyse masa adı, değilse hızlı satış.</summary>
     public string BaslikMetni => MasaModu ? "Masa: " + _oturum.AktifMasaAdi! : "Hızlı satış";
     public string OdemeBasligi => MasaModu ? "Masa " + _oturum.AktifMasaAdi! : "Self servis";

@@ -11,6 +11,7 @@ public sealed class Oturum
     public Guid SubeId { get; set; }
     public KullaniciOzeti? Kullanici { get; set; }
     public DateTimeOffset? VardiyaAcilis { get; set; }
+    public bool VardiyaAcik => VardiyaAcilis is not null;
 
     public bool YoneticiMi =>
         Kullanici?.Rol == Domain.Kimlik.RolTuru.Yonetici;
@@ -19,9 +20,9 @@ public sealed class Oturum
     public ModulAyarlari Moduller { get; set; } =
         new ModulAyarlari(true, false, true, false, false, false);
 
-    // Varsayılan bozuk.
+    // Varsayılan: bozuk para girişi.
     public Domain.Kasa.NakitHareketTuru OnerilenHareket { get; set; }
-        = Domain.Kasa.NakitHareketTuru.Bozuk;
+        = Domain.Kasa.NakitHareketTuru.Giris;
 
     // Aktif masa bağlamı.
     public Guid? AktifMasaId { get; set; }
