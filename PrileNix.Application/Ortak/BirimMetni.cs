@@ -8,7 +8,9 @@ public static class BirimMetni
 {
     private static readonly CultureInfo Tr = CultureInfo.GetCultureInfo("tr-TR");
 
-    public static string Yaz(decimal miktar, Birim birim) => miktar.ToString("0.##", Tr) + " " + birim switch
+    public static string Yaz(decimal miktar, Birim birim) => miktar.ToString("0.##", Tr) + " " + Kisaltma(birim);
+
+    public static string Kisaltma(Birim birim) => birim switch
     {
         Birim.Gram => "g",
         Birim.Mililitre => "ml",
