@@ -136,6 +136,9 @@ public sealed partial class ZaiyatGirViewModel : EkranModeli, IYuklenebilir
 
     partial void OnSeciliKalemChanged(ZaiyatKalemi? value)
     {
+        // Listeler seçimden önce yenilenir; yoksa açılır kutu yeni listede olmayan boyu/seçeneği geri çevirir.
+        OnPropertyChanged(nameof(BoyListesi));
+        OnPropertyChanged(nameof(SecenekListesi));
         SeciliBoy = value?.Boylar.FirstOrDefault();
         SeciliSecenek = value?.Secenekler.FirstOrDefault();
         Miktar = value is { Hedef: ZaiyatHedefi.Hammadde, Birim: { } b } && b != Domain.Katalog.Birim.Adet ? "100" : "1";

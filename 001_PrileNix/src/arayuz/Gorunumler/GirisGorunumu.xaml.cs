@@ -1,0 +1,5 @@
+using System.Windows.Controls;
+
+namespace PrileNix.Arayuz.Gorunumler;
+
+public partial class GirisGorunumu : UserControl { public GirisGorunumu() => InitializeComponent(); }
