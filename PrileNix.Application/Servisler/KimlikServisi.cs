@@ -28,11 +28,23 @@ public sealed class KimlikServisi
         // Kullanıcı adları küçük harfle saklanır.
         var kullanici = await _kullanicilar.KullaniciAdiylaGetirAsync(subeId, kullaniciAdi.Trim().ToLowerInvariant())
             ?? throw new UygulamaHatasi(GirisHatasi);
-        var dogru = kullanici.PinIleGirisYap(pin, _hasher, _zaman.Simdi);
-        // Yanlış denemeler de kaydedilir ki kilit sayacı ilerlesin.
-        await _isBirimi.KaydetAsync();
-        if (!dogru) throw new UygulamaHatasi(GirisHatasi);
+        await PinleGirAsync(kullanici, pin, GirisHatasi);
         return new GirisSonucu(kullanici, kullanici.PinDegismeli);
+    }
+
+    /// <summary>
+    /// Kilitli kasayı açan kullanıcı: patronun PIN'i her kilidi açar; değilse kilitleyenin PIN'i
+    /// girişteki gibi denenir, yanlışı sayılır.
+    /// </summary>
+    public async Task<KullaniciOzeti> KilitAcAsync(Guid subeId, Guid? kilitleyenId, string pin)
+    {
+        var patron = (await _kullanicilar.AktifKullanicilarAsync(subeId)).FirstOrDefault(k => k.Patron);
+        if (patron is not null && patron.Id != kilitleyenId && patron.PinDogruMu(pin, _hasher, _zaman.Simdi))
+            return KullaniciOzeti.Olustur(patron);
+        var kilitleyen = (kilitleyenId is { } id ? await _kullanicilar.GetirAsync(id) : patron)
+            ?? throw new UygulamaHatasi("Kullanıcı bulunamadı.");
+        await PinleGirAsync(kilitleyen, pin, "PIN yanlış.");
+        return KullaniciOzeti.Olustur(kilitleyen);
     }
 
     public async Task PinDegistirAsync(Guid kullaniciId, string eskiPin, string yeniPin)
@@ -41,5 +53,13 @@ public sealed class KimlikServisi
             ?? throw new UygulamaHatasi("Kullanıcı bulunamadı.");
         kullanici.PinDegistir(eskiPin, yeniPin, _hasher);
         await _isBirimi.KaydetAsync();
+    }
+
+    private async Task PinleGirAsync(Kullanici kullanici, string pin, string hata)
+    {
+        var dogru = kullanici.PinIleGirisYap(pin, _hasher, _zaman.Simdi);
+        // Yanlış denemeler de kaydedilir ki kilit sayacı ilerlesin.
+        await _isBirimi.KaydetAsync();
+        if (!dogru) throw new UygulamaHatasi(hata);
     }
 }

@@ -58,12 +58,17 @@ public sealed class SadakatServisi
         return Kart(musteri, await _hesaplar.MusteriIdyleGetirAsync(musteriId), await SadakatKurallari.OkuAsync(_ayarlar, subeId));
     }
 
-    /// <summary>KVKK onayıyla yeni müşteri ve şubenin kuralıyla sadakat hesabı açar; aynı telefon ikinci kez kaydedilmez.</summary>
-    public async Task<MusteriKarti> KayitAsync(Guid subeId, string adSoyad, string telefon, bool kvkkOnayi)
+    /// <summary>
+    /// KVKK onayıyla yeni müşteri ve şubenin kuralıyla sadakat hesabı açar; aynı telefon ikinci kez kaydedilmez.
+    /// Kasada onay alınmadıysa ve onay müşteri sayfasından gelecekse müşteri onay bekleyerek kaydedilir.
+    /// </summary>
+    public async Task<MusteriKarti> KayitAsync(Guid subeId, string adSoyad, string telefon, bool kvkkOnayi, bool onayBuluttan = false)
     {
         if (await _musteriler.TelefonlaGetirAsync(Musteri.TelefonNormalle(telefon)) is { } kayitli)
             throw new UygulamaHatasi($"Bu telefon {kayitli.AdSoyad} adına kayıtlı.");
-        var musteri = Musteri.Kaydet(adSoyad, telefon, kvkkOnayi, _zaman.Simdi);
+        var musteri = !kvkkOnayi && onayBuluttan
+            ? Musteri.OnayBekleyenKaydet(adSoyad, telefon, _zaman.Simdi)
+            : Musteri.Kaydet(adSoyad, telefon, kvkkOnayi, _zaman.Simdi);
         var kurallar = await SadakatKurallari.OkuAsync(_ayarlar, subeId);
         var hesap = SadakatHesabi.Ac(musteri.Id, kurallar.Kural);
         await _musteriler.EkleAsync(musteri);
@@ -119,13 +124,28 @@ public sealed class SadakatServisi
     /// <summary>Ödülün bedava yapabileceği sepet satırları: ödül verilen kategoride, ikramsız; sepette ödül varken boş.</summary>
     public async Task<IReadOnlyList<SepetKalemiGorunumu>> OdulAdaylariAsync(Guid siparisId)
     {
-        var siparis = await _siparisler.GetirAsync(siparisId) ?? throw new UygulamaHatasi("Sipariş bulunamadı.");
+        var siparis = await SiparisAsync(siparisId);
         if (siparis.Kalemler.Any(k => k.IkramTuru == IkramTuru.SadakatOdulu)) return [];
         var kurallar = await SadakatKurallari.OkuAsync(_ayarlar, siparis.SubeId);
         var adaylar = siparis.Kalemler.Where(k => k.IkramTuru == IkramTuru.Yok && kurallar.OdulVerilir(k.KategoriId)
             && (k.Adet == 1 || k.KalemIndirimi.SifirMi)).Select(k => k.Id).ToHashSet();
         return [.. SepetGorunumu.Olustur(siparis).Kalemler.Where(k => adaylar.Contains(k.Id))];
     }
+
+    /// <summary>Sepetin müşterisinin kullanılabilir ödülüyle seçilen satırın bir adedini bedava yapar.</summary>
+    public async Task<SepetGorunumu> OdulUygulaAsync(Guid siparisId, Guid kalemId)
+    {
+        var siparis = await SiparisAsync(siparisId);
+        // Müşterisiz sepeti alan reddeder.
+        if (siparis.MusteriId is { } musteriId && (await _hesaplar.MusteriIdyleGetirAsync(musteriId))?.KullanilabilirOdul is not > 0)
+            throw new UygulamaHatasi("Müşterinin kullanılabilir ödülü yok.");
+        siparis.SadakatOdulunuUygula(kalemId);
+        await _isBirimi.KaydetAsync();
+        return SepetGorunumu.Olustur(siparis);
+    }
+
+    private async Task<Siparis> SiparisAsync(Guid id)
+        => await _siparisler.GetirAsync(id) ?? throw new UygulamaHatasi("Sipariş bulunamadı.");
 
     private async Task<IEnumerable<Musteri>> MusterilerAsync()
     {

@@ -24,6 +24,24 @@ public sealed class SatisStokIsleyicisi : IOlayIsleyici<SiparisKapatildi>
     }
 }
 
+/// <summary>İade edilen kalemlerin sarfiyatı stoğa döner; iadenin tutarını vardiya, iade oluşurken yazar.</summary>
+public sealed class IadeStokIsleyicisi : IOlayIsleyici<IadeYapildi>
+{
+    private readonly IStokDeposu _stoklar;
+
+    public IadeStokIsleyicisi(IStokDeposu stoklar) => _stoklar = stoklar;
+
+    public async Task IsleAsync(IadeYapildi olay, CancellationToken ct = default)
+    {
+        if (!olay.StokaGeriEkle) return;
+        var geriler = olay.Kalemler.SelectMany(k => k.GeriEklenecek).GroupBy(d => d.StokKalemiId).ToList();
+        var stoklar = await _stoklar.GetirAsync(geriler.Select(g => g.Key), ct);
+        foreach (var g in geriler)
+            if (stoklar.TryGetValue(g.Key, out var stok))
+                stok.Ekle(g.Sum(d => d.Miktar), olay.OccurredAt);
+    }
+}
+
 /// <summary>Satış, şubenin açık vardiyasına ödeme tipleriyle yazılır (parayı o kasa aldı).</summary>
 public sealed class SatisVardiyaIsleyicisi : IOlayIsleyici<SiparisKapatildi>
 {
