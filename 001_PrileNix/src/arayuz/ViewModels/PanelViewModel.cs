@@ -1,11 +1,9 @@
 using System.Collections.ObjectModel;
-using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PrileNix.Application.Ortak;
 using PrileNix.Application.Servisler;
 using PrileNix.Arayuz.Ortak;
-using QRCoder;
 
 namespace PrileNix.Arayuz.ViewModels;
 
@@ -223,7 +221,7 @@ public sealed partial class PanelViewModel : EkranModeli, IYuklenebilir, IYoneti
 
         var (baglanti, sure) = await _islemci.Calistir((PanelServisi s) => s.EslestirmeAdresiAsync());
         EslestirmeAdresi = baglanti;
-        QrResmi = QrOlustur(baglanti);
+        QrResmi = Ortak.QrResmi.Olustur(baglanti);
         Bilgi = $"QR kodu telefonunuzun kamerasıyla okutun. Kod {Math.Max(1, sure / 60)} dakika geçerli ve yalnızca bir kez kullanılır.";
     });
 
@@ -252,24 +250,4 @@ public sealed partial class PanelViewModel : EkranModeli, IYuklenebilir, IYoneti
         TelefonMetni = "Eşleşmiş telefon: 0";
         Bilgi = "Tüm telefonların bağlantısı kaldırıldı. Yeniden bağlamak için yeni QR üretin.";
     });
-
-    /// <summary>
-    /// Eşleştirme adresi telefonun kamerasıyla okunacak. Tema renkleri yazdırmada
-    /// kalabilir; tarayıcı için net siyah/beyaz olması şart.
-    /// </summary>
-    private static System.Windows.Media.Imaging.BitmapSource QrOlustur(string metin)
-    {
-        using var qr = new QRCodeGenerator();
-        using var veri = qr.CreateQrCode(metin, QRCodeGenerator.ECCLevel.M);
-        var png = new PngByteQRCode(veri).GetGraphic(12);
-
-        var resim = new System.Windows.Media.Imaging.BitmapImage();
-        using var akis = new MemoryStream(png);
-        resim.BeginInit();
-        resim.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-        resim.StreamSource = akis;
-        resim.EndInit();
-        resim.Freeze();
-        return resim;
-    }
 }

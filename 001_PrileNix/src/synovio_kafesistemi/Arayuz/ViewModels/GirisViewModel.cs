@@ -10,16 +10,13 @@ using PrileNix.Domain.Ortak;
 namespace PrileNix.Arayuz.ViewModels;
 
 /// <summary>PIN ile giris.</summary>
-public sealed partial class GirisViewModel : EkranModeli
+public sealed partial class GirisViewModel : PinEkrani
 {
     private readonly IIslemci _islemci;
     private readonly Oturum _oturum;
     private readonly EkranYoneticisi _ekran;
 
     [ObservableProperty] private string _kullaniciAdi = "";
-    [ObservableProperty] private string _pin = "";
-    // 4 nokta: dolu olduğunda true
-    [ObservableProperty] private bool[] _noktalar = new bool[4];
 
     public GirisViewModel(IIslemci islemci, Oturum oturum, EkranYoneticisi ekran)
     {
@@ -29,29 +26,6 @@ public sealed partial class GirisViewModel : EkranModeli
     }
 
     partial void OnKullaniciAdiChanged(string value) => Hata = null;
-
-    partial void OnPinChanged(string value)
-    {
-        var n = new bool[4];
-        for (var i = 0; i < 4; i++) n[i] = i < value.Length;
-        Noktalar = n;
-    }
-
-    private const int PinUzunlugu = 4;
-
-    [RelayCommand]
-    private void RakamEkle(string rakam)
-    {
-        if (Mesgul || Pin.Length >= PinUzunlugu) return;
-        Hata = null;
-        Pin += rakam;
-    }
-
-    [RelayCommand]
-    private void Sil()
-    {
-        if (Pin.Length > 0) Pin = Pin[..^1];
-    }
 
     [RelayCommand]
     private async Task GirisYapAsync()
