@@ -21,9 +21,15 @@ public sealed record KullaniciOzeti
     public RolTuru Rol { get; }
     public bool Patron { get; }
 
-    public static KullaniciOzeti Olustur(Kullanici kullanici) =>
-        new(kullanici.Id, kullanici.Ad, kullanici.Rol, kullanici.Patron,
-            Enum.GetValues<EkranYetkisi>().Where(kullanici.YetkiliMi).ToHashSet());
+    /// <summary>rolYetkileri: rolün şubede kayıtlı ekranları; kendi listesi olmayan kullanıcı şablon yerine bunları alır.</summary>
+    public static KullaniciOzeti Olustur(Kullanici kullanici, IReadOnlySet<EkranYetkisi>? rolYetkileri = null)
+    {
+        Func<EkranYetkisi, bool> yetkili = kullanici.YetkiListesi is null && rolYetkileri is not null
+            ? y => kullanici.Patron || rolYetkileri.Contains(y)
+            : kullanici.YetkiliMi;
+        return new(kullanici.Id, kullanici.Ad, kullanici.Rol, kullanici.Patron,
+            Enum.GetValues<EkranYetkisi>().Where(yetkili).ToHashSet());
+    }
 
     public bool YetkiliMi(EkranYetkisi yetki) => _yetkiler.Contains(yetki);
 }

@@ -17,6 +17,18 @@ public sealed class GunSonuArsivServisi
         _subeler = subeler;
     }
 
+    /// <summary>Dönemde kapanmış günler, son kapanan önce.</summary>
+    public async Task<IReadOnlyList<GunSonuOzeti>> ListeAsync(Guid subeId, DateOnly bas, DateOnly bit)
+    {
+        var aralik = new GunAraligi(bas, bit);
+        var adlar = (await _kullanicilar.TumuAsync(subeId)).ToDictionary(k => k.Id, k => k.Ad);
+        return [.. (await _vardiyalar.KapaliVardiyalarAsync(subeId))
+            .Where(v => v is { Rapor: not null, KapanisZamani: { } k } && aralik.Icinde(k))
+            .OrderByDescending(v => v.KapanisZamani)
+            .Select(v => new GunSonuOzeti(v.Id, v.AcilisZamani, v.KapanisZamani!.Value, adlar.GetValueOrDefault(v.KasiyerId) ?? "",
+                v.SatisAdedi, v.ToplamSatis, v.Rapor!.ToplamFark))];
+    }
+
     public async Task<GunSonuDetayi> DetayAsync(Guid subeId, Guid vardiyaId)
     {
         var v = await _vardiyalar.GetirAsync(vardiyaId);

@@ -30,6 +30,11 @@ public sealed record GunSonuDetayi(
     GunSonuSonucu Sonuc, string SubeAdi, string KasiyerAdi, DateTimeOffset AcilisZamani, DateTimeOffset KapanisZamani,
     Para AcilisNakdi, int SatisAdedi, Para ToplamSatis, Para ToplamIade, IReadOnlyList<NakitHareketi> NakitHareketleri);
 
+/// <summary>Gün sonları listesinin satırı.</summary>
+public sealed record GunSonuOzeti(
+    Guid VardiyaId, DateTimeOffset AcilisZamani, DateTimeOffset KapanisZamani, string KasiyerAdi, int SatisAdedi,
+    Para ToplamSatis, Para ToplamFark);
+
 /// <summary>Ödeme anahtarının ekrandaki adı: "YemekKarti:Multinet" → "Yemek kartı · Multinet".</summary>
 public static class OdemeAdlari
 {

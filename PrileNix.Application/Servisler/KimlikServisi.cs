@@ -11,17 +11,21 @@ public sealed class KimlikServisi
     private readonly IKullaniciDeposu _kullanicilar;
     private readonly IParolaHasher _hasher;
     private readonly IZamanSaglayici _zaman;
+    private readonly IAyarDeposu _ayarlar;
     private readonly IIsBirimi _isBirimi;
 
-    public KimlikServisi(IKullaniciDeposu kullanicilar, IParolaHasher hasher, IZamanSaglayici zaman, IIsBirimi isBirimi)
+    public KimlikServisi(IKullaniciDeposu kullanicilar, IParolaHasher hasher, IZamanSaglayici zaman, IAyarDeposu ayarlar,
+        IIsBirimi isBirimi)
     {
         _kullanicilar = kullanicilar;
         _hasher = hasher;
         _zaman = zaman;
+        _ayarlar = ayarlar;
         _isBirimi = isBirimi;
     }
 
-    public sealed record GirisSonucu(Kullanici Kullanici, bool PinDegismeli);
+    /// <summary>Ozet oturumun kullanıcısıdır: ekran yetkileri rolün şubede kayıtlı ekranlarıyla birlikte.</summary>
+    public sealed record GirisSonucu(Kullanici Kullanici, bool PinDegismeli, KullaniciOzeti Ozet);
 
     public async Task<GirisSonucu> GirisYapAsync(Guid subeId, string kullaniciAdi, string pin)
     {
@@ -32,7 +36,8 @@ public sealed class KimlikServisi
         // Yanlış denemeler de kaydedilir ki kilit sayacı ilerlesin.
         await _isBirimi.KaydetAsync();
         if (!dogru) throw new UygulamaHatasi(GirisHatasi);
-        return new GirisSonucu(kullanici, kullanici.PinDegismeli);
+        var rolYetkileri = await YetkiAyarServisi.RolYetkileriOkuAsync(_ayarlar, subeId, kullanici.Rol);
+        return new GirisSonucu(kullanici, kullanici.PinDegismeli, KullaniciOzeti.Olustur(kullanici, rolYetkileri));
     }
 
     public async Task PinDegistirAsync(Guid kullaniciId, string eskiPin, string yeniPin)

@@ -26,8 +26,12 @@ public sealed class OnlineAyarServisi
     internal static Task<PlatformAyari> AyarOkuAsync(IAyarDeposu ayarlar, OnlinePlatform platform)
         => ayarlar.OkuAsync(Anahtar(platform), Varsayilan);
 
-    internal static string PlatformAdi(OnlinePlatform platform)
-        => platform == OnlinePlatform.TrendyolYemek ? "Trendyol Yemek" : "Migros Yemek";
+    internal static string PlatformAdi(OnlinePlatform platform) => platform switch
+    {
+        OnlinePlatform.TrendyolYemek => "Trendyol Yemek",
+        OnlinePlatform.MigrosYemek => "Migros Yemek",
+        _ => "Yemeksepeti",
+    };
 
     internal static IOnlinePlatformIstemcisi Istemci(IEnumerable<IOnlinePlatformIstemcisi> istemciler, OnlinePlatform platform)
         => istemciler.FirstOrDefault(i => i.Platform == platform)

@@ -4,11 +4,14 @@ using PrileNix.Domain.Ortak;
 
 namespace PrileNix.Application.Servisler;
 
-/// <summary>Seçilen dönemin özeti. SaatNoktalari 24 saattir (indeks = saat); listeler tutara göre büyükten küçüğe.</summary>
+/// <summary>
+/// Seçilen dönemin özeti. SaatNoktalari 24 saattir (indeks = saat); listeler tutara göre büyükten küçüğe;
+/// Personel adisyonu açan kullanıcıya göredir.
+/// </summary>
 public sealed record RaporOzeti(
     Para NetCiro, int AdisyonSayisi, Para OrtalamaAdisyon, Para Maliyet, Para Kar, int KritikStokSayisi,
     IReadOnlyList<OdemeDilimi> Odemeler, IReadOnlyList<ZamanNoktasi> SaatNoktalari,
-    IReadOnlyList<RaporSatiri> Kategoriler, IReadOnlyList<RaporSatiri> Urunler);
+    IReadOnlyList<RaporSatiri> Kategoriler, IReadOnlyList<RaporSatiri> Urunler, IReadOnlyList<RaporSatiri> Personel);
 
 public sealed record OdemeDilimi(string Anahtar, string Ad, Para Tutar);
 
@@ -16,24 +19,27 @@ public sealed record ZamanNoktasi(int Saat, int Adet, Para Ciro, Para Maliyet, P
 
 public sealed record RaporSatiri(string Ad, int Adet, Para Tutar, Para Maliyet, Para Kar);
 
-/// <summary>Özet ekranı: ödenmiş adisyonlardan ciro, maliyet, kâr, ödeme dağılımı, saatler, kategoriler ve ürünler.</summary>
+/// <summary>Özet ve rapor ekranları: ödenmiş adisyonlardan ciro, maliyet, kâr, ödeme dağılımı, saatler, kategoriler, ürünler ve personel.</summary>
 public sealed class RaporServisi
 {
     private readonly ISiparisDeposu _siparisler;
     private readonly IStokDeposu _stoklar;
     private readonly IKategoriDeposu _kategoriler;
     private readonly IUrunDeposu _urunler;
+    private readonly IKullaniciDeposu _kullanicilar;
 
-    public RaporServisi(ISiparisDeposu siparisler, IStokDeposu stoklar, IKategoriDeposu kategoriler, IUrunDeposu urunler)
+    public RaporServisi(ISiparisDeposu siparisler, IStokDeposu stoklar, IKategoriDeposu kategoriler, IUrunDeposu urunler,
+        IKullaniciDeposu kullanicilar)
     {
         _siparisler = siparisler;
         _stoklar = stoklar;
         _kategoriler = kategoriler;
         _urunler = urunler;
+        _kullanicilar = kullanicilar;
     }
 
     // Bir satırın dönemdeki payı: iadeler düşülmüş adet, net tutar ve kayıtlı sarfiyatın alış fiyatıyla maliyeti.
-    private sealed record Pay(int Saat, Guid KategoriId, Guid UrunId, string UrunAdi, int Adet, Para Tutar, Para Maliyet);
+    private sealed record Pay(int Saat, Guid KategoriId, Guid UrunId, string UrunAdi, Guid KasiyerId, int Adet, Para Tutar, Para Maliyet);
 
     /// <summary>bas ve bit yerel günlerdir, ikisi de dahil.</summary>
     public async Task<RaporOzeti> OzetAsync(Guid subeId, DateOnly bas, DateOnly bit)
@@ -47,7 +53,7 @@ public sealed class RaporServisi
         {
             var netler = s.KalemNetTutarlari();
             return s.Kalemler.Select(k => new Pay(s.KapanisZamani!.Value.LocalDateTime.Hour, k.KategoriId, k.UrunId, k.UrunAdi,
-                k.KalanAdet, netler[k.Id] - k.IadeEdilenTutar,
+                s.KasiyerId, k.KalanAdet, netler[k.Id] - k.IadeEdilenTutar,
                 new Para(k.Sarfiyat.Sum(d => alis.GetValueOrDefault(d.StokKalemiId).Tutar * d.Miktar) * k.KalanAdet / k.Adet)));
         }).ToList();
 
@@ -68,11 +74,15 @@ public sealed class RaporServisi
             .Select(g => Topla(kategoriAdlari.GetValueOrDefault(g.Key) ?? "Bilinmeyen kategori", g));
         var urunler = paylar.GroupBy(p => p.UrunId)
             .Select(g => Topla(urunAdlari.GetValueOrDefault(g.Key) ?? g.First().UrunAdi, g));
+        var personelAdlari = (await _kullanicilar.TumuAsync(subeId)).ToDictionary(k => k.Id, k => k.Ad);
+        var personel = paylar.GroupBy(p => p.KasiyerId)
+            .Select(g => Topla(personelAdlari.GetValueOrDefault(g.Key) ?? "Bilinmeyen kullanıcı", g));
 
         return new RaporOzeti(netCiro, siparisler.Count,
             siparisler.Count == 0 ? Para.Sifir : new Para(netCiro.Tutar / siparisler.Count),
             maliyet, netCiro - maliyet, stoklar.Count(s => s.Aktif && s.KritikMi), odemeler, saatler,
-            [.. kategoriler.OrderByDescending(s => s.Tutar)], [.. urunler.OrderByDescending(s => s.Tutar)]);
+            [.. kategoriler.OrderByDescending(s => s.Tutar)], [.. urunler.OrderByDescending(s => s.Tutar)],
+            [.. personel.OrderByDescending(s => s.Tutar)]);
     }
 
     private static RaporSatiri Topla(string ad, IEnumerable<Pay> paylar)

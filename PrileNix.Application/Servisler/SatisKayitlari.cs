@@ -33,6 +33,9 @@ public sealed record SatisSecenekleri(bool KartVar, IReadOnlyList<string> YemekK
 {
     public static string Anahtar(Guid subeId) => "satis-secenekleri:" + subeId;
 
-    public static SatisSecenekleri Varsayilan { get; } =
-        new(true, ["Multinet", "Edenred", "Pluxee", "Metropol", "Setcard", "Tokenflex"]);
+    /// <summary>Ödeme tipleri ekranında açılıp kapatılabilen yemek kartları.</summary>
+    public static IReadOnlyList<string> TumYemekKartlari { get; } =
+        ["Multinet", "Edenred", "Pluxee", "Metropol", "Setcard", "Tokenflex"];
+
+    public static SatisSecenekleri Varsayilan { get; } = new(true, TumYemekKartlari);
 }

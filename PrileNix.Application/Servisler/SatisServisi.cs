@@ -40,6 +40,12 @@ public sealed class SatisServisi
     public Task<SatisSecenekleri> SatisSecenekleriAsync(Guid subeId)
         => _ayarlar.OkuAsync(SatisSecenekleri.Anahtar(subeId), SatisSecenekleri.Varsayilan);
 
+    public async Task SatisSecenekleriKaydetAsync(Guid subeId, SatisSecenekleri secenekler)
+    {
+        await _ayarlar.YazAsync(SatisSecenekleri.Anahtar(subeId), secenekler);
+        await _isBirimi.KaydetAsync();
+    }
+
     public async Task<SepetGorunumu> SepetAsync(Guid siparisId) => SepetGorunumu.Olustur(await SiparisAsync(siparisId));
 
     /// <summary>

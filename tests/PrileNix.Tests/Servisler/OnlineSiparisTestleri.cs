@@ -212,4 +212,43 @@ public sealed class OnlineSiparisTestleri
         await istemci.UrunDurumuAyarlaAsync(k.Ayar, urun.Kimlik, false);
         Assert.False((await istemci.MenuGetirAsync(k.Ayar)).SelectMany(c => c.Urunler).Single(u => u.Kimlik == urun.Kimlik).Acik);
     }
+
+    [Theory, InlineData(Trendyol), InlineData(Migros)]
+    public async Task Siparis_kabul_kurye_hazir_yola_cikti_teslim_ve_iptal_edilir_magaza_ve_urun_kapatilir(OnlinePlatform platform)
+    {
+        await using var k = await KurAsync(platform, otomatikKabul: false);
+        var o = k.Ortam;
+        var teslimEdilen = k.Sunucu.SiparisEkle("K1", 100m, kendiKurye: true);
+        var iptalEdilen = k.Sunucu.SiparisEkle("K2", 50m);
+        await SenkronAsync(o);
+        var kuryeId = await o.Calistir((KuryeServisi s) => s.KaydetAsync(o.SubeId, null, "Mert", null));
+        async Task<OnlineSiparisSatiri> Satir(string kod) =>
+            (await o.Calistir<OnlineSiparisServisi, IReadOnlyList<OnlineSiparisSatiri>>(s => s.ListeAsync(o.SubeId))).Single(x => x.Kod == kod);
+        Task Yurut(Func<OnlineSiparisServisi, Task> islem) => o.Yurut(islem);
+
+        var id = (await Satir("K1")).Id;
+        await KabulEtAsync(o, id, 15);
+        await Yurut(s => s.KuryeAtaAsync(id, kuryeId));
+        await Yurut(s => s.HazirAsync(id));
+        await Yurut(s => s.YolaCiktiAsync(id));
+        await Yurut(s => s.TeslimEtAsync(id));
+        var k1 = await Satir("K1");
+        Assert.Equal(("Teslim edildi", "Mert", 15, 100m), (k1.DurumAdi, k1.KuryeAdi, k1.HazirlamaDakika, k1.Toplam.Tutar));
+        Assert.Equal(platform == Trendyol ? "Delivered" : "Teslim", k.Sunucu.Durum(teslimEdilen));
+
+        var k2 = await Satir("K2");
+        var neden = k2.IptalNedenleri[0];
+        await Yurut(s => s.IptalEtAsync(k2.Id, neden));
+        k2 = await Satir("K2");
+        Assert.Equal(("İptal", neden.Ad), (k2.DurumAdi, k2.IptalNedeni));
+        Assert.Equal(platform == Trendyol ? "UnSupplied" : "Iptal", k.Sunucu.Durum(iptalEdilen));
+
+        await Yurut(s => s.MagazaDurumuAyarlaAsync(platform, false));
+        var kutu = (await o.Calistir<OnlineSiparisServisi, IReadOnlyList<OnlinePlatformDurumu>>(s => s.PlatformlarAsync())).Single(p => p.Platform == platform);
+        Assert.Equal((true, false, false), (kutu.Entegre, kutu.MagazaAcik, k.Sunucu.MagazaAcik));
+        Task<IReadOnlyList<OnlineMenuKategori>> Menu() => o.Calistir<OnlineSiparisServisi, IReadOnlyList<OnlineMenuKategori>>(s => s.MenuAsync(platform));
+        var urun = (await Menu()).SelectMany(c => c.Urunler).First();
+        await Yurut(s => s.UrunDurumuAyarlaAsync(platform, urun.Kimlik, false));
+        Assert.False((await Menu()).SelectMany(c => c.Urunler).Single(u => u.Kimlik == urun.Kimlik).Acik);
+    }
 }

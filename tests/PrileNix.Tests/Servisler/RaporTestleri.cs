@@ -2,6 +2,8 @@ using Microsoft.Extensions.DependencyInjection;
 using PrileNix.Application.Ortak;
 using PrileNix.Application.Servisler;
 using PrileNix.Domain.Katalog;
+using PrileNix.Domain.Kimlik;
+using PrileNix.Domain.Ortak;
 using PrileNix.Domain.Satis;
 
 namespace PrileNix.Tests.Servisler;
@@ -37,5 +39,25 @@ public sealed class RaporTestleri
         Assert.Equal((14, 3, 345m, 439m), (yogun.Saat, yogun.Adet, yogun.Ciro.Tutar, yogun.Maliyet.Tutar));
         Assert.Equal([("Tatlılar", 2, 240m, 240m), ("Sıcak içecekler", 2, 185m, -473m)], r.Kategoriler.Select(x => (x.Ad, x.Adet, x.Tutar.Tutar, x.Kar.Tutar)));
         Assert.Equal(["Cheesecake", "Latte"], r.Urunler.Select(x => x.Ad));
+    }
+
+    [Fact]
+    public async Task Rapor_personel_cirosunu_ve_donemde_kapanan_gunleri_gosterir()
+    {
+        using var o = await Ortam.SubeliKurAsync();
+        var k = await Veri.KatalogKurAsync(o);
+        var canId = await o.Calistir((KullaniciServisi s) => s.EkleAsync(o.SubeId, "Can", "can", RolTuru.Kasiyer, "2580"));
+        await Veri.VardiyaAcAsync(o);
+        await Veri.SatAsync(o, k.CheesecakeId);
+        var sepet = await o.Calistir((SatisServisi s) => s.SepeteEkleAsync(o.SubeId, canId, null, k.CheesecakeId, UrunSecimi.Yok, 2, null));
+        await o.Calistir((SatisServisi s) => s.OdemeEkleSepetAsync(sepet.SiparisId, OdemeTipi.Nakit, null, sepet.Kalan));
+        var kapanan = await o.Calistir((VardiyaServisi s) => s.GunSonuKapatAsync(o.SubeId, new Dictionary<string, Para> { ["Nakit"] = Para.TL(350) }, Para.Sifir));
+
+        var bugun = DateOnly.FromDateTime(DateTime.Now);
+        var r = await o.Calistir((RaporServisi s) => s.OzetAsync(o.SubeId, bugun, bugun));
+        Assert.Equal([("Can", 2, 240m), ("Ayşe", 1, 120m)], r.Personel.Select(p => (p.Ad, p.Adet, p.Tutar.Tutar)));
+        var gun = Assert.Single(await o.Calistir((GunSonuArsivServisi s) => s.ListeAsync(o.SubeId, bugun, bugun)));
+        Assert.Equal((kapanan.VardiyaId, "Ayşe", 2, 360m, -10m), (gun.VardiyaId, gun.KasiyerAdi, gun.SatisAdedi, gun.ToplamSatis.Tutar, gun.ToplamFark.Tutar));
+        Assert.Empty(await o.Calistir((GunSonuArsivServisi s) => s.ListeAsync(o.SubeId, bugun.AddDays(1), bugun.AddDays(7))));
     }
 }

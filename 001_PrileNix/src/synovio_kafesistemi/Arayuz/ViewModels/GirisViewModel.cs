@@ -74,8 +74,7 @@ public sealed partial class GirisViewModel : EkranModeli
                 Pin = "";
             }
 
-            var kullanici = sonuc.Kullanici;
-            _oturum.Kullanici = KullaniciOzeti.Olustur(kullanici);
+            _oturum.Kullanici = sonuc.Ozet;
             _oturum.Moduller = await _islemci.Calistir((AyarServisi s) => s.ModulleriGetirAsync(_oturum.SubeId));
 
             if (sonuc.PinDegismeli)
