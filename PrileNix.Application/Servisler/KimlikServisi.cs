@@ -11,17 +11,21 @@ public sealed class KimlikServisi
     private readonly IKullaniciDeposu _kullanicilar;
     private readonly IParolaHasher _hasher;
     private readonly IZamanSaglayici _zaman;
+    private readonly IAyarDeposu _ayarlar;
     private readonly IIsBirimi _isBirimi;
 
-    public KimlikServisi(IKullaniciDeposu kullanicilar, IParolaHasher hasher, IZamanSaglayici zaman, IIsBirimi isBirimi)
+    public KimlikServisi(IKullaniciDeposu kullanicilar, IParolaHasher hasher, IZamanSaglayici zaman, IAyarDeposu ayarlar,
+        IIsBirimi isBirimi)
     {
         _kullanicilar = kullanicilar;
         _hasher = hasher;
         _zaman = zaman;
+        _ayarlar = ayarlar;
         _isBirimi = isBirimi;
     }
 
-    public sealed record GirisSonucu(Kullanici Kullanici, bool PinDegismeli);
+    /// <summary>Ozet oturumun kullanıcısıdır: ekran yetkileri rolün şubede kayıtlı ekranlarıyla birlikte.</summary>
+    public sealed record GirisSonucu(Kullanici Kullanici, bool PinDegismeli, KullaniciOzeti Ozet);
 
     public async Task<GirisSonucu> GirisYapAsync(Guid subeId, string kullaniciAdi, string pin)
     {
@@ -29,7 +33,7 @@ public sealed class KimlikServisi
         var kullanici = await _kullanicilar.KullaniciAdiylaGetirAsync(subeId, kullaniciAdi.Trim().ToLowerInvariant())
             ?? throw new UygulamaHatasi(GirisHatasi);
         await PinleGirAsync(kullanici, pin, GirisHatasi);
-        return new GirisSonucu(kullanici, kullanici.PinDegismeli);
+        return new GirisSonucu(kullanici, kullanici.PinDegismeli, await OzetAsync(subeId, kullanici));
     }
 
     /// <summary>
@@ -40,11 +44,11 @@ public sealed class KimlikServisi
     {
         var patron = (await _kullanicilar.AktifKullanicilarAsync(subeId)).FirstOrDefault(k => k.Patron);
         if (patron is not null && patron.Id != kilitleyenId && patron.PinDogruMu(pin, _hasher, _zaman.Simdi))
-            return KullaniciOzeti.Olustur(patron);
+            return await OzetAsync(subeId, patron);
         var kilitleyen = (kilitleyenId is { } id ? await _kullanicilar.GetirAsync(id) : patron)
             ?? throw new UygulamaHatasi("Kullanıcı bulunamadı.");
         await PinleGirAsync(kilitleyen, pin, "PIN yanlış.");
-        return KullaniciOzeti.Olustur(kilitleyen);
+        return await OzetAsync(subeId, kilitleyen);
     }
 
     public async Task PinDegistirAsync(Guid kullaniciId, string eskiPin, string yeniPin)
@@ -54,6 +58,9 @@ public sealed class KimlikServisi
         kullanici.PinDegistir(eskiPin, yeniPin, _hasher);
         await _isBirimi.KaydetAsync();
     }
+
+    private async Task<KullaniciOzeti> OzetAsync(Guid subeId, Kullanici kullanici) =>
+        KullaniciOzeti.Olustur(kullanici, await YetkiAyarServisi.RolYetkileriOkuAsync(_ayarlar, subeId, kullanici.Rol));
 
     private async Task PinleGirAsync(Kullanici kullanici, string pin, string hata)
     {
