@@ -1,9 +1,7 @@
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Logging;
 
 namespace PrileNix.Stubs;
 
@@ -35,15 +33,13 @@ public sealed class MigrosRelaySunucusu : IPlatformSunucusu
     public static async Task<MigrosRelaySunucusu> BaslatAsync(string apiKey, string relayAnahtari)
     {
         var sunucu = new MigrosRelaySunucusu();
-        var kurucu = WebApplication.CreateSlimBuilder();
-        kurucu.WebHost.UseUrls("http://127.0.0.1:0");
-        kurucu.Logging.ClearProviders();
-        var app = sunucu._uygulama = kurucu.Build();
-        app.Use((ctx, sonraki) =>
-            ctx.Request.Headers.Authorization == "Bearer " + relayAnahtari && ctx.Request.Headers["x-migros-api-key"] == apiKey
-                ? sonraki(ctx) : Hata(401, "Aracı anahtarı ya da Migros API anahtarı geçersiz.").ExecuteAsync(ctx));
-        sunucu.YollariEkle(app.MapGroup("/api/migros"));
-        await app.StartAsync();
+        var app = sunucu._uygulama = await YerelSunucu.BaslatAsync(0, app =>
+        {
+            app.Use((ctx, sonraki) =>
+                ctx.Request.Headers.Authorization == "Bearer " + relayAnahtari && ctx.Request.Headers["x-migros-api-key"] == apiKey
+                    ? sonraki(ctx) : Hata(401, "Aracı anahtarı ya da Migros API anahtarı geçersiz.").ExecuteAsync(ctx));
+            sunucu.YollariEkle(app.MapGroup("/api/migros"));
+        });
         sunucu.Adres = app.Urls.First();
         return sunucu;
     }

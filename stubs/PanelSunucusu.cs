@@ -1,9 +1,7 @@
 // Boss paneli sunucusunun yerine geçen küçük sunucu (127.0.0.1). Lisansı kapatılmış bir işletmeye
 // gerçek sunucunun verdiği yanıtı verir: aktivasyon dahil her isteği 403 ile reddeder.
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 
 namespace PrileNix.Stubs;
 
@@ -23,17 +21,11 @@ public sealed class PanelSunucusu : IAsyncDisposable
     /// <summary>Sunucuyu başlatır; port 0 boş bir port seçer.</summary>
     public static async Task<PanelSunucusu> BaslatAsync(int port = 0)
     {
-        var kurucu = WebApplication.CreateSlimBuilder();
-        kurucu.Logging.ClearProviders();
-        kurucu.WebHost.UseUrls($"http://127.0.0.1:{port}");
-        var uygulama = kurucu.Build();
-        uygulama.Run(baglam =>
+        return new PanelSunucusu(await YerelSunucu.BaslatAsync(port, uygulama => uygulama.Run(baglam =>
         {
             baglam.Response.StatusCode = StatusCodes.Status403Forbidden;
             return Task.CompletedTask;
-        });
-        await uygulama.StartAsync();
-        return new PanelSunucusu(uygulama);
+        })));
     }
 
     public async ValueTask DisposeAsync()

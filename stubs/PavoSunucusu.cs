@@ -1,8 +1,6 @@
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 
 namespace PrileNix.Stubs;
 
@@ -31,13 +29,11 @@ public sealed class PavoSunucusu : IAsyncDisposable
     public static async Task<PavoSunucusu> BaslatAsync(int port = 0)
     {
         var sunucu = new PavoSunucusu();
-        var kurucu = WebApplication.CreateSlimBuilder();
-        kurucu.WebHost.UseUrls($"http://127.0.0.1:{port}");
-        kurucu.Logging.ClearProviders();
-        var app = sunucu._uygulama = kurucu.Build();
-        app.MapGet("/swagger/v1/swagger.json", () => Results.Json(new { openapi = "3.0.1", info = new { title = "PosWindowsService" } }));
-        app.MapPost("/complete-sale", (JsonObject g) => sunucu.Sat(g));
-        await app.StartAsync();
+        var app = sunucu._uygulama = await YerelSunucu.BaslatAsync(port, app =>
+        {
+            app.MapGet("/swagger/v1/swagger.json", () => Results.Json(new { openapi = "3.0.1", info = new { title = "PosWindowsService" } }));
+            app.MapPost("/complete-sale", (JsonObject g) => sunucu.Sat(g));
+        });
         sunucu.Adres = app.Urls.First();
         return sunucu;
     }

@@ -4,9 +4,7 @@
 using System.Net;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 
 namespace PrileNix.Stubs;
 
@@ -24,14 +22,12 @@ public sealed class SadakatBulutuSunucusu : IAsyncDisposable
     public static async Task<SadakatBulutuSunucusu> BaslatAsync(string apiAnahtari, int port = 0)
     {
         var sunucu = new SadakatBulutuSunucusu();
-        var kurucu = WebApplication.CreateSlimBuilder();
-        kurucu.Logging.ClearProviders();
-        kurucu.WebHost.UseUrls($"http://127.0.0.1:{port}");
-        var app = sunucu._uygulama = kurucu.Build();
-        app.Use((ctx, sonraki) => !ctx.Request.Path.StartsWithSegments("/api") || ctx.Request.Headers["X-Api-Key"] == apiAnahtari
-            ? sonraki(ctx) : Results.Unauthorized().ExecuteAsync(ctx));
-        sunucu.YollariEkle(app);
-        await app.StartAsync();
+        var app = sunucu._uygulama = await YerelSunucu.BaslatAsync(port, app =>
+        {
+            app.Use((ctx, sonraki) => !ctx.Request.Path.StartsWithSegments("/api") || ctx.Request.Headers["X-Api-Key"] == apiAnahtari
+                ? sonraki(ctx) : Results.Unauthorized().ExecuteAsync(ctx));
+            sunucu.YollariEkle(app);
+        });
         sunucu.Adres = app.Urls.First();
         return sunucu;
     }

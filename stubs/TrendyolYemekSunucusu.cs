@@ -1,9 +1,7 @@
 using System.Text;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 
 namespace PrileNix.Stubs;
 
@@ -32,16 +30,14 @@ public sealed class TrendyolYemekSunucusu : IPlatformSunucusu
     public static async Task<TrendyolYemekSunucusu> BaslatAsync(string saticiId, string apiKey, string apiSecret)
     {
         var sunucu = new TrendyolYemekSunucusu();
-        var kurucu = WebApplication.CreateSlimBuilder();
-        kurucu.WebHost.UseUrls("http://127.0.0.1:0");
-        kurucu.Logging.ClearProviders();
-        var app = sunucu._uygulama = kurucu.Build();
         var yetki = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(apiKey + ":" + apiSecret));
-        app.Use((ctx, sonraki) =>
-            ctx.Request.Headers.Authorization == yetki && ctx.Request.Path.Value!.Contains($"/suppliers/{saticiId}/")
-                ? sonraki(ctx) : Results.Unauthorized().ExecuteAsync(ctx));
-        sunucu.YollariEkle(app);
-        await app.StartAsync();
+        var app = sunucu._uygulama = await YerelSunucu.BaslatAsync(0, app =>
+        {
+            app.Use((ctx, sonraki) =>
+                ctx.Request.Headers.Authorization == yetki && ctx.Request.Path.Value!.Contains($"/suppliers/{saticiId}/")
+                    ? sonraki(ctx) : Results.Unauthorized().ExecuteAsync(ctx));
+            sunucu.YollariEkle(app);
+        });
         sunucu.Adres = app.Urls.First();
         return sunucu;
     }
