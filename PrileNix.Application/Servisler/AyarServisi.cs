@@ -28,8 +28,7 @@ public sealed class AyarServisi
         _ayarlar.OkuAsync(ModulAnahtari(subeId), ModulAyarlari.Varsayilan);
 
     public Task ModulleriKaydetAsync(Guid subeId, ModulAyarlari moduller) =>
-        // Garson tableti masalı servis olmadan açık kalmaz.
-        YazAsync(ModulAnahtari(subeId), moduller with { GarsonTableti = moduller.MasaliServis && moduller.GarsonTableti });
+        YazAsync(ModulAnahtari(subeId), moduller);
 
     public Task<IReadOnlyList<string>> BoyAdlariAsync(Guid subeId) =>
         _ayarlar.OkuAsync<IReadOnlyList<string>>(BoyAnahtari(subeId), []);

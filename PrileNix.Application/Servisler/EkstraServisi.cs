@@ -35,7 +35,7 @@ public sealed class EkstraServisi
     /// <summary>Birim hammaddeden gelir.</summary>
     public async Task<Guid> KaydetAsync(Guid subeId, Guid? id, string ad, string grupAdi, Guid hammaddeId, decimal miktar, Para fiyat)
     {
-        var birim = (await _stoklar.SubedeGetirAsync(hammaddeId, subeId)).Birim;
+        var birim = (await _stoklar.BulAsync(hammaddeId)).Birim;
         Ekstra ekstra;
         if (id is { } eid)
         {

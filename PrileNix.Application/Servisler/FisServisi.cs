@@ -51,7 +51,6 @@ public sealed class FisServisi
     /// <summary>Ekrandaki (kaydedilmemiş olabilecek) ayarlarla örnek fiş basar; fiş yazdırma kapalı olsa da.</summary>
     public async Task DenemeYazdirAsync(FisAyarlari ayar)
     {
-        if (string.IsNullOrWhiteSpace(ayar.YaziciAdi)) throw new UygulamaHatasi("Önce bir yazıcı seçin.");
         await _yazici.YazdirAsync(ayar.YaziciAdi, FisOlusturucu.Deneme(await IsletmeAdiOkuAsync(), ayar, _zaman.Simdi));
     }
 

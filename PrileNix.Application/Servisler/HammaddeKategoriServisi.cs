@@ -23,7 +23,7 @@ public sealed class HammaddeKategoriServisi
 
     public async Task<Guid> KaydetAsync(Guid subeId, Guid? id, string ad, bool aktif)
     {
-        var kategori = id is { } k ? await _kategoriler.SubedeGetirAsync(k, subeId) : new HammaddeKategorisi(subeId, ad);
+        var kategori = id is { } k ? await _kategoriler.BulAsync(k) : new HammaddeKategorisi(subeId, ad);
         kategori.Yenile(ad, aktif);
         if (id is null) await _kategoriler.EkleAsync(kategori);
         await _isBirimi.KaydetAsync();

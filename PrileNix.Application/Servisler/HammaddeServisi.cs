@@ -39,7 +39,7 @@ public sealed class HammaddeServisi
     {
         var g = girdi;
         var stok = g.Id is { } id
-            ? await _stoklar.SubedeGetirAsync(id, subeId)
+            ? await _stoklar.BulAsync(id)
             : await _stoklar.YeniAsync(subeId, g.Ad, g.Birim, g.BaslangicMiktari, g.KritikSeviye, g.AlisFiyati);
         // Birim sabittir: reçeteler, ekstralar ve geçmiş hareketler bu birimle tutulur.
         if (stok.Birim != g.Birim)

@@ -66,11 +66,10 @@ public sealed class KatalogYonetimServisi
     /// <summary>Ürünü ekler ya da düzenler; boy, seçenek ve reçete formdakiyle baştan kurulur.</summary>
     public async Task<Guid> UrunKaydetAsync(Guid subeId, UrunKaydi kayit)
     {
-        await _kategoriler.SubedeGetirAsync(kayit.KategoriId, subeId);
         Urun urun;
         if (kayit.Id is { } id)
         {
-            urun = await _urunler.SubedeGetirAsync(id, subeId);
+            urun = await _urunler.BulAsync(id);
             urun.Duzenle(kayit.Ad, kayit.KategoriId, kayit.Fiyat);
         }
         else
@@ -81,25 +80,19 @@ public sealed class KatalogYonetimServisi
 
         urun.YapilandirmayiTemizle();
         var secenekler = kayit.Secenekler.Select(ad => new UrunSecenegi(ad)).ToList();
-        if (secenekler.DistinctBy(s => Anahtar(s.Ad)).Count() != secenekler.Count)
-            throw new UygulamaHatasi("Seçenek adları birbirinden farklı olmalı.");
         secenekler.ForEach(s => urun.SecenekEkle(s));
         Guid? SecenekId(string? ad) => string.IsNullOrWhiteSpace(ad) ? null
             : secenekler.FirstOrDefault(s => Ayni(s.Ad, ad))?.Id ?? throw new UygulamaHatasi($"{ad} seçeneği üründe yok.");
 
         var boylar = kayit.Boylar.Select(b => new Boy(b.Ad, b.Fiyat, SecenekId(b.SecenekAdi))).ToList();
-        if (boylar.DistinctBy(b => (Anahtar(b.Ad), b.SecenekId)).Count() != boylar.Count)
-            throw new UygulamaHatasi("Aynı boy bir seçenekte iki kez yazılmış.");
         boylar.ForEach(b => urun.BoyEkle(b));
 
-        var stokIdleri = kayit.Recete.SelectMany(r => (r.Alternatifler ?? []).Append(r.StokKalemiId)).ToHashSet();
-        var stoklar = await _stoklar.GetirAsync(stokIdleri);
-        if (stokIdleri.Any(id => stoklar.GetValueOrDefault(id)?.SubeId != subeId))
-            throw new UygulamaHatasi("Reçetedeki bir malzeme bu şubede bulunamadı.");
+        var stoklar = await _stoklar.GetirAsync(kayit.Recete.Select(r => r.StokKalemiId));
         foreach (var r in kayit.Recete)
         {
             var secenekId = SecenekId(r.SecenekAdi);
-            urun.ReceteKalemiEkle(new ReceteKalemi(r.StokKalemiId, r.Miktar, stoklar[r.StokKalemiId].Birim,
+            var birim = stoklar.GetValueOrDefault(r.StokKalemiId)?.Birim ?? throw new UygulamaHatasi("Reçetedeki bir malzeme bulunamadı.");
+            urun.ReceteKalemiEkle(new ReceteKalemi(r.StokKalemiId, r.Miktar, birim,
                 BoyBul(boylar, r.BoyAdi, secenekId)?.Id, secenekId, r.Alternatifler));
         }
 

@@ -56,9 +56,7 @@ public sealed class PanelServisi
     {
         adres = adres.Trim();
         anahtar = anahtar.Trim();
-        if (adres.Length > 0) AdresDenetle(adres);
-        if (aktif && (adres.Length == 0 || anahtar.Length == 0))
-            throw new UygulamaHatasi("Boss panelini açmak için önce adresi kaydedip satıcınızın verdiği aktivasyon kodunu girin.");
+        if (aktif || adres.Length > 0) AdresDenetle(adres);
         await _ayarlar.YazAsync(AyarAnahtari, new PanelAyari(aktif, adres, anahtar));
         await _isBirimi.KaydetAsync();
     }
@@ -79,7 +77,6 @@ public sealed class PanelServisi
     {
         adres = adres.Trim();
         AdresDenetle(adres);
-        if (anahtar.Trim().Length == 0) throw new UygulamaHatasi("Gönderim anahtarı boş.");
         return await _istemci.KontrolEtAsync(adres, anahtar);
     }
 

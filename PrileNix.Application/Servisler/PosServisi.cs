@@ -63,8 +63,6 @@ public sealed class PosServisi
             ? ekran.Ayar with { ServisUrl = Adres(ekran.Ayar.ServisUrl) ?? throw new UygulamaHatasi(AdresHatasi) }
             : ekran.Ayar;
         if (ayar.ZamanAsimiSn < 1) throw new UygulamaHatasi("Bekleme süresi en az 1 saniye olmalı.");
-        if (ekran.Kategoriler.Select(k => k.Kdv).Append(ayar.VarsayilanKdv).Any(k => k is < 0 or > 100))
-            throw new UygulamaHatasi("KDV oranı 0 ile 100 arasında olmalı.");
         await _ayarlar.YazAsync(Anahtar(subeId), ayar);
         await _ayarlar.YazAsync(KdvAnahtari(subeId), ekran.Kategoriler.ToDictionary(k => k.Id, k => k.Kdv));
         await _isBirimi.KaydetAsync();

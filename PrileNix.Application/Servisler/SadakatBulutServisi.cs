@@ -52,10 +52,8 @@ public sealed class SadakatBulutServisi
 
     public async Task KaydetAsync(bool aktif, string adres, string apiAnahtari, CancellationToken ct = default)
     {
-        adres = Adres(adres, bosOlabilir: true);
+        adres = Adres(adres, bosOlabilir: !aktif);
         apiAnahtari = apiAnahtari.Trim();
-        if (aktif && (adres.Length == 0 || apiAnahtari.Length == 0))
-            throw new UygulamaHatasi("Müşteri sayfasını açmak için adresi ve API anahtarını yazın.");
         await _ayarlar.YazAsync(AyarAnahtari, new BulutAyari(aktif, adres, apiAnahtari), ct);
         await _isBirimi.KaydetAsync(ct);
     }
@@ -63,7 +61,6 @@ public sealed class SadakatBulutServisi
     public Task BaglantiyiDeneAsync(string adres, string apiAnahtari, CancellationToken ct = default)
     {
         adres = Adres(adres, bosOlabilir: false);
-        if (apiAnahtari.Trim().Length == 0) throw new UygulamaHatasi("API anahtarı boş.");
         return _istemci.KontrolEtAsync(adres, apiAnahtari.Trim(), ct);
     }
 

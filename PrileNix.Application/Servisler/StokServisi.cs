@@ -32,8 +32,6 @@ public sealed class StokServisi
 
     public async Task<IReadOnlyList<SayimSonucu>> TopluSayimAsync(IReadOnlyList<SayimGirdisi> girdiler, string? kisi)
     {
-        if (girdiler.Count == 0)
-            throw new UygulamaHatasi("Sayım için en az bir malzemenin miktarını yazın.");
         var stoklar = await _stoklar.GetirAsync(girdiler.Select(g => g.StokKalemiId));
         var simdi = _zaman.Simdi;
         var sonuclar = new List<SayimSonucu>();

@@ -44,8 +44,7 @@ public sealed class StokYonetimServisi
             fatura.KalemEkle(k.StokKalemiId, k.Miktar, k.BirimFiyat);
         if (onayla)
         {
-            var stoklar = (await _stoklar.GetirAsync(kalemler.Select(k => k.StokKalemiId), ct))
-                .Where(s => s.Value.SubeId == subeId).ToDictionary();
+            var stoklar = await _stoklar.GetirAsync(kalemler.Select(k => k.StokKalemiId), ct);
             FaturaServisi.Onayla(fatura, stoklar, _zaman.Simdi);
         }
         await _faturalar.EkleAsync(fatura, ct);

@@ -23,7 +23,7 @@ public sealed class UrunKategoriServisi
 
     public async Task<Guid> KaydetAsync(Guid subeId, Guid? id, string ad, int sira, bool aktif)
     {
-        var kategori = id is { } k ? await _kategoriler.SubedeGetirAsync(k, subeId) : new Kategori(subeId, ad, sira);
+        var kategori = id is { } k ? await _kategoriler.BulAsync(k) : new Kategori(subeId, ad, sira);
         kategori.Yenile(ad, sira, aktif);
         if (id is null) await _kategoriler.EkleAsync(kategori);
         await _isBirimi.KaydetAsync();

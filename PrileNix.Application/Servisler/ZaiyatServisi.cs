@@ -79,8 +79,6 @@ public sealed class ZaiyatServisi
     public async Task SebepDurumuAsync(Guid subeId, string ad, bool aktif)
     {
         var sebepler = await SebepleriGetirAsync(subeId, hepsi: false);
-        if (!sebepler.Any(s => s.Ad == ad))
-            throw new UygulamaHatasi("Sebep bulunamadı.");
         await SebepleriYazAsync(subeId, [.. sebepler.Select(s => s.Ad == ad ? s with { Aktif = aktif } : s)]);
     }
 
@@ -111,13 +109,11 @@ public sealed class ZaiyatServisi
 
     /// <summary>
     /// Zaiyatı kaydeder ve stoktan düşer: hammadde doğrudan, ürün reçetesinden. Ürün zaiyatı tam adettir;
-    /// açıklama ve listedeki aktif bir sebep gerekir (alanın kuralı).
+    /// açıklama ve sebep gerekir (alanın kuralı).
     /// </summary>
     public async Task GirAsync(Guid subeId, Guid kullaniciId, ZaiyatHedefi hedef, Guid hedefId, Guid? boyId, Guid? secenekId,
         decimal miktar, string sebep, string aciklama)
     {
-        if (!(await SebepleriGetirAsync(subeId, hepsi: true)).Any(s => s.Ad == sebep))
-            throw new UygulamaHatasi("Zaiyat sebebini listeden seçin.");
         if (string.IsNullOrWhiteSpace(aciklama))
             throw new UygulamaHatasi("Açıklama yazın: zaiyatın nasıl olduğunu kısaca belirtin.");
         var vardiyaId = (await _vardiyalar.AcikVardiyaAsync(subeId))?.Id;
@@ -125,13 +121,13 @@ public sealed class ZaiyatServisi
 
         ZaiyatKaydi kayit;
         if (hedef == ZaiyatHedefi.Hammadde)
-            kayit = ZaiyatKaydi.HammaddeZaiyati(await _stoklar.SubedeGetirAsync(hedefId, subeId), miktar, sebep, aciklama,
+            kayit = ZaiyatKaydi.HammaddeZaiyati(await _stoklar.BulAsync(hedefId), miktar, sebep, aciklama,
                 kullaniciId, vardiyaId, simdi);
         else
         {
             if (!decimal.IsInteger(miktar) || Math.Abs(miktar) > int.MaxValue)
                 throw new UygulamaHatasi("Ürün zaiyatı tam adet olarak girilir.");
-            var urun = await _urunler.SubedeGetirAsync(hedefId, subeId);
+            var urun = await _urunler.BulAsync(hedefId);
             if (urun.Boylar.FirstOrDefault(b => b.Id == boyId) is { } boy && !boy.SecenekleUyumlu(secenekId))
                 throw new UygulamaHatasi($"{boy.Ad} boyu bu seçenekte yok.");
             kayit = ZaiyatKaydi.UrunZaiyati(urun, new UrunSecimi(boyId, secenekId), (int)miktar, sebep, aciklama,

@@ -19,15 +19,14 @@ public sealed class AyarTestleri
         Assert.Empty(await ortam.Calistir<AyarServisi, IReadOnlyList<string>>(s => s.BoyAdlariAsync(sube)));
         Assert.Null(await ortam.Calistir<AyarServisi, bool?>(s => s.KullaniciTemasiAsync(ortam.PatronId)));
 
-        // Masalı servis kapanınca garson tableti de kapalı kaydedilir.
-        var moduller = ModulAyarlari.Varsayilan with { MasaliServis = false, GarsonTableti = true, Sadakat = true };
+        var moduller = ModulAyarlari.Varsayilan with { MasaliServis = false, Sadakat = true };
         await ortam.Yurut<AyarServisi>(s => s.ModulleriKaydetAsync(sube, moduller));
         await ortam.Yurut<YetkiAyarServisi>(s => s.KaydetAsync(sube, new YetkiAyarlari(12.5m, 10)));
         var temiz = await ortam.Calistir<AyarServisi, IReadOnlyList<string>>(s =>
             s.BoyAdlariKaydetAsync(sube, [" Küçük", "İnce", "", "KÜÇÜK ", "ince", "Büyük"]));
         await ortam.Yurut<AyarServisi>(s => s.KullaniciTemasiKaydetAsync(ortam.PatronId, true));
 
-        Assert.Equal(moduller with { GarsonTableti = false }, await ortam.Calistir<AyarServisi, ModulAyarlari>(s => s.ModulleriGetirAsync(sube)));
+        Assert.Equal(moduller, await ortam.Calistir<AyarServisi, ModulAyarlari>(s => s.ModulleriGetirAsync(sube)));
         Assert.Equal(new YetkiAyarlari(12.5m, 10), await ortam.Calistir<YetkiAyarServisi, YetkiAyarlari>(s => s.GetirAsync(sube)));
         Assert.Equal(["Küçük", "İnce", "Büyük"], temiz);
         Assert.Equal(temiz, await ortam.Calistir<AyarServisi, IReadOnlyList<string>>(s => s.BoyAdlariAsync(sube)));

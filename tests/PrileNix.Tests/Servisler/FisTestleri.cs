@@ -1,5 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using PrileNix.Application.Ortak;
 using PrileNix.Application.Servisler;
 using PrileNix.Domain.Online;
 using PrileNix.Stubs;
@@ -41,7 +40,6 @@ public sealed class FisTestleri
         Assert.Contains(new string('-', 32) + Environment.NewLine, fis);
         Assert.Matches(@"TOPLAM\s+252,00 ₺", fis);
         Assert.EndsWith("MALİ DEĞERİ YOKTUR" + Environment.NewLine, fis);
-        await Assert.ThrowsAsync<UygulamaHatasi>(() => o.Yurut((FisServisi s) => s.DenemeYazdirAsync(ayar with { YaziciAdi = "" })));
     }
 
     [Fact]

@@ -4,7 +4,6 @@ using PrileNix.Application.Ortak;
 using PrileNix.Application.Servisler;
 using PrileNix.Domain.Katalog;
 using PrileNix.Domain.Ortak;
-using PrileNix.Domain.Stok;
 
 namespace PrileNix.Tests.Servisler;
 
@@ -74,12 +73,10 @@ public sealed class KatalogYonetimTestleri
     }
 
     [Fact]
-    public async Task Secenek_malzemesi_yeniden_kayitta_korunur_bilinmeyen_boy_ayni_secenek_ve_baska_subenin_malzemesi_reddedilir()
+    public async Task Secenek_malzemesi_yeniden_kayitta_korunur_bilinmeyen_boy_reddedilir()
     {
         using var o = await Ortam.SubeliKurAsync();
         var k = await Veri.KatalogKurAsync(o);
-        var yabanci = new StokKalemi(Guid.NewGuid(), "Süt", Birim.Mililitre, 100);
-        await o.Kaydet(s => s.GetRequiredService<IStokDeposu>().EkleAsync(yabanci));
         var latte = (await Urunler(o)).Single(u => u.Id == k.LatteId);
         await UrunKaydet(o, latte);
 
@@ -87,17 +84,7 @@ public sealed class KatalogYonetimTestleri
         var dev = urun!.Boylar.Single(b => b.Ad == "Dev");
         var sarfiyat = urun.SarfiyatHesapla(new UrunSecimi(dev.Id, dev.SecenekId), 1);
         Assert.Equal([(k.BardakId, 1m), (k.KahveId, 18m), (k.BuzId, 100m)], sarfiyat.Select(d => (d.StokKalemiId, d.Miktar)).OrderBy(d => d.Miktar));
-        var hatalar = new[]
-        {
-            await Assert.ThrowsAsync<UygulamaHatasi>(() => UrunKaydet(o, latte with { Recete = [new(k.SutId, 1, "Minik", null, null)] })),
-            await Assert.ThrowsAsync<UygulamaHatasi>(() => UrunKaydet(o, latte with { Secenekler = ["Sıcak", "sıcak"], Boylar = [], Recete = [] })),
-            await Assert.ThrowsAsync<UygulamaHatasi>(() => UrunKaydet(o, latte with { Recete = [new(k.SutId, 1, null, null, [yabanci.Id])] })),
-            await Assert.ThrowsAsync<UygulamaHatasi>(() => EkstraKaydet(o, null, "Süt", yabanci.Id, 10, 5)),
-        };
-        Assert.Equal(["Reçetedeki Minik boyu üründe yok.", "Seçenek adları birbirinden farklı olmalı.",
-            "Reçetedeki bir malzeme bu şubede bulunamadı.", "Malzeme bu şubede bulunamadı."], hatalar.Select(h => h.Message));
-        var fatura = await Assert.ThrowsAsync<DomainException>(() => o.Calistir((StokYonetimServisi s) => s.FaturaGirAsync(
-            o.SubeId, "F-1", "Toptancı", new DateOnly(2025, 5, 1), [new(yabanci.Id, 100, Para.TL(1))], true)));
-        Assert.Equal("Faturadaki bir stok kalemi bulunamadı.", fatura.Message);
+        var hata = await Assert.ThrowsAsync<UygulamaHatasi>(() => UrunKaydet(o, latte with { Recete = [new(k.SutId, 1, "Minik", null, null)] }));
+        Assert.Equal("Reçetedeki Minik boyu üründe yok.", hata.Message);
     }
 }

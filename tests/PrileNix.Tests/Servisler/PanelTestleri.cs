@@ -50,7 +50,7 @@ public sealed class PanelTestleri
 
         Assert.Contains("Önce panel adresini", await Hata(s => s.AktiveEtAsync("KOD")));
         Assert.Contains("geçersiz", await Hata(s => s.KaydetAsync(false, "panel.example", "")));
-        Assert.Contains("aktivasyon kodunu girin", await Hata(s => s.KaydetAsync(true, "https://panel.example", "")));
+        Assert.Contains("geçersiz", await Hata(s => s.KaydetAsync(true, "", "ANAHTAR")));
         Assert.Equal("Aktivasyon kodunu yazın.", await Hata(s => s.AktiveEtAsync("  ")));
         // Kullanıcı listesi, eşleştirme ve oturum kapatma aktivasyonsuz sunucuya gitmez.
         Assert.Contains("aktivasyon yapılmadı", await Hata(s => s.KullanicilarAsync()));

@@ -96,14 +96,14 @@ public sealed class PosTestleri
     }
 
     [Fact]
-    public async Task Gecersiz_adres_bekleme_suresi_ya_da_kdv_kaydedilmez()
+    public async Task Gecersiz_adres_ya_da_bekleme_suresi_kaydedilmez()
     {
         using var o = await Ortam.SubeliKurAsync();
         var ayar = new PosAyarlari(true, "http://localhost:6005", null, null, null, 120, 10);
         foreach (var (yanlis, mesaj) in new[]
                  {
                      (ayar with { ServisUrl = "localhost:6005" }, "Servis adresini"),
-                     (ayar with { ZamanAsimiSn = 0 }, "Bekleme süresi"), (ayar with { VarsayilanKdv = 101 }, "KDV oranı"),
+                     (ayar with { ZamanAsimiSn = 0 }, "Bekleme süresi"),
                  })
         {
             var hata = await Assert.ThrowsAsync<UygulamaHatasi>(() =>

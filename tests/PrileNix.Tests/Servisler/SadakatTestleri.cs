@@ -204,7 +204,7 @@ public sealed class SadakatTestleri
         Assert.Equal(0, await o.Calistir((SadakatBulutServisi s) => s.OnaylariAlAsync()));
         Assert.StartsWith("Müşteri sayfası kapalı.", await Hata(s => s.QrAdresiAsync(Guid.NewGuid(), o.SubeId)));
         Assert.StartsWith("Müşteri sayfası adresi geçersiz.", await Hata(s => s.KaydetAsync(false, "bulut.example", "")));
-        Assert.StartsWith("Müşteri sayfasını açmak için", await Hata(s => s.KaydetAsync(true, bulut.Adres, " ")));
+        Assert.StartsWith("Müşteri sayfası adresi geçersiz.", await Hata(s => s.KaydetAsync(true, "", "gizli")));
 
         await BulutAyari(o, true, bulut.Adres, "yanlis");
         Assert.Equal(new BulutGonderimSonucu(0, 1, AnahtarHatasi), await Gonder(o));

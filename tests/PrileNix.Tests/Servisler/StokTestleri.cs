@@ -68,16 +68,11 @@ public sealed class StokTestleri
     }
 
     [Fact]
-    public async Task Hammaddenin_birimi_degistirilemez_bos_sayim_reddedilir()
+    public async Task Hammaddenin_birimi_degistirilemez()
     {
         using var o = await Ortam.SubeliKurAsync();
         var k = await Veri.KatalogKurAsync(o);
-        var hatalar = new[]
-        {
-            await Assert.ThrowsAsync<UygulamaHatasi>(() => HammaddeKaydet(o, k.SutId, "Süt", null, Birim.Gram, 1, 500, 0)),
-            await Assert.ThrowsAsync<UygulamaHatasi>(() => o.Calistir((StokServisi s) => s.TopluSayimAsync([], null))),
-        };
-        Assert.Equal(["Süt malzemesinin birimi değiştirilemez. Başka birimle tutmak için yeni hammadde açın.",
-            "Sayım için en az bir malzemenin miktarını yazın."], hatalar.Select(h => h.Message));
+        var hata = await Assert.ThrowsAsync<UygulamaHatasi>(() => HammaddeKaydet(o, k.SutId, "Süt", null, Birim.Gram, 1, 500, 0));
+        Assert.Equal("Süt malzemesinin birimi değiştirilemez. Başka birimle tutmak için yeni hammadde açın.", hata.Message);
     }
 }

@@ -43,19 +43,17 @@ public sealed class ZaiyatTestleri
     }
 
     [Fact]
-    public async Task Zaiyat_aciklamasiz_kesirli_urun_adediyle_pasif_sebeple_ve_uyumsuz_boyla_girilmez()
+    public async Task Zaiyat_aciklamasiz_kesirli_urun_adediyle_ve_uyumsuz_boyla_girilmez()
     {
         using var o = await Ortam.SubeliKurAsync();
         var k = await Veri.KatalogKurAsync(o);
-        await o.Yurut((ZaiyatServisi s) => s.SebepDurumuAsync(o.SubeId, "Bozulma", false));
         var hatalar = new[]
         {
             await Assert.ThrowsAsync<UygulamaHatasi>(() => Gir(o, ZaiyatHedefi.Hammadde, k.SutId, null, null, 100, "Tarihi geçmiş", " ")),
             await Assert.ThrowsAsync<UygulamaHatasi>(() => Gir(o, ZaiyatHedefi.Urun, k.CheesecakeId, null, null, 1.5m, "Tarihi geçmiş")),
-            await Assert.ThrowsAsync<UygulamaHatasi>(() => Gir(o, ZaiyatHedefi.Hammadde, k.SutId, null, null, 100, "Bozulma")),
             await Assert.ThrowsAsync<UygulamaHatasi>(() => Gir(o, ZaiyatHedefi.Urun, k.LatteId, k.DevId, k.SicakId, 1, "Tarihi geçmiş")),
         };
         Assert.Equal(["Açıklama yazın: zaiyatın nasıl olduğunu kısaca belirtin.", "Ürün zaiyatı tam adet olarak girilir.",
-            "Zaiyat sebebini listeden seçin.", "Dev boyu bu seçenekte yok."], hatalar.Select(h => h.Message));
+            "Dev boyu bu seçenekte yok."], hatalar.Select(h => h.Message));
     }
 }
