@@ -53,6 +53,19 @@ public sealed class Ortam : IDisposable
         return ortam;
     }
 
+    /// <summary>Şubeye rolü ve PIN'iyle bir kullanıcı ekler (kullanıcı adı adıdır).</summary>
+    public async Task<Guid> KullaniciEkleAsync(string ad, RolTuru rol, string pin)
+    {
+        Guid id = default;
+        await Kaydet(async s =>
+        {
+            var k = Kullanici.Olustur(SubeId, ad, ad, rol, pin, s.GetRequiredService<IParolaHasher>());
+            await s.GetRequiredService<IKullaniciDeposu>().EkleAsync(k);
+            id = k.Id;
+        });
+        return id;
+    }
+
     public async Task<T> Calistir<TServis, T>(Func<TServis, Task<T>> islem) where TServis : notnull
     {
         using var kapsam = Hizmetler.CreateScope();

@@ -13,18 +13,6 @@ namespace PrileNix.Tests.Servisler;
 
 public sealed class KasaEkranlariTestleri
 {
-    private static async Task<Guid> KullaniciAsync(Ortam o, string ad, RolTuru rol, string pin)
-    {
-        Guid id = default;
-        await o.Kaydet(async s =>
-        {
-            var k = Kullanici.Olustur(o.SubeId, ad, ad, rol, pin, s.GetRequiredService<IParolaHasher>());
-            await s.GetRequiredService<IKullaniciDeposu>().EkleAsync(k);
-            id = k.Id;
-        });
-        return id;
-    }
-
     private static Task<MusteriKarti> Kayit(Ortam o, string ad, string tel, bool kvkk = true, bool bulut = false)
         => o.Calistir<SadakatServisi, MusteriKarti>(s => s.KayitAsync(o.SubeId, ad, tel, kvkk, bulut));
 
@@ -52,8 +40,8 @@ public sealed class KasaEkranlariTestleri
     public async Task Kilit_kilitleyenin_ya_da_patronun_PIN_iyle_acilir_yanlis_PIN_giristeki_gibi_sayilir()
     {
         using var o = await Ortam.SubeliKurAsync();
-        var can = await KullaniciAsync(o, "Can", RolTuru.Kasiyer, "2580");
-        await KullaniciAsync(o, "Ece", RolTuru.Kasiyer, "4826");
+        var can = await o.KullaniciEkleAsync("Can", RolTuru.Kasiyer, "2580");
+        await o.KullaniciEkleAsync("Ece", RolTuru.Kasiyer, "4826");
         Task<KullaniciOzeti> Ac(string pin) => o.Calistir<KimlikServisi, KullaniciOzeti>(s => s.KilitAcAsync(o.SubeId, can, pin));
 
         Assert.Equal(can, (await Ac("2580")).Id);
@@ -180,8 +168,8 @@ public sealed class KasaEkranlariTestleri
         var k = await Veri.KatalogKurAsync(o);
         await Veri.VardiyaAcAsync(o);
         await Veri.SatAsync(o, k.CheesecakeId, adet: 2);
-        var garson = await KullaniciAsync(o, "Efe", RolTuru.Garson, "2580");
-        var kasiyer = await KullaniciAsync(o, "Can", RolTuru.Kasiyer, "4826");
+        var garson = await o.KullaniciEkleAsync("Efe", RolTuru.Garson, "2580");
+        var kasiyer = await o.KullaniciEkleAsync("Can", RolTuru.Kasiyer, "4826");
         var satis = (await SonSatislar(o))[0];
 
         Assert.Equal("İade yetkiniz yok.", await Hata<UygulamaHatasi>(() => Iade(o, satis, 1, garson)));

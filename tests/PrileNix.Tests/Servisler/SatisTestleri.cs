@@ -139,18 +139,17 @@ public sealed class SatisTestleri
         using var o = await Ortam.SubeliKurAsync();
         var k = await Veri.KatalogKurAsync(o);
         await Veri.VardiyaAcAsync(o);
-        var kasiyer = Kullanici.Olustur(o.SubeId, "Can", "can", RolTuru.Kasiyer, "2580", o.Hizmetler.GetRequiredService<IParolaHasher>());
+        var kasiyerId = await o.KullaniciEkleAsync("Can", RolTuru.Kasiyer, "2580");
         await o.Kaydet(async s =>
         {
             var tablo = YetkiTablosu.Varsayilan();
             tablo.KasiyerIndirimLimitiniAyarla(10);
             await s.GetRequiredService<IYetkiTablosuDeposu>().KaydetAsync(o.SubeId, tablo);
-            await s.GetRequiredService<IKullaniciDeposu>().EkleAsync(kasiyer);
         });
         var id = (await Ekle(o, null, k.CheesecakeId, UrunSecimi.Yok)).SiparisId;
 
         var hata = await Assert.ThrowsAsync<DomainException>(() =>
-            o.Calistir((SatisServisi s) => s.SepetIndirimiSepetAsync(id, 15, "Kasiyer indirimi", kasiyer.Id)));
+            o.Calistir((SatisServisi s) => s.SepetIndirimiSepetAsync(id, 15, "Kasiyer indirimi", kasiyerId)));
         Assert.Contains("%10", hata.Message);
         var sepet = await o.Calistir((SatisServisi s) => s.SepetIndirimiSepetAsync(id, 50, "Kasiyer indirimi", o.PatronId));
         Assert.Equal(60m, sepet.GenelToplam.Tutar);

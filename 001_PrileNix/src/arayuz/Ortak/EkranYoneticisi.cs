@@ -284,13 +284,6 @@ public sealed partial class EkranYoneticisi : ObservableObject
         }
     }
 
-    private static string RolAdi(RolTuru rol) => rol switch
-    {
-        RolTuru.Yonetici => "Müdür",
-        RolTuru.Kasiyer => "Kasiyer",
-        _ => "Garson",
-    };
-
     public async Task BaslatAsync()
     {
         var subeId = await _islemci.Calistir((KurulumServisi s) => s.KurulduSubeIdAsync());
@@ -618,7 +611,7 @@ public sealed partial class EkranYoneticisi : ObservableObject
     public bool KoyuTemaMi => TemaYoneticisi.KoyuMu;
 
     public string KullaniciMetni =>
-        _oturum.Kullanici is null ? "" : $"{_oturum.Kullanici.Ad} ({(_oturum.Kullanici.Patron ? "Patron" : RolAdi(_oturum.Kullanici.Rol))})";
+        _oturum.Kullanici is null ? "" : $"{_oturum.Kullanici.Ad} ({(_oturum.Kullanici.Patron ? "Patron" : RolAdlari.Ad(_oturum.Kullanici.Rol))})";
     public string VardiyaMetni =>
         _oturum.VardiyaAcilis is { } acilis ? $"Vardiya açık · {acilis.LocalDateTime:HH:mm}" : "Vardiya kapalı";
     public bool MasaliServisAcik => _oturum.Moduller.MasaliServis;
