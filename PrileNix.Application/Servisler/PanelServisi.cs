@@ -57,6 +57,8 @@ public sealed class PanelServisi
         adres = adres.Trim();
         anahtar = anahtar.Trim();
         if (aktif || adres.Length > 0) AdresDenetle(adres);
+        // Yeni anahtar ancak panel sunucusu kabul ederse saklanır.
+        if (anahtar.Length > 0 && anahtar != (await AyarAsync()).Anahtar) await BaglantiyiDeneAsync(adres, anahtar);
         await _ayarlar.YazAsync(AyarAnahtari, new PanelAyari(aktif, adres, anahtar));
         await _isBirimi.KaydetAsync();
     }

@@ -7,23 +7,20 @@ namespace PrileNix.Tests.Servisler;
 
 public sealed class PanelTestleri
 {
-    // Hakkında sekmesi lisans metnini böyle türetir.
-    private static string LisansMetni(PanelDurumu panel) => panel.Aktif && panel.Anahtar.Length > 0
-        ? "Etkin (aktivasyon koduyla bağlandı)"
-        : "Aktivasyon yapılmadı. Satıcınızdan aldığınız kodu Boss paneli sekmesine girin.";
-
     [Fact]
-    public async Task Aktivasyon_kodu_reddedilir_ve_lisans_yapilmadi_kalir()
+    public async Task Aktivasyon_kodu_ve_yazilan_anahtar_sunucu_reddedince_saklanmaz()
     {
         await using var sunucu = await PanelSunucusu.BaslatAsync();
         using var ortam = await Ortam.KurAsync();
         await ortam.Yurut<PanelServisi>(s => s.KaydetAsync(false, sunucu.Adres, ""));
 
-        var hata = await Assert.ThrowsAsync<UygulamaHatasi>(() => ortam.Calistir<PanelServisi, string>(s => s.AktiveEtAsync("SATICI-1234")));
+        var kod = await Assert.ThrowsAsync<UygulamaHatasi>(() => ortam.Calistir<PanelServisi, string>(s => s.AktiveEtAsync("SATICI-1234")));
+        var anahtar = await Assert.ThrowsAsync<UygulamaHatasi>(() => ortam.Yurut<PanelServisi>(s => s.KaydetAsync(true, sunucu.Adres, "YAZILAN-ANAHTAR")));
 
-        Assert.Equal(PanelHttpIstemcisi.HataMetni(403), hata.Message);
-        var panel = await ortam.Calistir<PanelServisi, PanelDurumu>(s => s.AyarlariOkuAsync());
-        Assert.StartsWith("Aktivasyon yapılmadı.", LisansMetni(panel));
+        Assert.Equal(PanelHttpIstemcisi.HataMetni(403), kod.Message);
+        Assert.Equal(PanelHttpIstemcisi.HataMetni(403), anahtar.Message);
+        var durum = await ortam.Calistir<PanelServisi, PanelDurumu>(s => s.DurumAsync());
+        Assert.Equal((false, ""), (durum.Aktif, durum.Anahtar));
     }
 
     [Fact]
