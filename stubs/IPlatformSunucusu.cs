@@ -7,8 +7,8 @@ public interface IPlatformSunucusu : IAsyncDisposable
     string Adres { get; }
     bool MagazaAcik { get; }
 
-    /// <summary>Müşteri platformdan sipariş verir (kendiKurye: restoranın kuryesi götürür); platformdaki kimliği döner.</summary>
-    string SiparisEkle(string kod, decimal tutar, bool kendiKurye = false);
+    /// <summary>Müşteri platformdan sipariş verir; platformdaki kimliği döner.</summary>
+    string SiparisEkle(PlatformSiparisi siparis);
 
     /// <summary>Müşteri ya da platform siparişi iptal eder.</summary>
     void MusteriIptalEtti(string id);
@@ -16,3 +16,12 @@ public interface IPlatformSunucusu : IAsyncDisposable
     /// <summary>Siparişin platformdaki durum adı.</summary>
     string Durum(string id);
 }
+
+/// <summary>Platformun gönderdiği sipariş (kendiKurye: restoranın kuryesi götürür); toplamı satırlarla teslimat ücretinden çıkar.</summary>
+public sealed record PlatformSiparisi(string Kod, IReadOnlyList<PlatformKalemi> Kalemler, string MusteriAdi, string Adres,
+    string? Not = null, decimal TeslimatUcreti = 0m, bool KendiKurye = false)
+{
+    public decimal Toplam => Kalemler.Sum(k => k.Adet * k.BirimFiyat) + TeslimatUcreti;
+}
+
+public sealed record PlatformKalemi(string Ad, int Adet, decimal BirimFiyat);

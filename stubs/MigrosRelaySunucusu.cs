@@ -101,13 +101,12 @@ public sealed class MigrosRelaySunucusu : IPlatformSunucusu
         return Results.Ok();
     });
 
-    public string SiparisEkle(string kod, decimal tutar, bool kendiKurye = false)
+    public string SiparisEkle(PlatformSiparisi siparis)
     {
         lock (_siparisler)
         {
             var id = "mg-" + (_siparisler.Count + 1);
             var simdi = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            var kurus = (long)(tutar * 100);
             _siparisler.Add(new JsonObject
             {
                 ["id"] = id, ["durum"] = "Yeni", ["olusturma"] = simdi, ["guncelleme"] = simdi,
@@ -115,13 +114,16 @@ public sealed class MigrosRelaySunucusu : IPlatformSunucusu
                 {
                     ["customer"] = new JsonObject
                     {
-                        ["fullName"] = "Deniz Kaya", ["phoneNumber"] = "5550002233",
-                        ["deliveryAddress"] = new JsonObject { ["detail"] = "Moda Cd. 12, Kadıköy" },
+                        ["fullName"] = siparis.MusteriAdi, ["deliveryAddress"] = new JsonObject { ["detail"] = siparis.Adres },
                     },
-                    ["deliveryProvider"] = kendiKurye ? "RESTAURANT" : "MIGROS",
-                    ["items"] = new JsonArray(new JsonObject { ["amount"] = 1, ["name"] = "Türk Kahvesi", ["price"] = kurus }),
-                    ["prices"] = new JsonObject { ["total"] = new JsonObject { ["amountAsPenny"] = kurus } },
-                    ["extendedProperties"] = new JsonObject { ["shortCode"] = kod },
+                    ["deliveryProvider"] = siparis.KendiKurye ? "RESTAURANT" : "MIGROS",
+                    // Satırın fiyatı kuruş cinsinden satır toplamıdır.
+                    ["items"] = new JsonArray(siparis.Kalemler.Select(k => (JsonNode)new JsonObject
+                    {
+                        ["amount"] = k.Adet, ["name"] = k.Ad, ["price"] = Kurus(k.Adet * k.BirimFiyat),
+                    }).ToArray()),
+                    ["prices"] = new JsonObject { ["total"] = new JsonObject { ["amountAsPenny"] = Kurus(siparis.Toplam) } },
+                    ["extendedProperties"] = new JsonObject { ["shortCode"] = siparis.Kod, ["orderNote"] = siparis.Not },
                     ["store"] = new JsonObject { ["id"] = "7001" },
                     ["payment"] = new JsonObject { ["type"] = new JsonObject { ["isOnlinePayment"] = true } },
                 },
@@ -129,6 +131,8 @@ public sealed class MigrosRelaySunucusu : IPlatformSunucusu
             return id;
         }
     }
+
+    private static long Kurus(decimal tutar) => (long)(tutar * 100);
 
     public void MusteriIptalEtti(string id)
     {

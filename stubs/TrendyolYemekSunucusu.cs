@@ -115,26 +115,29 @@ public sealed class TrendyolYemekSunucusu : IPlatformSunucusu
         }
     }
 
-    public string SiparisEkle(string kod, decimal tutar, bool kendiKurye = false)
+    public string SiparisEkle(PlatformSiparisi siparis)
     {
         lock (_paketler)
         {
             var id = (900001 + _paketler.Count).ToString();
             var simdi = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            var ad = siparis.MusteriAdi.Split(' ', 2);
             _paketler.Add(new JsonObject
             {
-                ["id"] = id, ["storeId"] = MagazaKimligi, ["orderCode"] = kod, ["orderNumber"] = "TY" + id,
-                ["customer"] = new JsonObject { ["firstName"] = "Ayla", ["lastName"] = "Demir" },
-                ["deliveryType"] = kendiKurye ? "STORE" : "GO", ["storePickupSelected"] = false,
-                ["address"] = new JsonObject { ["address1"] = "Moda Cd. 12", ["district"] = "Kadıköy", ["city"] = "İstanbul", ["phone"] = "5550001122" },
+                ["id"] = id, ["storeId"] = MagazaKimligi, ["orderCode"] = siparis.Kod, ["orderNumber"] = "TY" + id,
+                ["customer"] = new JsonObject { ["firstName"] = ad[0], ["lastName"] = ad.ElementAtOrDefault(1) },
+                ["deliveryType"] = siparis.KendiKurye ? "STORE" : "GO", ["storePickupSelected"] = false,
+                ["address"] = new JsonObject { ["address1"] = siparis.Adres }, ["customerNote"] = siparis.Not,
                 ["packageStatus"] = "Created", ["packageCreationDate"] = simdi, ["packageModificationDate"] = simdi,
-                ["totalPrice"] = tutar, ["totalDeliveryPrice"] = 0m,
+                ["totalPrice"] = siparis.Toplam, ["totalDeliveryPrice"] = siparis.TeslimatUcreti,
                 ["payment"] = new JsonObject { ["paymentType"] = "PAY_WITH_CARD" },
-                ["lines"] = new JsonArray(new JsonObject
+                // Her birim ayrı packageItemId taşır; adet birimlerin sayısıdır.
+                ["lines"] = new JsonArray(siparis.Kalemler.Select((k, sira) => (JsonNode)new JsonObject
                 {
-                    ["name"] = "Türk Kahvesi", ["unitSellingPrice"] = tutar,
-                    ["items"] = new JsonArray(new JsonObject { ["packageItemId"] = id + "1", ["isCancelled"] = false }),
-                }),
+                    ["name"] = k.Ad, ["unitSellingPrice"] = k.BirimFiyat,
+                    ["items"] = new JsonArray(Enumerable.Range(1, k.Adet)
+                        .Select(birim => (JsonNode)new JsonObject { ["packageItemId"] = $"{id}-{sira + 1}-{birim}", ["isCancelled"] = false }).ToArray()),
+                }).ToArray()),
             });
             return id;
         }

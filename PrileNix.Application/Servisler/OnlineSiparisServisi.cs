@@ -156,7 +156,11 @@ public sealed class OnlineSiparisServisi
         => IlerletAsync(siparisId, (s, simdi) => s.TeslimEdildi(simdi), (i, a, s) => i.TeslimAsync(a, s));
 
     public Task IptalEtAsync(Guid siparisId, OnlineIptalNedeni neden)
-        => IlerletAsync(siparisId, (s, simdi) => s.IptalEdildi(neden.Ad, simdi), (i, a, s) => i.IptalAsync(a, s, neden.Kod));
+        => IlerletAsync(siparisId, (s, simdi) =>
+        {
+            s.IptalEdildi(neden.Ad, simdi);
+            s.IptalGorulduIsaretle(); // kasanın kendi iptali yeni sayılmaz
+        }, (i, a, s) => i.IptalAsync(a, s, neden.Kod));
 
     // Önce kuralları sınar, sonra platforma bildirir; platform reddederse kasada da değişmez.
     private async Task IlerletAsync(Guid siparisId, Action<OnlineSiparis, DateTimeOffset> adim,

@@ -75,7 +75,7 @@ public sealed class FisTestleri
         await using var migros = await MigrosRelaySunucusu.BaslatAsync("anahtar", "sir");
         await o.Yurut((OnlineAyarServisi s) => s.KaydetAsync(OnlinePlatform.MigrosYemek,
             new PlatformAyari(true, "", "anahtar", "sir", false, "", "", 20, false, true, false, migros.Adres)));
-        migros.SiparisEkle("B7", 80m);
+        migros.SiparisEkle(new("B7", [new("Türk Kahvesi", 1, 80m)], "Ayla Demir", "Moda Cd. 12"));
         await o.Calistir((OnlineSiparisServisi s) => s.SenkronizeVeOzetAsync(o.SubeId));
         await Kaydet(o, Acik);
 

@@ -35,6 +35,10 @@ public sealed class OnlineSiparisTestleri
         return new Kurulum(ortam, sunucu, ayar);
     }
 
+    // Müşterinin platformdan verdiği tek satırlık sipariş.
+    private static PlatformSiparisi Siparis(string kod, decimal tutar, bool kendiKurye = false)
+        => new(kod, [new("Türk Kahvesi", 1, tutar)], "Ayla Demir", "Moda Cd. 12", KendiKurye: kendiKurye);
+
     private static Task<OnlineOzet> SenkronAsync(Ortam o)
         => o.Calistir<OnlineSiparisServisi, OnlineOzet>(s => s.SenkronizeVeOzetAsync(o.SubeId));
 
@@ -73,7 +77,8 @@ public sealed class OnlineSiparisTestleri
     public async Task Yeni_siparis_senkronda_gelir_ve_otomatik_kabul_edilir(OnlinePlatform platform, string kabulDurumu)
     {
         await using var k = await KurAsync(platform);
-        var disKimlik = k.Sunucu.SiparisEkle("A1", 150m, kendiKurye: true);
+        var disKimlik = k.Sunucu.SiparisEkle(new("A1", [new("Türk Kahvesi", 2, 60m), new("Su", 1, 10m)], "Ayla Demir", "Moda Cd. 12",
+            TeslimatUcreti: 20m, KendiKurye: true));
 
         Assert.Equal(new OnlineOzet(true, true, null), await SenkronAsync(k.Ortam));
         Assert.Equal(1, await YeniSayisiAsync(k.Ortam));
@@ -88,13 +93,15 @@ public sealed class OnlineSiparisTestleri
         var siparis = await SiparisAsync(k.Ortam, platform, disKimlik);
         Assert.Equal((OnlineDurum.Hazirlaniyor, 25, Para.TL(150m), true, false),
             (siparis!.Durum, siparis.HazirlamaDakika, siparis.Toplam, siparis.KendiKurye, siparis.GelAl));
+        Assert.Equal([("Türk Kahvesi", 2, 120m), ("Su", 1, 10m)], siparis.Kalemler.Select(x => (x.Ad, x.Adet, x.Tutar.Tutar)));
+        Assert.Equal(("Ayla Demir", "Moda Cd. 12"), (siparis.MusteriAdi, siparis.Adres));
     }
 
     [Theory, InlineData(Trendyol), InlineData(Migros)]
     public async Task Yazdirilacak_siparis_bir_kez_listelenir(OnlinePlatform platform)
     {
         await using var k = await KurAsync(platform, otomatikKabul: false);
-        k.Sunucu.SiparisEkle("B7", 80m);
+        k.Sunucu.SiparisEkle(Siparis("B7", 80m));
         await SenkronAsync(k.Ortam);
 
         var liste = await YazdirilacaklarAsync(k.Ortam);
@@ -108,7 +115,7 @@ public sealed class OnlineSiparisTestleri
     public async Task Platformda_iptal_edilen_siparis_gorulene_kadar_sayilir(OnlinePlatform platform)
     {
         await using var k = await KurAsync(platform, otomatikKabul: false);
-        var disKimlik = k.Sunucu.SiparisEkle("C3", 60m);
+        var disKimlik = k.Sunucu.SiparisEkle(Siparis("C3", 60m));
         await SenkronAsync(k.Ortam);
         Assert.Equal(0, await IptalSayisiAsync(k.Ortam));
 
@@ -124,7 +131,7 @@ public sealed class OnlineSiparisTestleri
     public async Task Kapali_platform_senkronda_pasif_gorunur_ve_sorulmaz()
     {
         await using var k = await KurAsync(Migros, aktif: false);
-        k.Sunucu.SiparisEkle("D1", 40m);
+        k.Sunucu.SiparisEkle(Siparis("D1", 40m));
 
         Assert.Equal(new OnlineOzet(false, false, null), await SenkronAsync(k.Ortam));
         Assert.Equal(0, await YeniSayisiAsync(k.Ortam));
@@ -137,8 +144,8 @@ public sealed class OnlineSiparisTestleri
         await using var migros = await MigrosRelaySunucusu.BaslatAsync("anahtar", "sir");
         await k.Ortam.Yurut<OnlineAyarServisi>(s => s.KaydetAsync(Migros, k.Ayar with { RelayAdresi = migros.Adres }));
         await k.Ortam.Yurut<OnlineAyarServisi>(s => s.KaydetAsync(Trendyol, k.Ayar with { ApiSecret = "yanlis" }));
-        k.Sunucu.SiparisEkle("T1", 10m);
-        migros.SiparisEkle("M1", 20m);
+        k.Sunucu.SiparisEkle(Siparis("T1", 10m));
+        migros.SiparisEkle(Siparis("M1", 20m));
 
         Assert.StartsWith("Trendyol Yemek: Satıcı ID, API Key veya API Secret hatalı", (await SenkronAsync(k.Ortam)).Hata);
         Assert.Equal(1, await YeniSayisiAsync(k.Ortam));
@@ -152,7 +159,7 @@ public sealed class OnlineSiparisTestleri
     public async Task Elli_pakedi_asan_liste_sayfa_sayfa_gelir()
     {
         await using var k = await KurAsync(Trendyol, otomatikKabul: false);
-        for (var i = 0; i < 51; i++) k.Sunucu.SiparisEkle("P" + i, 10m);
+        for (var i = 0; i < 51; i++) k.Sunucu.SiparisEkle(Siparis("P" + i, 10m));
 
         await SenkronAsync(k.Ortam);
         Assert.Equal(51, await YeniSayisiAsync(k.Ortam));
@@ -164,7 +171,7 @@ public sealed class OnlineSiparisTestleri
         await using var k = await KurAsync(Trendyol, otomatikKabul: false);
         await Assert.ThrowsAsync<UygulamaHatasi>(() =>
             k.Ortam.Yurut<OnlineAyarServisi>(s => s.KaydetAsync(Trendyol, k.Ayar with { VarsayilanHazirlikDk = 0 })));
-        var disKimlik = k.Sunucu.SiparisEkle("E5", 90m);
+        var disKimlik = k.Sunucu.SiparisEkle(Siparis("E5", 90m));
         await SenkronAsync(k.Ortam);
         var id = (await SiparisAsync(k.Ortam, Trendyol, disKimlik))!.Id;
 
@@ -183,8 +190,8 @@ public sealed class OnlineSiparisTestleri
     public async Task Eski_veritabanindaki_siparisler_yazdirilmis_ve_gorulmus_sayilir()
     {
         await using var k = await KurAsync(Migros, otomatikKabul: false);
-        k.Sunucu.SiparisEkle("F1", 30m);
-        k.Sunucu.MusteriIptalEtti(k.Sunucu.SiparisEkle("F2", 30m));
+        k.Sunucu.SiparisEkle(Siparis("F1", 30m));
+        k.Sunucu.MusteriIptalEtti(k.Sunucu.SiparisEkle(Siparis("F2", 30m)));
         await SenkronAsync(k.Ortam);
         await using (var baglanti = new SqliteConnection($"Data Source={k.Ortam.DbYolu}"))
         {
@@ -200,26 +207,12 @@ public sealed class OnlineSiparisTestleri
     }
 
     [Theory, InlineData(Trendyol), InlineData(Migros)]
-    public async Task Magaza_ve_urun_satis_durumu_platformda_degisir(OnlinePlatform platform)
-    {
-        await using var k = await KurAsync(platform);
-        var istemci = k.Ortam.Hizmetler.GetServices<IOnlinePlatformIstemcisi>().Single(i => i.Platform == platform);
-
-        Assert.Equal(1, await istemci.MagazaDurumuAyarlaAsync(k.Ayar, false));
-        Assert.False(k.Sunucu.MagazaAcik);
-        var urun = (await istemci.MenuGetirAsync(k.Ayar)).SelectMany(c => c.Urunler).First();
-        Assert.True(urun.Acik);
-        await istemci.UrunDurumuAyarlaAsync(k.Ayar, urun.Kimlik, false);
-        Assert.False((await istemci.MenuGetirAsync(k.Ayar)).SelectMany(c => c.Urunler).Single(u => u.Kimlik == urun.Kimlik).Acik);
-    }
-
-    [Theory, InlineData(Trendyol), InlineData(Migros)]
     public async Task Siparis_kabul_kurye_hazir_yola_cikti_teslim_ve_iptal_edilir_magaza_ve_urun_kapatilir(OnlinePlatform platform)
     {
         await using var k = await KurAsync(platform, otomatikKabul: false);
         var o = k.Ortam;
-        var teslimEdilen = k.Sunucu.SiparisEkle("K1", 100m, kendiKurye: true);
-        var iptalEdilen = k.Sunucu.SiparisEkle("K2", 50m);
+        var teslimEdilen = k.Sunucu.SiparisEkle(Siparis("K1", 100m, kendiKurye: true));
+        var iptalEdilen = k.Sunucu.SiparisEkle(Siparis("K2", 50m));
         await SenkronAsync(o);
         var kuryeId = await o.Calistir((KuryeServisi s) => s.KaydetAsync(o.SubeId, null, "Mert", null));
         async Task<OnlineSiparisSatiri> Satir(string kod) =>
@@ -242,6 +235,7 @@ public sealed class OnlineSiparisTestleri
         k2 = await Satir("K2");
         Assert.Equal(("İptal", neden.Ad), (k2.DurumAdi, k2.IptalNedeni));
         Assert.Equal(platform == Trendyol ? "UnSupplied" : "Iptal", k.Sunucu.Durum(iptalEdilen));
+        Assert.Equal(0, await IptalSayisiAsync(o));
 
         await Yurut(s => s.MagazaDurumuAyarlaAsync(platform, false));
         var kutu = (await o.Calistir<OnlineSiparisServisi, IReadOnlyList<OnlinePlatformDurumu>>(s => s.PlatformlarAsync())).Single(p => p.Platform == platform);

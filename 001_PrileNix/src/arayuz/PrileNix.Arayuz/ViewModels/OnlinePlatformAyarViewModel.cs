@@ -31,6 +31,10 @@ public sealed partial class OnlinePlatformAyarViewModel : EkranModeli, IYukleneb
     [ObservableProperty]
     private string _magazaId = "";
 
+    /// <summary>Boşken Trendyol'un kendi adresleri kullanılır.</summary>
+    [ObservableProperty]
+    private string _relayAdresi = "";
+
     [ObservableProperty]
     private string _islemYapanEposta = "";
 
@@ -99,6 +103,7 @@ public sealed partial class OnlinePlatformAyarViewModel : EkranModeli, IYukleneb
         ApiSecret = a.ApiSecret;
         TestOrtami = a.TestOrtami;
         MagazaId = a.MagazaId;
+        RelayAdresi = a.RelayAdresi;
         IslemYapanEposta = a.IslemYapanEposta;
         HazirlikDk = a.VarsayilanHazirlikDk.ToString();
         SesliUyari = a.SesliUyari;
@@ -150,7 +155,7 @@ public sealed partial class OnlinePlatformAyarViewModel : EkranModeli, IYukleneb
     private PlatformAyari Ayar()
     {
         if (!int.TryParse((HazirlikDk ?? "").Trim(), out var dk)) throw new UygulamaHatasi("Varsayılan hazırlık süresini rakamla yazın.");
-        return new PlatformAyari(Aktif, SaticiId ?? "", ApiKey ?? "", ApiSecret ?? "", TestOrtami, MagazaId ?? "", IslemYapanEposta ?? "", dk, SesliUyari, OtomatikYazdir, OtomatikKabul, "");
+        return new PlatformAyari(Aktif, SaticiId ?? "", ApiKey ?? "", ApiSecret ?? "", TestOrtami, MagazaId ?? "", IslemYapanEposta ?? "", dk, SesliUyari, OtomatikYazdir, OtomatikKabul, RelayAdresi ?? "");
     }
 
     [RelayCommand]
