@@ -24,11 +24,13 @@ public sealed record MasaSatiri(Guid Id, string Ad, MasaDurumu Durum, Guid? Sipa
 public sealed class SalonServisi
 {
     private readonly ISalonDeposu _salonlar;
+    private readonly ISiparisDeposu _siparisler;
     private readonly IIsBirimi _isBirimi;
 
-    public SalonServisi(ISalonDeposu salonlar, IIsBirimi isBirimi)
+    public SalonServisi(ISalonDeposu salonlar, ISiparisDeposu siparisler, IIsBirimi isBirimi)
     {
         _salonlar = salonlar;
+        _siparisler = siparisler;
         _isBirimi = isBirimi;
     }
 
@@ -54,4 +56,20 @@ public sealed class SalonServisi
         await _salonlar.MasaEkleAsync(masa);
         await _isBirimi.KaydetAsync();
     }
+
+    /// <summary>Masanın açık adisyonunu boş masaya taşır.</summary>
+    public async Task TasiAsync(Guid kaynakId, Guid hedefId, Guid siparisId)
+    {
+        var siparis = await _siparisler.GetirAsync(siparisId) ?? throw new UygulamaHatasi("Sipariş bulunamadı.");
+        MasaServisi.Tasi(await MasaAsync(kaynakId), await MasaAsync(hedefId), siparis);
+        await _isBirimi.KaydetAsync();
+    }
+
+    public async Task HesapIsteAsync(Guid masaId)
+    {
+        (await MasaAsync(masaId)).HesapIste();
+        await _isBirimi.KaydetAsync();
+    }
+
+    private async Task<Masa> MasaAsync(Guid id) => await _salonlar.MasaGetirAsync(id) ?? throw new UygulamaHatasi("Masa bulunamadı.");
 }

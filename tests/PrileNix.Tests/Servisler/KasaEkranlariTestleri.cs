@@ -75,6 +75,50 @@ public sealed class KasaEkranlariTestleri
         Assert.All((await Plan())[0].Masalar, m => Assert.True(m.Bos));
     }
 
+    private static async Task<IReadOnlyList<MasaSatiri>> Masalar(Ortam o)
+        => (await o.Calistir<SalonServisi, IReadOnlyList<SalonSatiri>>(s => s.MasaPlaniAsync(o.SubeId)))[0].Masalar;
+
+    // Teras'ta T1 ve T2; T1'e adisyon açılır.
+    private static async Task<(MasaSatiri T1, MasaSatiri T2, SepetGorunumu Sepet)> DoluMasaKurAsync(Ortam o)
+    {
+        var k = await Veri.KatalogKurAsync(o);
+        await Veri.VardiyaAcAsync(o);
+        await o.Yurut<SalonServisi>(s => s.SalonEkleAsync(o.SubeId, "Teras"));
+        var teras = (await o.Calistir<SalonServisi, IReadOnlyList<SalonSatiri>>(s => s.MasaPlaniAsync(o.SubeId)))[0].Id;
+        await o.Yurut<SalonServisi>(s => s.MasaEkleAsync(teras, "T1"));
+        await o.Yurut<SalonServisi>(s => s.MasaEkleAsync(teras, "T2"));
+        var masalar = await Masalar(o);
+        var sepet = await o.Calistir((SatisServisi s) => s.SepeteEkleAsync(o.SubeId, o.PatronId, null, k.CheesecakeId, UrunSecimi.Yok, 1, masalar[0].Id));
+        return (masalar[0], masalar[1], sepet);
+    }
+
+    [Fact]
+    public async Task Adisyon_bos_masaya_tasinir_eski_masa_bosalir_odeme_yeni_masayi_bosaltir()
+    {
+        using var o = await Ortam.SubeliKurAsync();
+        var (t1, t2, sepet) = await DoluMasaKurAsync(o);
+        Task Tasi(Guid kaynak, Guid hedef) => o.Yurut<SalonServisi>(s => s.TasiAsync(kaynak, hedef, sepet.SiparisId));
+
+        await Tasi(t1.Id, t2.Id);
+        Assert.Equal([("T1", "Boş", null), ("T2", "Dolu", (Guid?)sepet.SiparisId)], (await Masalar(o)).Select(m => (m.Ad, m.DurumMetni, m.SiparisId)));
+        Assert.Equal("Hedef masa boş değil.", await Hata<DomainException>(() => Tasi(t2.Id, t2.Id)));
+        Assert.Equal("Adisyon bu masaya ait değil.", await Hata<DomainException>(() => Tasi(t1.Id, t2.Id)));
+
+        await o.Calistir((SatisServisi s) => s.OdemeEkleSepetAsync(sepet.SiparisId, OdemeTipi.Nakit, null, sepet.Kalan));
+        Assert.All(await Masalar(o), m => Assert.True(m.Bos));
+    }
+
+    [Fact]
+    public async Task Dolu_masa_hesap_ister_bos_masa_istemez()
+    {
+        using var o = await Ortam.SubeliKurAsync();
+        var (t1, t2, _) = await DoluMasaKurAsync(o);
+
+        await o.Yurut<SalonServisi>(s => s.HesapIsteAsync(t1.Id));
+        Assert.Equal("Hesap istendi", (await Masalar(o))[0].DurumMetni);
+        Assert.Equal("Boş masa için hesap istenemez.", await Hata<DomainException>(() => o.Yurut<SalonServisi>(s => s.HesapIsteAsync(t2.Id))));
+    }
+
     [Fact]
     public async Task Musteri_bulunur_onayla_kaydedilir_onaysiz_kayit_yalniz_musteri_sayfasi_acikken_onay_bekler()
     {

@@ -21,6 +21,13 @@ public sealed partial class MasalarViewModel : EkranModeli, IYuklenebilir
     [ObservableProperty] private string _yeniSalonAdi = "";
     [ObservableProperty] private string _yeniMasaAdi = "";
 
+    // Adisyonu taşınacak masa; seçiliyken dokunulan masa hedef olur.
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(Tasiniyor))]
+    private MasaSatiri? _tasinacak;
+
+    public bool Tasiniyor => Tasinacak is not null;
+
     public MasalarViewModel(IIslemci islemci, Oturum oturum, EkranYoneticisi ekran)
     {
         _islemci = islemci;
@@ -39,15 +46,36 @@ public sealed partial class MasalarViewModel : EkranModeli, IYuklenebilir
         SeciliSalon = Salonlar.FirstOrDefault(s => s.Id == secili) ?? Salonlar.FirstOrDefault();
     }
 
-    /// <summary>Dolu masada açık adisyonu sürdürür; boş masada ilk üründe yeni adisyon açılır.</summary>
+    /// <summary>Dolu masada açık adisyonu sürdürür; boş masada ilk üründe yeni adisyon açılır. Taşınırken masa hedeftir.</summary>
     [RelayCommand]
-    private void MasaSec(MasaSatiri masa)
+    private Task MasaSecAsync(MasaSatiri masa)
     {
+        if (Tasinacak is { } kaynak)
+            return GuvenliCalistirAsync(async () =>
+            {
+                Tasinacak = null;
+                await _islemci.Yurut<SalonServisi>(s => s.TasiAsync(kaynak.Id, masa.Id, kaynak.SiparisId!.Value));
+                await YenileAsync();
+            });
         _oturum.AktifMasaId = masa.Id;
         _oturum.AktifMasaAdi = masa.Ad;
         _oturum.AktifSiparisId = masa.SiparisId;
         _ekran.Git<SatisViewModel>();
+        return Task.CompletedTask;
     }
+
+    [RelayCommand]
+    private void Tasi(MasaSatiri masa) => Tasinacak = masa;
+
+    [RelayCommand]
+    private void TasimadanVazgec() => Tasinacak = null;
+
+    [RelayCommand]
+    private Task HesapIsteAsync(MasaSatiri masa) => GuvenliCalistirAsync(async () =>
+    {
+        await _islemci.Yurut<SalonServisi>(s => s.HesapIsteAsync(masa.Id));
+        await YenileAsync();
+    });
 
     [RelayCommand]
     private Task SalonEkleAsync() => GuvenliCalistirAsync(async () =>
