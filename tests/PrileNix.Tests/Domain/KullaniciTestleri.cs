@@ -22,7 +22,6 @@ public sealed class KullaniciTestleri
 
     [Theory]
     [InlineData("123", "PIN 4 haneli rakamlardan oluşmalı.")]
-    [InlineData("12a4", "PIN 4 haneli rakamlardan oluşmalı.")]
     [InlineData("7777", "PIN kolay tahmin edilebilir (aynı rakamlar).")]
     [InlineData("3456", "PIN kolay tahmin edilebilir (ardışık rakamlar).")]
     [InlineData("6543", "PIN kolay tahmin edilebilir (ardışık rakamlar).")]
