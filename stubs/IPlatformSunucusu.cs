@@ -21,7 +21,10 @@ public interface IPlatformSunucusu : IAsyncDisposable
 public sealed record PlatformSiparisi(string Kod, IReadOnlyList<PlatformKalemi> Kalemler, string MusteriAdi, string Adres,
     string? Not = null, decimal TeslimatUcreti = 0m, bool KendiKurye = false)
 {
-    public decimal Toplam => Kalemler.Sum(k => k.Adet * k.BirimFiyat) + TeslimatUcreti;
+    public decimal Toplam => Kalemler.Sum(k => k.Tutar) + TeslimatUcreti;
 }
 
-public sealed record PlatformKalemi(string Ad, int Adet, decimal BirimFiyat);
+public sealed record PlatformKalemi(string Ad, int Adet, decimal BirimFiyat)
+{
+    public decimal Tutar => Adet * BirimFiyat;
+}

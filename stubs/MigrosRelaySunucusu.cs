@@ -120,7 +120,7 @@ public sealed class MigrosRelaySunucusu : IPlatformSunucusu
                     // Satırın fiyatı kuruş cinsinden satır toplamıdır.
                     ["items"] = new JsonArray(siparis.Kalemler.Select(k => (JsonNode)new JsonObject
                     {
-                        ["amount"] = k.Adet, ["name"] = k.Ad, ["price"] = Kurus(k.Adet * k.BirimFiyat),
+                        ["amount"] = k.Adet, ["name"] = k.Ad, ["price"] = Kurus(k.Tutar),
                     }).ToArray()),
                     ["prices"] = new JsonObject { ["total"] = new JsonObject { ["amountAsPenny"] = Kurus(siparis.Toplam) } },
                     ["extendedProperties"] = new JsonObject { ["shortCode"] = siparis.Kod, ["orderNote"] = siparis.Not },

@@ -58,25 +58,26 @@ public sealed class KasaEkranlariTestleri
         using var o = await Ortam.SubeliKurAsync();
         var k = await Veri.KatalogKurAsync(o);
         await Veri.VardiyaAcAsync(o);
-        Task<IReadOnlyList<SalonSatiri>> Plan() => o.Calistir<SalonServisi, IReadOnlyList<SalonSatiri>>(s => s.MasaPlaniAsync(o.SubeId));
         await o.Yurut<SalonServisi>(s => s.SalonEkleAsync(o.SubeId, "Teras"));
         await o.Yurut<SalonServisi>(s => s.SalonEkleAsync(o.SubeId, "Bahçe"));
-        var teras = (await Plan())[0].Id;
+        var teras = (await Plan(o))[0].Id;
         await o.Yurut<SalonServisi>(s => s.MasaEkleAsync(teras, "T2"));
         await o.Yurut<SalonServisi>(s => s.MasaEkleAsync(teras, "T1"));
 
-        var t1 = (await Plan())[0].Masalar[0];
+        var t1 = (await Plan(o))[0].Masalar[0];
         var sepet = await o.Calistir((SatisServisi s) => s.SepeteEkleAsync(o.SubeId, o.PatronId, null, k.CheesecakeId, UrunSecimi.Yok, 1, t1.Id));
-        var plan = await Plan();
+        var plan = await Plan(o);
         Assert.Equal([("Teras", 2), ("Bahçe", 0)], plan.Select(s => (s.Ad, s.Masalar.Count)));
         Assert.Equal([("T1", "Dolu", (Guid?)sepet.SiparisId), ("T2", "Boş", null)], plan[0].Masalar.Select(m => (m.Ad, m.DurumMetni, m.SiparisId)));
 
         await o.Calistir((SatisServisi s) => s.OdemeEkleSepetAsync(sepet.SiparisId, OdemeTipi.Nakit, null, sepet.Kalan));
-        Assert.All((await Plan())[0].Masalar, m => Assert.True(m.Bos));
+        Assert.All((await Plan(o))[0].Masalar, m => Assert.True(m.Bos));
     }
 
-    private static async Task<IReadOnlyList<MasaSatiri>> Masalar(Ortam o)
-        => (await o.Calistir<SalonServisi, IReadOnlyList<SalonSatiri>>(s => s.MasaPlaniAsync(o.SubeId)))[0].Masalar;
+    private static Task<IReadOnlyList<SalonSatiri>> Plan(Ortam o)
+        => o.Calistir<SalonServisi, IReadOnlyList<SalonSatiri>>(s => s.MasaPlaniAsync(o.SubeId));
+
+    private static async Task<IReadOnlyList<MasaSatiri>> Masalar(Ortam o) => (await Plan(o))[0].Masalar;
 
     // Teras'ta T1 ve T2; T1'e adisyon açılır.
     private static async Task<(MasaSatiri T1, MasaSatiri T2, SepetGorunumu Sepet)> DoluMasaKurAsync(Ortam o)
@@ -84,7 +85,7 @@ public sealed class KasaEkranlariTestleri
         var k = await Veri.KatalogKurAsync(o);
         await Veri.VardiyaAcAsync(o);
         await o.Yurut<SalonServisi>(s => s.SalonEkleAsync(o.SubeId, "Teras"));
-        var teras = (await o.Calistir<SalonServisi, IReadOnlyList<SalonSatiri>>(s => s.MasaPlaniAsync(o.SubeId)))[0].Id;
+        var teras = (await Plan(o))[0].Id;
         await o.Yurut<SalonServisi>(s => s.MasaEkleAsync(teras, "T1"));
         await o.Yurut<SalonServisi>(s => s.MasaEkleAsync(teras, "T2"));
         var masalar = await Masalar(o);
