@@ -64,14 +64,14 @@ public sealed class KasaEkranlariTestleri
         await o.Yurut<SalonServisi>(s => s.MasaEkleAsync(teras, "T2"));
         await o.Yurut<SalonServisi>(s => s.MasaEkleAsync(teras, "T1"));
 
-        var t1 = (await Plan(o))[0].Masalar[0];
+        var t1 = (await Masalar(o))[0];
         var sepet = await o.Calistir((SatisServisi s) => s.SepeteEkleAsync(o.SubeId, o.PatronId, null, k.CheesecakeId, UrunSecimi.Yok, 1, t1.Id));
         var plan = await Plan(o);
         Assert.Equal([("Teras", 2), ("Bahçe", 0)], plan.Select(s => (s.Ad, s.Masalar.Count)));
         Assert.Equal([("T1", "Dolu", (Guid?)sepet.SiparisId), ("T2", "Boş", null)], plan[0].Masalar.Select(m => (m.Ad, m.DurumMetni, m.SiparisId)));
 
         await o.Calistir((SatisServisi s) => s.OdemeEkleSepetAsync(sepet.SiparisId, OdemeTipi.Nakit, null, sepet.Kalan));
-        Assert.All((await Plan(o))[0].Masalar, m => Assert.True(m.Bos));
+        Assert.All(await Masalar(o), m => Assert.True(m.Bos));
     }
 
     private static Task<IReadOnlyList<SalonSatiri>> Plan(Ortam o)
