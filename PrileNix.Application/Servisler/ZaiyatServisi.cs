@@ -109,13 +109,11 @@ public sealed class ZaiyatServisi
 
     /// <summary>
     /// Zaiyatı kaydeder ve stoktan düşer: hammadde doğrudan, ürün reçetesinden. Ürün zaiyatı tam adettir;
-    /// açıklama ve sebep gerekir (alanın kuralı).
+    /// sebep gerekir, açıklama isteğe bağlıdır (alanın kuralı).
     /// </summary>
     public async Task GirAsync(Guid subeId, Guid kullaniciId, ZaiyatHedefi hedef, Guid hedefId, Guid? boyId, Guid? secenekId,
         decimal miktar, string sebep, string aciklama)
     {
-        if (string.IsNullOrWhiteSpace(aciklama))
-            throw new UygulamaHatasi("Açıklama yazın: zaiyatın nasıl olduğunu kısaca belirtin.");
         var vardiyaId = (await _vardiyalar.AcikVardiyaAsync(subeId))?.Id;
         var simdi = _zaman.Simdi;
 

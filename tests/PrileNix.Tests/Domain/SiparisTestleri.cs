@@ -27,6 +27,16 @@ public sealed class SiparisTestleri
             Hata(() => urun.BirimFiyatHesapla(new UrunSecimi(Ekstralar: [new EkstraSecimi(surup, 0)]))));
     }
 
+    [Fact]
+    public void Online_durumlar_yalniz_boyun_uyumlu_oldugu_seceneklerle_verilir()
+    {
+        var sicak = new UrunSecenegi("Sıcak");
+        var buzlu = new UrunSecenegi("Buzlu");
+        var urun = new Urun(Guid.NewGuid(), "Latte", Guid.NewGuid(), TL(50)).SecenekEkle(sicak).SecenekEkle(buzlu)
+            .BoyEkle(new Boy("Dev", TL(110), buzlu.Id));
+        Assert.Equal([buzlu.Id], urun.OnlineDurumlariHesapla(new Dictionary<Guid, decimal>()).Select(d => d.SecenekId));
+    }
+
     [Theory]
     [InlineData(IndirimTuru.Yuzde, 10, 126)]
     [InlineData(IndirimTuru.Tutar, 20, 120)]
@@ -42,6 +52,16 @@ public sealed class SiparisTestleri
         Assert.Equal(TL(genel), s.GenelToplam);
         s.IndirimleriKaldir();
         Assert.Equal(TL(150), s.GenelToplam);
+    }
+
+    [Fact]
+    public void Adet_azalinca_kalem_indirimi_ayni_oranda_kuculur()
+    {
+        var s = Adisyon();
+        var k = s.Kalem(50, 2);
+        s.KalemIndirimiUygula(k.Id, IndirimTuru.Tutar, 20, "Tanıdık", 20);
+        s.AdetDegistir(k.Id, 1, []);
+        Assert.Equal(TL(40), s.GenelToplam);
     }
 
     [Theory]

@@ -12,7 +12,7 @@ public sealed class ZaiyatTestleri
         => (await o.Calistir((ZaiyatServisi s) => s.SebepleriGetirAsync(o.SubeId, hepsi))).Select(x => x.Aktif ? x.Ad : x.Ad + " (pasif)");
 
     [Fact]
-    public async Task Urun_ve_hammadde_zaiyati_stoktan_duser_donem_ve_sebebe_gore_listelenir_sebepler_yonetilir()
+    public async Task Urun_ve_hammadde_zaiyati_aciklamasiz_da_stoktan_duser_donem_ve_sebebe_gore_listelenir_sebepler_yonetilir()
     {
         using var o = await Ortam.SubeliKurAsync();
         var k = await Veri.KatalogKurAsync(o);
@@ -21,8 +21,8 @@ public sealed class ZaiyatTestleri
         Assert.Equal(["Orta", "Büyük", "Dev (Buzlu)"], latte.Boylar.Select(b => b.Ad));
         var sut = (await o.Calistir((ZaiyatServisi s) => s.HammaddeleriGetirAsync(o.SubeId))).Single(h => h.Ad == "Süt");
 
-        await Gir(o, latte.Hedef, latte.Id, k.OrtaId, k.SicakId, 2, "Dökülme / kırılma", "Tepsi devrildi");
-        await Gir(o, sut.Hedef, sut.Id, null, null, 250, "Bozulma", "Kesildi");
+        await Gir(o, latte.Hedef, latte.Id, k.OrtaId, k.SicakId, 2, "Dökülme / kırılma", "");
+        await Gir(o, sut.Hedef, sut.Id, null, null, 250, "Bozulma", " ");
         var stok = await o.Calistir((StokYonetimServisi s) => s.ListeAsync(o.SubeId));
         Assert.Equal(["Bardak 9 adet", "Kahve 964 g", "Süt 4350 ml"],
             stok.Where(x => x.Ad is "Kahve" or "Süt" or "Bardak").Select(x => $"{x.Ad} {x.MiktarMetni}"));
@@ -43,17 +43,16 @@ public sealed class ZaiyatTestleri
     }
 
     [Fact]
-    public async Task Zaiyat_aciklamasiz_kesirli_urun_adediyle_ve_uyumsuz_boyla_girilmez()
+    public async Task Zaiyat_kesirli_urun_adediyle_ve_uyumsuz_boyla_girilmez()
     {
         using var o = await Ortam.SubeliKurAsync();
         var k = await Veri.KatalogKurAsync(o);
         var hatalar = new[]
         {
-            await Assert.ThrowsAsync<UygulamaHatasi>(() => Gir(o, ZaiyatHedefi.Hammadde, k.SutId, null, null, 100, "Tarihi geçmiş", " ")),
             await Assert.ThrowsAsync<UygulamaHatasi>(() => Gir(o, ZaiyatHedefi.Urun, k.CheesecakeId, null, null, 1.5m, "Tarihi geçmiş")),
             await Assert.ThrowsAsync<UygulamaHatasi>(() => Gir(o, ZaiyatHedefi.Urun, k.LatteId, k.DevId, k.SicakId, 1, "Tarihi geçmiş")),
         };
-        Assert.Equal(["Açıklama yazın: zaiyatın nasıl olduğunu kısaca belirtin.", "Ürün zaiyatı tam adet olarak girilir.",
+        Assert.Equal(["Ürün zaiyatı tam adet olarak girilir.",
             "Dev boyu bu seçenekte yok."], hatalar.Select(h => h.Message));
     }
 }

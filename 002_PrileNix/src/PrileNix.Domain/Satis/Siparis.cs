@@ -528,9 +528,10 @@ public sealed class SiparisKalemi : Entity
         Not = not;
     }
 
-    /// <summary>Adeti güncelleyip sarfiyatını yeniden yazar.</summary>
+    /// <summary>Adeti güncelleyip sarfiyatını yeniden yazar; adet azalırsa kalem indirimi aynı oranda küçülür.</summary>
     internal void AdetAta(int adet, IEnumerable<StokDusumu> sarfiyat)
     {
+        if (adet < Adet) KalemIndirimi = KalemIndirimi * ((decimal)adet / Adet);
         Adet = adet;
         _sarfiyat.Clear();
         _sarfiyat.AddRange(sarfiyat);

@@ -54,7 +54,7 @@ public sealed class ZaiyatKaydi : AggregateRoot
         Guard.Pozitif(miktar, "Zaiyat miktarı");
         var dusumler = new List<StokDusumu> { new(stok.Id, miktar, stok.Birim) };
         return new ZaiyatKaydi(stok.SubeId, ZaiyatHedefi.Hammadde, stok.Id, stok.Ad,
-            miktar, Guard.Dolu(sebep, "Zaiyat sebebi"), Guard.Dolu(aciklama!, "Açıklama"),
+            miktar, Guard.Dolu(sebep, "Zaiyat sebebi"), aciklama?.Trim(),
             kullaniciId, vardiyaId, simdi, dusumler);
     }
 
@@ -65,7 +65,7 @@ public sealed class ZaiyatKaydi : AggregateRoot
     {
         var dusumler = urun.SarfiyatHesapla(secim, adet);
         return new ZaiyatKaydi(urun.SubeId, ZaiyatHedefi.Urun, urun.Id, urun.Ad,
-            adet, Guard.Dolu(sebep, "Zaiyat sebebi"), Guard.Dolu(aciklama!, "Açıklama"),
+            adet, Guard.Dolu(sebep, "Zaiyat sebebi"), aciklama?.Trim(),
             kullaniciId, vardiyaId, simdi, dusumler);
     }
 

@@ -196,7 +196,7 @@ public sealed class Urun : AggregateRoot
     }
 
     /// <summary>
-    /// Verilen stok miktarlarına (stok kalemi Id → mevcut miktar) göre her boy/seçenek
+    /// Verilen stok miktarlarına (stok kalemi Id → mevcut miktar) göre her uyumlu boy/seçenek
     /// birleşimi için ürünün bir adet satılıp satılamayacağını hesaplar. Satılamıyorsa,
     /// mevcut miktarı yetmeyen ilk stok kalemi neden olarak döner.
     /// </summary>
@@ -210,6 +210,8 @@ public sealed class Urun : AggregateRoot
         {
             foreach (var secenekId in secenekler)
             {
+                if (boyId is not null && !BoyBul(boyId)!.SecenekleUyumlu(secenekId))
+                    continue;
                 var sarfiyat = SarfiyatHesapla(new UrunSecimi(boyId, secenekId), 1);
                 Guid? neden = null;
                 foreach (var s in sarfiyat)
