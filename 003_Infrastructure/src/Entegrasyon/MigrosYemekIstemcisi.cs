@@ -327,7 +327,7 @@ public sealed class MigrosYemekIstemcisi : IOnlinePlatformIstemcisi
             notlar.Add("Not: " + aciklama.Trim());
 
         var satir = birim + eklenti;
-        return new OnlineKalem(ad, adet, Para.TL(Math.Round(birim / adet, 2)), Para.TL(satir),
+        return new OnlineKalem(ad, adet, Para.TL(Math.Round(satir / adet, 2)), Para.TL(satir),
                                notlar.Count == 0 ? null : string.Join(", ", notlar),
                                new List<string>());
     }

@@ -46,7 +46,8 @@ public static class YedekGeriYukleme
             {
                 // Önce özgün dosya güvenlik kopyası olarak geçirilir. Böylece geri
                 // yükleme sırasında beklenmedik bir hata olursa veri yerinden gitmez.
-                if (File.Exists(veritabaniYolu))
+                // Bekleyen dosya önceki denemede yerine geçtiyse yalnız yardımcı dosyalar kalmıştır.
+                if (File.Exists(veritabaniYolu) && File.Exists(bekleyen))
                 {
                     if (File.Exists(guvenlik))
                     {
@@ -55,7 +56,10 @@ public static class YedekGeriYukleme
                     File.Move(veritabaniYolu, guvenlik);
                 }
 
-                File.Move(bekleyen, veritabaniYolu);
+                if (File.Exists(bekleyen))
+                {
+                    File.Move(bekleyen, veritabaniYolu);
+                }
 
                 // Çakışan günlük/indis dosyaları kaldırılır; yoksa SQLite yanlış
                 // durumdan devam etmeye çalışır.

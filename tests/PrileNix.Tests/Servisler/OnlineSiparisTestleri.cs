@@ -235,6 +235,9 @@ public sealed class OnlineSiparisTestleri
         k2 = await Satir("K2");
         Assert.Equal(("İptal", neden.Ad), (k2.DurumAdi, k2.IptalNedeni));
         Assert.Equal(platform == Trendyol ? "UnSupplied" : "Iptal", k.Sunucu.Durum(iptalEdilen));
+        if (platform == Trendyol)
+            Assert.Empty((await o.Hizmetler.GetServices<IOnlinePlatformIstemcisi>().Single(i => i.Platform == Trendyol)
+                .SiparisleriGetirAsync(k.Ayar, DateTimeOffset.UtcNow.AddHours(-1))).Single(x => x.DisKimlik == iptalEdilen).Kalemler);
         Assert.Equal(0, await IptalSayisiAsync(o));
 
         await Yurut(s => s.MagazaDurumuAyarlaAsync(platform, false));

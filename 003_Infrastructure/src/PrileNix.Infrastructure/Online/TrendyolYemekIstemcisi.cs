@@ -172,7 +172,7 @@ public sealed class TrendyolYemekIstemcisi : IOnlinePlatformIstemcisi
         var kalemler = new List<OnlineKalem>();
         if (p.TryGetProperty("lines", out var satirlar) && satirlar.ValueKind == JsonValueKind.Array)
             foreach (var s in satirlar.EnumerateArray())
-                kalemler.Add(SatiriCevir(s));
+                if (SatiriCevir(s) is { Adet: > 0 } kalem) kalemler.Add(kalem);
 
         var teslimatUcreti = Ondalik(p, "totalDeliveryPrice");
 
@@ -253,18 +253,19 @@ public sealed class TrendyolYemekIstemcisi : IOnlinePlatformIstemcisi
 
     private static OnlineKalem SatiriCevir(JsonElement s)
     {
-        // Her birimin packageItemId'si ayrı tutulur; iptal işaretli birimler sayılmaz.
+        // Her birimin packageItemId'si ayrı tutulur; iptal işaretli birimler sayılmaz, hepsi iptalse adet sıfırdır.
         var kimlikler = new List<string>();
         var toplamAdet = 0;
+        var iptalAdet = 0;
         if (s.TryGetProperty("items", out var ogeler) && ogeler.ValueKind == JsonValueKind.Array)
             foreach (var o in ogeler.EnumerateArray())
             {
-                if (Mantik(o, "isCancelled") == true) continue;
+                if (Mantik(o, "isCancelled") == true) { iptalAdet++; continue; }
                 toplamAdet++;
                 var pid = Metin(o, "packageItemId");
                 if (!string.IsNullOrWhiteSpace(pid)) kimlikler.Add(pid);
             }
-        if (toplamAdet == 0) toplamAdet = 1;
+        if (toplamAdet == 0 && iptalAdet == 0) toplamAdet = 1;
         var birim = Ondalik(s, "unitSellingPrice")
             ?? Ondalik(s, "price") ?? 0m;
         var ekler = new List<string>();
