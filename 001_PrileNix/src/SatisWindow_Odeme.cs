@@ -139,7 +139,7 @@ public partial class OdemeWindow : Window
         bool basarili =
             decimal.TryParse(
                 cevap,
-                NumberStyles.Number,
+                NumberStyles.Number & ~NumberStyles.AllowThousands,
                 kulturTr,
                 out decimal indirim);
 

@@ -143,8 +143,10 @@ public sealed partial class UrunYonetimViewModel : EkranModeli, IYuklenebilir, I
             s.BoyAdlariAsync(_oturum.SubeId));
         IsletmeBoylariniDoldur(boylar);
         var ekstralar = await _islemci.Calistir<KatalogServisi, IReadOnlyList<EkstraOzeti>>(s => s.EkstralarAsync());
+        // Düzenlenen ürünün ekstra seçimi yenilemede korunur.
+        var seciliEkstralar = _ekstraSecimleri.Where(e => e.Secili).Select(e => e.Ekstra.Id).ToHashSet();
         _ekstraSecimleri.Clear();
-        _ekstraSecimleri.AddRange(ekstralar.Select(e => new EkstraSecimi(e)));
+        _ekstraSecimleri.AddRange(ekstralar.Select(e => new EkstraSecimi(e) { Secili = seciliEkstralar.Contains(e.Id) }));
         EkstraGruplari.Clear();
         foreach (var grup in _ekstraSecimleri.GroupBy(e => string.IsNullOrWhiteSpace(e.Ekstra.GrupAdi) ? "Diğer" : e.Ekstra.GrupAdi!))
             EkstraGruplari.Add(new EkstraGrubuSecimi(grup.Key, grup.ToList()));
@@ -404,7 +406,9 @@ public sealed partial class UrunYonetimViewModel : EkranModeli, IYuklenebilir, I
             throw new UygulamaHatasi("Fiyatı sayı olarak yazın.");
 
         var recete = new List<ReceteSatiriGirdisi>();
-        foreach (var r in _tumRecete.Where(r => r.Stok is not null || !string.IsNullOrWhiteSpace(r.Miktar)))
+        // Adı ve fiyatı boş bırakılan boy kaydedilmez; reçete satırları da onunla düşer.
+        foreach (var r in _tumRecete.Where(r => (r.Stok is not null || !string.IsNullOrWhiteSpace(r.Miktar))
+            && (r.Boy is null || !string.IsNullOrWhiteSpace(r.Boy.Ad))))
         {
             if (r.Stok is null)
                 throw new UygulamaHatasi("Reçetedeki her satırda malzeme seçin.");

@@ -153,7 +153,7 @@ namespace PrileNix
             bool fiyatGecerli =
                 decimal.TryParse(
                     fiyatMetni,
-                    System.Globalization.NumberStyles.Number,
+                    System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
                     CultureInfo.GetCultureInfo("tr-TR"),
                     out decimal fiyat);
 

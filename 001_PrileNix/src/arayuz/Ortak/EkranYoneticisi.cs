@@ -88,7 +88,7 @@ public sealed partial class EkranYoneticisi : ObservableObject
             _panelTetik.Stop();
             // Detay en fazla 15 sn'de bir zorla gönderilir.
             var detayiZorla = DateTime.UtcNow - _sonDetayZorlama > TimeSpan.FromSeconds(15);
-            if (detayiZorla) _sonDetayZorlama = DateTime.UtcNow;
+            if (detayiZorla && !_panelCalisiyor) _sonDetayZorlama = DateTime.UtcNow;
             await PanelGonderAsync(detayiZorla);
         };
         Islemci.VeriDegisti += () =>

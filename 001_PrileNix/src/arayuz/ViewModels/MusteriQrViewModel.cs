@@ -52,9 +52,9 @@ public sealed partial class MusteriQrViewModel : EkranModeli
         try
         {
             if (!await _onayliMi()) return;
+            await _tazele();
             _yoklama.Stop();
             OnayBekliyor = false;
-            await _tazele();
         }
         catch
         {

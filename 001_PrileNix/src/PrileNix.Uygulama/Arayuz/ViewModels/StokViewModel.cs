@@ -30,6 +30,9 @@ public sealed partial class StokViewModel(IIslemci islemci, Oturum oturum, Ekran
 
     private List<StokOzeti> _tumu = [];
 
+    /// <summary>Yazılmış sayımlar; aramada gizlenen satırlarınki de korunur.</summary>
+    private readonly Dictionary<Guid, string> _sayilanlar = [];
+
     public string YonetimAnahtari => "Stok";
     public bool MevcutGorunur => _oturum.Kullanici?.YetkiliMi(EkranYetkisi.AnlikStokGor) ?? false;
     public bool AlisGorunur => _oturum.Kullanici?.YetkiliMi(EkranYetkisi.KarMaliyetGor) ?? false;
@@ -95,15 +98,14 @@ public sealed partial class StokViewModel(IIslemci islemci, Oturum oturum, Ekran
     /// <summary>Arama kutusundaki ada göre filtreler; elde zaten yazılmış sayımları korur.</summary>
     private void Filtrele()
     {
-        var sayilanlar = Satirlar
-            .Where(s => !string.IsNullOrWhiteSpace(s.Sayilan))
-            .ToDictionary(s => s.Stok.Id, s => s.Sayilan);
+        foreach (var s in Satirlar)
+            _sayilanlar[s.Stok.Id] = s.Sayilan;
         Satirlar.Clear();
 
         var q = (Ara ?? "").Trim();
         foreach (var s in _tumu.Where(s => q.Length == 0 || s.Ad.Contains(q, StringComparison.CurrentCultureIgnoreCase)))
         {
-            Satirlar.Add(new StokSatiri(s) { Sayilan = sayilanlar.GetValueOrDefault(s.Id, "") });
+            Satirlar.Add(new StokSatiri(s) { Sayilan = _sayilanlar.GetValueOrDefault(s.Id, "") });
         }
     }
 

@@ -16,6 +16,7 @@ public sealed partial class ZaiyatListeViewModel
     private readonly Oturum _oturum;
     private readonly EkranYoneticisi _ekran;
     private bool _yukleniyor;
+    private bool _yenidenYukle;
 
     public string YonetimAnahtari => "ZaiyatListe";
 
@@ -79,6 +80,7 @@ public sealed partial class ZaiyatListeViewModel
             var (bas, bit) = Aralik();
             string? sebepSuzgeci =
                 SeciliSebep == Hepsi ? null : SeciliSebep;
+            _yenidenYukle = false;
             var liste = await _islemci.Calistir<ZaiyatServisi, ZaiyatListesi>(
                 s => s.ListeAsync(subeId, bas, bit, sebep: sebepSuzgeci));
 
@@ -93,6 +95,8 @@ public sealed partial class ZaiyatListeViewModel
         {
             _yukleniyor = false;
         }
+        // Sorgu sürerken seçim değiştiyse liste yeni seçimle yeniden alınır.
+        if (_yenidenYukle) await YenileAsync();
     }
 
     [RelayCommand]
@@ -101,11 +105,11 @@ public sealed partial class ZaiyatListeViewModel
     partial void OnSeciliDonemChanged(string value)
     {
         OnPropertyChanged(nameof(ToplamBasligi));
-        if (!_yukleniyor) GuvenliCalistirAsync(YenileAsync);
+        if (!_yukleniyor) GuvenliCalistirAsync(YenileAsync); else _yenidenYukle = true;
     }
 
     partial void OnSeciliSebepChanged(string value)
     {
-        if (!_yukleniyor) GuvenliCalistirAsync(YenileAsync);
+        if (!_yukleniyor) GuvenliCalistirAsync(YenileAsync); else _yenidenYukle = true;
     }
 }
