@@ -208,9 +208,10 @@ public sealed class Urun : AggregateRoot
         var sonuc = new List<OnlineUrunDurumu>();
         foreach (var boyId in boyler)
         {
+            var boy = BoyBul(boyId);
             foreach (var secenekId in secenekler)
             {
-                if (boyId is not null && !BoyBul(boyId)!.SecenekleUyumlu(secenekId))
+                if (boy is not null && !boy.SecenekleUyumlu(secenekId))
                     continue;
                 var sarfiyat = SarfiyatHesapla(new UrunSecimi(boyId, secenekId), 1);
                 Guid? neden = null;
