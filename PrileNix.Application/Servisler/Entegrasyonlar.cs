@@ -79,14 +79,13 @@ public sealed record PlatformAyari(
     string RelayAdresi);
 
 /// <summary>
-/// Platformdan okunan sipariş taslağı. Indirim teslimat ücretini, KartOdemesi gel-al'ı,
-/// MigrosGelirGetirir siparişi işletmenin kendi kuryesinin götürdüğünü, Teslimat hazırlık
-/// süresini (dakika) taşır; iki istemci de bu anlamda doldurur.
+/// Platformdan okunan sipariş taslağı. MigrosGelirGetirir siparişi işletmenin kendi kuryesinin
+/// götürdüğünü, Teslimat hazırlık süresini (dakika) taşır; iki istemci de bu anlamda doldurur.
 /// </summary>
 public sealed record OnlineGelenSiparis(
     string DisKimlik, string? SubeKodu, string Kimlik, string? SiparisNo, string MusteriAdi,
     string? MusteriTelefon, string? MusteriAdres, string? Notu, string? OdemeYontemi,
-    Para Toplam, Para Indirim, bool KartOdemesi, bool MigrosGelirGetirir, OnlineDurum Durum,
+    Para Toplam, Para TeslimatUcreti, bool GelAl, bool MigrosGelirGetirir, OnlineDurum Durum,
     string? PlatformDurumu, DateTimeOffset OlusturmaUtc, DateTimeOffset GuncellemeUtc,
     IReadOnlyList<OnlineKalem> Kalemler, int? Teslimat, string? IptalNedeni);
 

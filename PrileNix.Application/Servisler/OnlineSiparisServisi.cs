@@ -92,8 +92,8 @@ public sealed class OnlineSiparisServisi
         if (siparis is null)
         {
             siparis = OnlineSiparis.Olustur(subeId, platform, g.DisKimlik, g.SubeKodu, g.Kimlik, g.SiparisNo, g.MusteriAdi,
-                g.MusteriTelefon, g.MusteriAdres, g.Notu, g.OdemeYontemi, g.Toplam, teslimatUcreti: g.Indirim,
-                gelAl: g.KartOdemesi, kendiKurye: g.MigrosGelirGetirir, g.Kalemler, g.OlusturmaUtc, g.PlatformDurumu,
+                g.MusteriTelefon, g.MusteriAdres, g.Notu, g.OdemeYontemi, g.Toplam, teslimatUcreti: g.TeslimatUcreti,
+                gelAl: g.GelAl, kendiKurye: g.MigrosGelirGetirir, g.Kalemler, g.OlusturmaUtc, g.PlatformDurumu,
                 hazirlamaDk: g.Teslimat);
             await _siparisler.EkleAsync(siparis);
         }
