@@ -56,13 +56,13 @@ public sealed class ZaiyatServisi
     private static string SebepAnahtari(Guid subeId) => "zaiyat-sebepleri:" + subeId;
 
     /// <summary>
-    /// hepsi: true → zaiyat formu için kullanılabilir (aktif) sebeplerin hepsi;
+    /// sadeceAktif: true → zaiyat formu için kullanılabilir (aktif) sebepler;
     /// false → yönetim ve liste süzgeci için pasifler de dahil, aktifliğiyle.
     /// </summary>
-    public async Task<IReadOnlyList<ZaiyatSebebi>> SebepleriGetirAsync(Guid subeId, bool hepsi)
+    public async Task<IReadOnlyList<ZaiyatSebebi>> SebepleriGetirAsync(Guid subeId, bool sadeceAktif)
     {
         var sebepler = await _ayarlar.OkuAsync(SebepAnahtari(subeId), VarsayilanSebepler);
-        return hepsi ? [.. sebepler.Where(s => s.Aktif)] : sebepler;
+        return sadeceAktif ? [.. sebepler.Where(s => s.Aktif)] : sebepler;
     }
 
     public async Task SebepEkleAsync(Guid subeId, string ad)
@@ -70,7 +70,7 @@ public sealed class ZaiyatServisi
         var yeni = (ad ?? "").Trim();
         if (yeni.Length == 0)
             throw new UygulamaHatasi("Sebebin adını yazın.");
-        var sebepler = await SebepleriGetirAsync(subeId, hepsi: false);
+        var sebepler = await SebepleriGetirAsync(subeId, sadeceAktif: false);
         if (sebepler.Any(s => string.Equals(s.Ad, yeni, StringComparison.CurrentCultureIgnoreCase)))
             throw new UygulamaHatasi("Bu sebep zaten listede.");
         await SebepleriYazAsync(subeId, [.. sebepler, new ZaiyatSebebi(yeni, true)]);
@@ -78,7 +78,7 @@ public sealed class ZaiyatServisi
 
     public async Task SebepDurumuAsync(Guid subeId, string ad, bool aktif)
     {
-        var sebepler = await SebepleriGetirAsync(subeId, hepsi: false);
+        var sebepler = await SebepleriGetirAsync(subeId, sadeceAktif: false);
         await SebepleriYazAsync(subeId, [.. sebepler.Select(s => s.Ad == ad ? s with { Aktif = aktif } : s)]);
     }
 

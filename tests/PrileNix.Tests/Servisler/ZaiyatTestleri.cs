@@ -8,8 +8,8 @@ public sealed class ZaiyatTestleri
 {
     private static Task Gir(Ortam o, ZaiyatHedefi hedef, Guid id, Guid? boy, Guid? secenek, decimal miktar, string sebep, string aciklama = "Döküldü")
         => o.Yurut((ZaiyatServisi s) => s.GirAsync(o.SubeId, o.PatronId, hedef, id, boy, secenek, miktar, sebep, aciklama));
-    private static async Task<IEnumerable<string>> Sebepler(Ortam o, bool hepsi)
-        => (await o.Calistir((ZaiyatServisi s) => s.SebepleriGetirAsync(o.SubeId, hepsi))).Select(x => x.Aktif ? x.Ad : x.Ad + " (pasif)");
+    private static async Task<IEnumerable<string>> Sebepler(Ortam o, bool sadeceAktif)
+        => (await o.Calistir((ZaiyatServisi s) => s.SebepleriGetirAsync(o.SubeId, sadeceAktif))).Select(x => x.Aktif ? x.Ad : x.Ad + " (pasif)");
 
     [Fact]
     public async Task Urun_ve_hammadde_zaiyati_aciklamasiz_da_stoktan_duser_donem_ve_sebebe_gore_listelenir_sebepler_yonetilir()
@@ -36,10 +36,10 @@ public sealed class ZaiyatTestleri
 
         await o.Yurut((ZaiyatServisi s) => s.SebepEkleAsync(o.SubeId, "Yanlış sipariş"));
         await o.Yurut((ZaiyatServisi s) => s.SebepDurumuAsync(o.SubeId, "Bozulma", false));
-        Assert.Equal(["Dökülme / kırılma", "Tarihi geçmiş", "Hatalı hazırlama", "Personel tüketimi", "Yanlış sipariş"], await Sebepler(o, hepsi: true));
-        Assert.Equal("Bozulma (pasif)", (await Sebepler(o, hepsi: false)).First());
+        Assert.Equal(["Dökülme / kırılma", "Tarihi geçmiş", "Hatalı hazırlama", "Personel tüketimi", "Yanlış sipariş"], await Sebepler(o, sadeceAktif: true));
+        Assert.Equal("Bozulma (pasif)", (await Sebepler(o, sadeceAktif: false)).First());
         await o.Yurut((ZaiyatServisi s) => s.SebepDurumuAsync(o.SubeId, "Bozulma", true));
-        Assert.Contains("Bozulma", await Sebepler(o, hepsi: true));
+        Assert.Contains("Bozulma", await Sebepler(o, sadeceAktif: true));
     }
 
     [Fact]

@@ -70,7 +70,7 @@ public sealed partial class ZaiyatListeViewModel
             // Sebep listesi (filtre). "Hepsi" en üstte.
             var sebepler = await _islemci.Calistir<ZaiyatServisi,
                 IReadOnlyList<ZaiyatSebebi>>(s =>
-                    s.SebepleriGetirAsync(subeId, hepsi: false));
+                    s.SebepleriGetirAsync(subeId, sadeceAktif: false));
             var onceki = SeciliSebep;
             Sebepler.Clear();
             Sebepler.Add(Hepsi);

@@ -32,7 +32,7 @@ public sealed partial class ZaiyatSebepViewModel
         var subeId = _oturum.SubeId;
         var sebepler = await _islemci.Calistir<ZaiyatServisi,
             IReadOnlyList<ZaiyatSebebi>>(s =>
-                s.SebepleriGetirAsync(subeId, hepsi: false));
+                s.SebepleriGetirAsync(subeId, sadeceAktif: false));
         Sebepler.Clear();
         foreach (var seb in sebepler) Sebepler.Add(seb);
         KayitMetni = sebepler.Count + " sebep";
